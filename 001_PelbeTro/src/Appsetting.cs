@@ -123,7 +123,7 @@ public class Appsetting
 	public const int NormalVideoDurationSeconds = 31;
 	public const int NormalVideoBitRate = 20000000;
 
-	public static object CurrentPage { get; set; }
+	public static Microsoft.Maui.Controls.Page CurrentPage { get; set; }
 	public static CreatVideoPage CurrentCreatVideoPage { get; set; }
 	/// <summary>
 	/// Read from Preferences on every access, so a changed setting applies on the next call; it

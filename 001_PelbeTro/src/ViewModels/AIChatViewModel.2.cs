@@ -28,7 +28,6 @@ using PelbeTro.Pages;
 using PelbeTro.Service;
 using PelbeTro.Service.AI;
 using PelbeTro.Service.LocalData;
-using PelbeTro.Service.ReportChart;
 using PelbeTro.Service.Security;
 using PelbeTro.Views;
 

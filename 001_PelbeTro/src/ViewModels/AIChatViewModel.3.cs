@@ -22,23 +22,15 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using DorriTro.DataAgent.Models;
-using DorriTro.DataAgent.Services;
 using PelbeTro.Helpers;
 using PelbeTro.Models;
 using PelbeTro.Models.TimeSeries;
-using PelbeTro.Page;
 using PelbeTro.Service.AI;
 using PelbeTro.Service.CreatVideo;
 using PelbeTro.Service.TimeSeries;
-using PelbeTro.ServiceAPI.UserManagement;
 using CommunityToolkit.Mvvm.Input;
-using PelbeTro.Dialogs;
 using System.IO;
-using PelbeTro.Service.Api;
 using PelbeTro.Services;
-using PelbeTro.ServiceAPI.UsageTracking;
-using PelbeTro.Models.Diagnostics;
-using PelbeTro.ServiceAPI.Diagnostics;
 using System.ComponentModel;
 
 namespace PelbeTro.ViewModels

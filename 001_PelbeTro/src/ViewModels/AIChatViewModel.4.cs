@@ -13,8 +13,6 @@ using CommunityToolkit.Mvvm.Input;
 using LiveChartsCore.SkiaSharpView.Painting;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Dispatching;
-using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -40,9 +38,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
-using static PelbeTro.Pages.FeedbackAddPage;
 using static PelbeTro.Pages.LoginPage;
-using static PelbeTro.Pages.PayGuidePage;
 
 namespace PelbeTro.ViewModels
 {

@@ -36,11 +36,9 @@ using PelbeTro.Models;
 using Newtonsoft.Json;
 using PelbeTro.Service;
 using PelbeTro.Service.MusicService;
-using PelbeTro.Service.UserService;
 using PelbeTro.Service.VideoRender;
 using PelbeTro.Pages;
 using PelbeTro.Service.CreatVideo;
-using PelbeTro.ViewModels.Video;
 using SkiaSharp;
 
 namespace PelbeTro.ViewModels;

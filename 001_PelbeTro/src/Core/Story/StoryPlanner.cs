@@ -340,7 +340,7 @@ public static class StoryPlanner
             if (plan == null || string.IsNullOrWhiteSpace(plan.Preset)) return null;
             // The preset must match a catalog id, ignoring case. An unknown id makes PlanAsync
             // fall back to GuessPreset.
-            if (!StoryPresets.Catalog.Any(c => string.Equals(c.id, plan.Preset, StringComparison.OrdinalIgnoreCase))) return null;
+            if (!StoryPresets.Catalog.Any(c => string.Equals(c.Id, plan.Preset, StringComparison.OrdinalIgnoreCase))) return null;
             // An explicit JSON null for scenes is replaced with an empty list so that Apply can
             // take its count.
             plan.Scenes ??= new();

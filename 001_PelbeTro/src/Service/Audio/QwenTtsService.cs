@@ -51,7 +51,7 @@ namespace PelbeTro.Service.Audio
                 // result.
                 Security.SecurityModeGate.EnsureNetworkAllowed();
 
-                string apiKey = (await AI.AIChatService.GetRuntimeAiCredentialsAsync().ConfigureAwait(false)).apiKey;
+                string apiKey = (await AI.AIChatService.GetRuntimeAiCredentialsAsync().ConfigureAwait(false)).ApiKey;
                 if (string.IsNullOrWhiteSpace(apiKey))
                 {
                     log?.Invoke("没有可用的 AI 密钥");

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Text.Json;
 using LiveChartsCore.Drawing;
 using LiveChartsCore.SkiaSharpView.Painting;
-using PelbeTro.Config;
 using SkiaSharp;
 
 namespace PelbeTro.Service.VideoRender;

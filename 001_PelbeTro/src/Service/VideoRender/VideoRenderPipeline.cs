@@ -9,8 +9,6 @@
  */
 using System.Diagnostics;
 using System.IO;
-using PelbeTro.Service.ModelControl;
-using PelbeTro.Service.VideoCompose;
 using SkiaSharp;
 
 namespace PelbeTro.Service.VideoRender

@@ -19,7 +19,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using LiveChartsCore.SkiaSharpView.Painting;
 using PelbeTro.Core;
-using PelbeTro.Core.Navigation;
 using PelbeTro.Models;
 using PelbeTro.Models.TimeSeries;
 using PelbeTro.Service.CreatVideo;
