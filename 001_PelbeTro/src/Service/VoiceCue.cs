@@ -20,6 +20,11 @@ namespace PelbeTro.Service
         public string Name { get; set; } = string.Empty;
 
         /// <summary>
+        /// 这段话所属的场次序号。
+        /// </summary>
+        public int Index { get; set; }
+
+        /// <summary>
         /// 这段话的语音文件路径。
         /// </summary>
         public string VoicePath { get; set; } = string.Empty;

@@ -54,7 +54,7 @@ public sealed class ComposedScene : IScenePainter
         //   Text body  → 0.75（纯文字子页，背景要让位）
         //   其他 body  → 1.0（motif 保持完整表达）
         float motifAlpha = _descriptor.Body == SceneBody.Text ? 0.75f : 1.0f;
-        SceneMotifs.Draw(ctx, _descriptor.Motif, alpha: motifAlpha);
+        SceneMotifs.Draw(ctx, _descriptor.Motif, strength: motifAlpha);
 
         switch (_descriptor.Body)
         {

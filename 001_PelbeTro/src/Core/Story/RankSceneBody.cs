@@ -30,7 +30,7 @@ public sealed class RankSceneBody
         SceneBodyShared.Heading(ctx, 0.16f);
         // The point cap is the kind's own maximum, raised to 3 when that is lower. So a podium can
         // always get its three places, even for kinds with a smaller limit.
-        var pts = SceneBodyShared.Points(ctx, bounded: true, max: Math.Max(3, SceneStyleCatalog.MaxPointsOf(ctx.Scene.Kind)));
+        var pts = SceneBodyShared.Points(ctx, descending: true, max: Math.Max(3, SceneStyleCatalog.MaxPointsOf(ctx.Scene.Kind)));
 
         // The variant is matched as an exact, case-sensitive string. Any value not listed here,
         // including null, falls through to the bar list.
@@ -749,10 +749,10 @@ public sealed class RankSceneBody
             var w = (right - left) * 0.86f * (float)(pts[i].Value / max);
             // Rank 1 uses the accent colour. Lower ranks use `Accent2` with alpha falling 12 per
             // rank, so index 5 gets 140.
-            var c = i == 0 ? st.Accent : st.Accent2.Alpha((byte)(200 - i * 12));
+            var c = i == 0 ? st.Accent : st.Accent2.WithAlpha((byte)(200 - i * 12));
             // The gradient runs along the bar's own length, from alpha 120 at the left to 245 at
             // its end, so every bar brightens toward its tip.
-            using (var fill = new SkiaSharp.SKPaint { IsAntialias = true, Style = SkiaSharp.SKPaintStyle.Fill, Shader = SkiaSharp.SKShader.CreateLinearGradient(new(left, y), new(left + w, y), new[] { c.Alpha(120), c.Alpha(245) }, null, SkiaSharp.SKShaderTileMode.Clamp) })
+            using (var fill = new SkiaSharp.SKPaint { IsAntialias = true, Style = SkiaSharp.SKPaintStyle.Fill, Shader = SkiaSharp.SKShader.CreateLinearGradient(new(left, y), new(left + w, y), new[] { c.WithAlpha(120), c.WithAlpha(245) }, null, SkiaSharp.SKShaderTileMode.Clamp) })
                 ctx.Canvas.DrawRoundRect(new SkiaSharp.SKRect(left, y, left + w, y + barH), barH * 0.24f, barH * 0.24f, fill);
             // The name is drawn inside the bar, near its left edge, and is shortened to leave
             // 0.14W free for the value.

@@ -43,6 +43,8 @@ public enum SceneDataShape
     /// None is value 0, so an unset shape reads as None.
     /// </summary>
     None,
+    /// <summary>文字页：与 None 同值。</summary>
+    Text = None,
     Points,
     Series,
     Number,

@@ -30,8 +30,11 @@ public static class SceneInk
 
     /// <summary>Single line segment. <paramref name="dash"/> turns it dashed (for connectors).</summary>
     public static void Line(SKCanvas canvas, SKPoint a, SKPoint b, SKColor color,
-        float stroke = 1.4f, byte alpha = 220, bool glow = false, SKPathEffect? dash = null)
+        float stroke = 1.4f, byte alpha = 220, bool glow = false, SKPathEffect? dash = null, bool dashed = false, bool bold = false)
     {
+        // dashed uses the default Dash() pattern; bold draws the stroke 1.5 times as wide.
+        using var dashedEffect = dashed && dash == null ? Dash() : null;
+        if (bold) stroke *= 1.5f;
         // Main stroke paint. A null dash leaves the PathEffect empty, so the line is solid. Round
         // caps extend each end by half the stroke width past a and b.
         using var line = new SKPaint
@@ -41,7 +44,7 @@ public static class SceneInk
             StrokeWidth = stroke,
             StrokeCap = SKStrokeCap.Round,
             Color = StoryStyle.Alpha(color, alpha),
-            PathEffect = dash
+            PathEffect = dash ?? dashedEffect
         };
         // Optional halo: five times as wide, 16% of the line alpha (220 gives 35), blurred by 2.4
         // times the stroke. It is drawn before the main line so the crisp stroke covers its
@@ -141,6 +144,15 @@ public static class SceneInk
             CornerTicks(canvas, rect, color, cornerTicks, stroke + 0.6f, lineAlpha);
         }
     }
+
+    /// <summary>
+    /// Named-argument form: <paramref name="fill"/> false leaves the box outline only (fillAlpha
+    /// is ignored), <paramref name="radius"/> rounds the corners and <paramref name="pad"/> grows
+    /// the box outward on every side.
+    /// </summary>
+    public static void WireBox(SKCanvas canvas, SKRect rect, SKColor color,
+        float stroke, byte lineAlpha, byte fillAlpha, float radius, float pad, bool fill)
+        => WireBox(canvas, SKRect.Inflate(rect, pad, pad), color, stroke, lineAlpha, fill ? fillAlpha : (byte)0, cornerRadius: radius);
 
     /// <summary>L-shaped brackets on each corner — the "locked on" look.</summary>
     public static void CornerTicks(SKCanvas canvas, SKRect rect, SKColor color, float len, float stroke = 2f, byte alpha = 220)
@@ -737,6 +749,9 @@ public static class SceneInk
         path.Close();
         return path;
     }
+
+    /// <summary>Closed polygon from separate points.</summary>
+    public static SKPath Polygon(params SKPoint[] points) => Polygon((IReadOnlyList<SKPoint>)points);
 
     /// <summary>
     /// Four-corner shorthand for Polygon; corners must be given in order around the quad.

@@ -498,6 +498,7 @@ public sealed class StoryRenderer
                     cues.Add(new VoiceCue
                     {
                         Name = "scene" + segment.Index,
+                        Index = segment.Index,
                         VoicePath = segmentVoicePath,
                         StartMs = director.StartMsOf(segment) + 260
                     });

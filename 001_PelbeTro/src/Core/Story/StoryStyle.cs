@@ -93,6 +93,13 @@ public sealed class StoryStyle
     public static SKColor Alpha(SKColor c, byte a) => c.WithAlpha(a);
 }
 
+/// <summary>颜色助手的扩展写法，转到 StoryStyle / SceneBodyShared 的静态方法。</summary>
+public static class StoryColorExtensions
+{
+    public static SKColor Lighten(this SKColor c, float amount) => StoryStyle.Lighten(c, amount);
+    public static SKColor Contrast(this SKColor c) => SceneBodyShared.Contrast(c);
+}
+
 /// <summary>配色目录与按 Id 解析。</summary>
 public static class StoryStyleLibrary
 {

@@ -23,7 +23,7 @@ public sealed class StructureSceneBody
         // The point cap is never below 3 even if the scene kind's own limit is smaller. Each
         // layout applies its own tighter cap where it has one: concentric, onion and chain use at
         // most five points.
-        var pts = SceneBodyShared.Points(ctx, realValues: true, max: Math.Max(3, SceneStyleCatalog.MaxPointsOf(ctx.Scene.Kind)));
+        var pts = SceneBodyShared.Points(ctx, descending: true, max: Math.Max(3, SceneStyleCatalog.MaxPointsOf(ctx.Scene.Kind)));
         switch (variant)
         {
             case "network": Network(ctx, pts); break;

@@ -24,7 +24,7 @@ public static class StoryVoiceSynthesizer
     /// 在线 AI 语音(AiVoice) → 本机 OneCore → 系统 SAPI 中文音色 兜底。
     /// </summary>
     public static async Task<string?> SynthesizeAsync(
-        string text, string voiceId, string outputDir, int sceneIndex,
+        string text, string voiceId, string outputDir, int sceneIndex = 0,
         Action<string>? log = null)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
