@@ -1,7 +1,7 @@
 /*
  * Stand-in for the outside web sources of DorriTro.DataAgent's HttpSourceFetchers: the World Bank
  * open data API (v2), EastMoney's security suggest and K-line APIs, and a Bing-style web search
- * page. Every reply is built from a data folder (setting DataDir, default ./data):
+ * page. Every reply is built from a data folder (setting DataDir, default data/ beside the program):
  *   worldbank.csv  indicator,iso3,iso2,country,year,value
  *   stocks.csv     code,market,name,date(yyyy-MM-dd),open,close,high,low,volume   (daily rows)
  *   pages/*.html   pages the search indexes; a page's address is its <link rel="canonical">,
@@ -22,7 +22,6 @@ public static class WebSourcesApp
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        builder.Logging.ClearProviders();
         var app = builder.Build();
         var dataDir = app.Configuration["DataDir"] ?? Path.Combine(AppContext.BaseDirectory, "data");
 
