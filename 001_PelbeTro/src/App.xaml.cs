@@ -73,6 +73,7 @@ public partial class App : System.Windows.Application
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
+        Appsetting.UseServerFromEnvironment();
         FileSystem.EnsureDirectories();
 
         RegisterServices();

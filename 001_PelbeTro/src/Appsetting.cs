@@ -31,6 +31,35 @@ public class Appsetting
     public static ObservableCollection<ClassifyModel> GlobleClassifyModel;
 	public static string url = "https://api.studio.example/api";
 	public static string ossUrl = "https://oss.studio.example";
+	/// <summary>
+	/// Root of a stand-in for every server (stubs/StudioServer), or null to use each address as
+	/// written. UseServerFromEnvironment sets it at start from the PELBETRO_SERVER variable.
+	/// </summary>
+	public static string? StandInServer;
+	public const string StandInServerVariable = "PELBETRO_SERVER";
+
+	/// <summary>把所有服务器地址指向替身：url、ossUrl，以及各处经 AtServer 读取的固定地址。</summary>
+	public static void UseServer(string baseUrl)
+	{
+		StandInServer = baseUrl.Trim().TrimEnd('/');
+		url = StandInServer + "/api";
+		ossUrl = StandInServer;
+	}
+
+	/// <summary>启动时调用：环境变量 PELBETRO_SERVER 有值时改用该替身；未设置则地址保持原样。</summary>
+	public static void UseServerFromEnvironment()
+	{
+		var server = Environment.GetEnvironmentVariable(StandInServerVariable);
+		if (!string.IsNullOrWhiteSpace(server))
+			UseServer(server);
+	}
+
+	/// <summary>
+	/// A fixed server address as written, or, with a stand-in set, the same path and query on the
+	/// stand-in: https://api.payment.example/api/payment/x becomes {StandInServer}/api/payment/x.
+	/// </summary>
+	public static string AtServer(string address) =>
+		StandInServer == null ? address : StandInServer + new Uri(address).PathAndQuery;
 	public static bool IsLogin = false;
 	public static UserModel userModel = null;
 	public static string AccessToken = "";

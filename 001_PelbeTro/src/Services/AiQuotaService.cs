@@ -24,8 +24,8 @@ namespace PelbeTro.Services
     /// </summary>
     public static class AiQuotaService
     {
-        private const string QuotaRemainingUrl = "https://api.payment.example/api/payment/user/quota/remaining";
-        private const string QuotaConsumeUrl = "https://api.payment.example/api/payment/user/quota/consume";
+        public static string QuotaRemainingUrl => Appsetting.AtServer("https://api.payment.example/api/payment/user/quota/remaining");
+        public static string QuotaConsumeUrl => Appsetting.AtServer("https://api.payment.example/api/payment/user/quota/consume");
 
         private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
 

@@ -38,7 +38,7 @@ namespace PelbeTro.ViewModels
         const string TRENDING_TOPICS_KEY_PREFIX = "AI_Trending_Topics_Cache_";
         const string TRENDING_TOPICS_TIME_KEY_PREFIX = "AI_Trending_Topics_Cache_Time_";
         const string AI_CHAT_TUTORIAL_SHOWN_KEY = "AI_CHAT_TUTORIAL_SHOWN_KEY";
-        const string MembershipStatusUrl = "https://api.quota-service.example/api/payment/membership/status";
+        public static string MembershipStatusUrl => Appsetting.AtServer("https://api.quota-service.example/api/payment/membership/status");
 
         /// <summary>
         /// Literal command markers. ExtractCommandFromText finds them anywhere in the input with an

@@ -35,7 +35,7 @@ public class AIChatService : IAIChatService
     /// The config endpoint is fetched with GET; FetchAiConfigFromServerAsync appends a timestamp
     /// query so each fetch has a distinct URL.
     /// </summary>
-    private const string AiConfigUrl = "https://config.service.example/api/ai/aiconfig/app/current";
+    public static string AiConfigUrl => Appsetting.AtServer("https://config.service.example/api/ai/aiconfig/app/current");
 
     // API 格式常量
     public const string ApiFormatChat = "chat_completions";

@@ -24,7 +24,7 @@ namespace PelbeTro.Service.Audio
         /// </summary>
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(90) };
 
-        private const string TtsUrl = "https://dashscope.aliyuncs.com/api/v1/services/aigc/multimodal-generation/generation";
+        public static string TtsUrl => Appsetting.AtServer("https://dashscope.aliyuncs.com/api/v1/services/aigc/multimodal-generation/generation");
         private const string ModelId = "qwen3-tts-flash";
 
         private const int MaxTextLength = 600;

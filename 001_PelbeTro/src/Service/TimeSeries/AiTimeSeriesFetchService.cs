@@ -512,7 +512,7 @@ public sealed class AiTimeSeriesFetchService
     /// <summary>
     /// Endpoint of the server-side job; polling appends "/" and the returned job id.
     /// </summary>
-    private const string ServerFetchUrl = "https://api.timeseries.example/api/timeseries/fetch";
+    public static string ServerFetchUrl => Appsetting.AtServer("https://api.timeseries.example/api/timeseries/fetch");
     /// <summary>
     /// Cap on how many suspected magnitude jumps FillGapsAsync sends for verification in one pass.
     /// </summary>

@@ -1,0 +1,2 @@
+// Stand-in for the studio's servers: see StudioServerApp.cs.
+StudioServer.StudioServerApp.Build(args).Run();
