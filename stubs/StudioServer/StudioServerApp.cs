@@ -15,6 +15,7 @@
  *                    default DataDir/music
  *   RepliesDir       model replies: a file <keyword>.txt answers any prompt whose user message
  *                    contains <keyword> (longest keyword wins); none: the user's message is echoed;
+ *                    the time-series fetch job reads its dataset JSON the same way from the topic;
  *                    default DataDir/replies
  *   UpdateVersion    version the update check offers; none: no newer version (code 404)
  *   VideoSave        the video-save flag (true/false); default false
@@ -52,6 +53,7 @@ public static class StudioServerApp
         MapMusic(app, s);
         MapPayment(app, s);
         MapConfigAndAi(app, s);
+        MapTimeSeries(app, s);
         MapFiles(app, s);
         return app;
     }
@@ -582,9 +584,18 @@ public static class StudioServerApp
             var b = await Body(r);
             var prompt = (b["messages"] as JsonArray)?.LastOrDefault(m => (string?)m?["role"] == "user") is JsonNode last ? TextOf(last["content"]) : "";
             var reply = ReplyFor(s.RepliesDir, prompt) ?? prompt;
+            var id = "chatcmpl-" + Guid.NewGuid().ToString("N")[..12];
+            if ((bool?)b["stream"] == true)
+            {
+                // Streamed: one chunk per line of the reply, then [DONE].
+                var sse = new StringBuilder();
+                foreach (var piece in reply.Split('\n').Select((l, i) => i == 0 ? l : "\n" + l))
+                    sse.Append("data: ").Append(JsonSerializer.Serialize(new { id, @object = "chat.completion.chunk", choices = new[] { new { index = 0, delta = new { content = piece } } } })).Append("\n\n");
+                return Results.Text(sse.Append("data: [DONE]\n\n").ToString(), "text/event-stream", Encoding.UTF8);
+            }
             return Results.Json(new
             {
-                id = "chatcmpl-" + Guid.NewGuid().ToString("N")[..12], @object = "chat.completion", created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                id, @object = "chat.completion", created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                 model = (string?)b["model"] ?? ModelId,
                 choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = "stop" } },
                 usage = new { prompt_tokens = prompt.Length, completion_tokens = reply.Length, total_tokens = prompt.Length + reply.Length }
@@ -603,6 +614,33 @@ public static class StudioServerApp
             if (error != null) return Results.Json(new { code = "InternalError", message = error }, statusCode: 500);
             return Results.Json(new { request_id = Guid.NewGuid().ToString(), output = new { audio = new { url = $"{BaseUrl(r)}/tts/{name}" } } });
         });
+    }
+
+    /// <summary>
+    /// Time-series server fetch: the job's dataset is the reply file whose keyword occurs in the
+    /// topic, read as a serialized TimeSeriesDataset; no such file fails the job.
+    /// </summary>
+    static void MapTimeSeries(WebApplication app, State s)
+    {
+        var jobs = new ConcurrentDictionary<string, object>();
+        app.MapPost("/api/timeseries/fetch", async (HttpRequest r) =>
+        {
+            var b = await Body(r);
+            var topic = Str(b, "topic");
+            if (topic.Trim().Length == 0) return Fail(400, "topic 不能为空");
+            var jobId = Guid.NewGuid().ToString("N");
+            JsonNode? dataset = null;
+            try { dataset = ReplyFor(s.RepliesDir, topic) is string text ? JsonNode.Parse(text) : null; }
+            catch (JsonException) { }
+            int.TryParse(Str(b, "startYear"), out var start);
+            int.TryParse(Str(b, "endYear"), out var end);
+            jobs[jobId] = dataset == null
+                ? new { status = "failed", progress = "抓取失败", completedYears = 0, error = $"没有“{topic}”的数据" }
+                : new { status = "completed", progress = $"已完成 {end}", completedYears = Math.Max(0, end - start + 1), dataset };
+            return Ok(new { jobId });
+        });
+        app.MapGet("/api/timeseries/fetch/{jobId}", (string jobId) =>
+            jobs.TryGetValue(jobId, out var job) ? Ok(job) : Results.Json(new { status = "failed", error = "任务不存在" }, statusCode: 404));
     }
 
     /// <summary>The text of a chat message content: a string, or the text parts of a parts array.</summary>
