@@ -58,7 +58,7 @@ public sealed class WindowsAudioTimelineComposer : IAudioTimelineComposer
             }
             catch (Exception ex)
             {
-                Debug.WriteLine($"[音频] 合并段落失败 {cue.Index}: {ex.Message}");
+                Debug.WriteLine($"[音频] 合并段落失败 {cue.Name}: {ex.Message}");
             }
         }
 
