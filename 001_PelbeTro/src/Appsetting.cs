@@ -95,6 +95,14 @@ public class Appsetting
 	public static int RaceTailHoldMs = 2500;
 	public static int RaceVisibleBarCount = 15;
 	public static int ChartLeftInsetDp = 30;
+	/// <summary>
+	/// PreviewMode lays the chart out with the fixed playback insets below instead of measuring the
+	/// title; off by default, so preview and export share one layout. The bottom inset is the right
+	/// margin (about 15% of the 411 dp reference width), as SkiaVideoFrameComposer uses it.
+	/// </summary>
+	public static bool PreviewMode = false;
+	public static double ChartTopInsetPlaybackDp = 100;
+	public static double ChartBottomInsetPlaybackDp = 62;
 	public static double ChartBottomSafeRatio = 0.86;
 	public static double RaceTransitionRatio = 0.95;
 	public static bool RaceUseLinearMotion = true;

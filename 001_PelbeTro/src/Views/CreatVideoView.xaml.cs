@@ -1070,7 +1070,8 @@ namespace PelbeTro.Views
 
                 // Each ?? moves on only when a key is absent; a key that is present but empty
                 // stops the chain with an empty string.
-                var describe = confirmObj?.SelectToken("Describe")?.ToString()
+                var describe = confirmObj?.SelectToken("VideoDescription")?.ToString()
+                               ?? confirmObj?.SelectToken("Describe")?.ToString()
                                ?? confirmObj?.SelectToken("describe")?.ToString()
                                ?? "";
                 var dataSource = confirmObj?.SelectToken("DataSource")?.ToString()
