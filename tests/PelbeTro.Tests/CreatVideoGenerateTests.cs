@@ -1,0 +1,112 @@
+using System.Diagnostics;
+using System.Globalization;
+using Microsoft.Maui.Storage;
+using PelbeTro.Rendering;
+using PelbeTro.Service.CreatVideo;
+using PelbeTro.Service.VideoRender;
+using PelbeTro.ViewModels;
+using SkiaSharp;
+using Xunit;
+
+namespace PelbeTro.Tests;
+
+[Collection("CreatVideo")]
+public class CreatVideoGenerateTests
+{
+    private static (int Width, int Height, double Seconds, bool HasAudio) Probe(string video)
+    {
+        var psi = new ProcessStartInfo("ffprobe")
+        {
+            RedirectStandardOutput = true,
+            ArgumentList = { "-v", "error", "-show_entries", "stream=codec_type,width,height:format=duration", "-of", "default=nw=1", video },
+        };
+        using var p = Process.Start(psi)!;
+        var lines = p.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(l => l.Split('=', 2)).Where(kv => kv.Length == 2).ToList();
+        p.WaitForExit();
+        string Get(string key) => lines.First(kv => kv[0] == key)[1];
+        return (int.Parse(Get("width")), int.Parse(Get("height")),
+                double.Parse(Get("duration"), CultureInfo.InvariantCulture),
+                lines.Any(kv => kv[0] == "codec_type" && kv[1] == "audio"));
+    }
+
+    private static Task<string?> Generate(IProgress<double>? progress = null)
+        => new DesktopGenerateVideoService().GenerateVideoAsync(new CreatVideoViewModel { MainTitle = "测试" }, progress, CancellationToken.None);
+
+    [Theory]
+    [InlineData("bar")]
+    [InlineData("race")]
+    public async Task Generate_WritesAnMp4OfTheSetSizeAndLength(string chartType)
+    {
+        CreatVideoKit.SmallVideo(2);
+        if (chartType == "race") CreatVideoKit.CrossYear(chartType);
+        else CreatVideoKit.Series(chartType);
+
+        var video = await Generate();
+
+        Assert.True(File.Exists(video));
+        var (w, h, seconds, hasAudio) = Probe(video!);
+        Assert.Equal((240, 428), (w, h));
+        Assert.InRange(seconds, 1.9, 2.2);
+        Assert.False(hasAudio);
+        File.Delete(video!);
+    }
+
+    [Fact]
+    public async Task Generate_WithMusicSelected_MuxesAnAudioTrackOfTheVideoLength()
+    {
+        CreatVideoKit.SmallVideo(2);
+        CreatVideoKit.Series("bar");
+        var music = Path.Combine(Path.GetTempPath(), $"bgm_{Guid.NewGuid():N}.wav");
+        Process.Start("ffmpeg", $"-v error -y -f lavfi -i sine=frequency=440:duration=5 \"{music}\"")!.WaitForExit();
+        Preferences.Set("SelectedMusicPath", music);
+
+        var video = await Generate();
+
+        var (_, _, seconds, hasAudio) = Probe(video!);
+        Assert.True(hasAudio);
+        Assert.InRange(seconds, 1.9, 2.2);
+        Preferences.Remove("SelectedMusicPath");
+        File.Delete(video!);
+        File.Delete(music);
+    }
+
+    [Fact]
+    public async Task Terminate_StopsGenerationAndLeavesNoVideo()
+    {
+        CreatVideoKit.SmallVideo(60);
+        CreatVideoKit.Series("bar");
+        var dir = RenderOutputDirectory.Resolve();
+        var before = Directory.GetFiles(dir, "video_*.mp4").Length;
+        // The page's stop button: the hub's terminate sets the shared cancel flag.
+        var progress = new SyncProgress(p => { if (p > 0) GenerationControlHub.Terminate(); });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Generate(progress));
+
+        Assert.Equal(before, Directory.GetFiles(dir, "video_*.mp4").Length);
+        Appsetting.IsCanncelGenerateVideo = false;
+    }
+
+    [Fact]
+    public async Task Cover_IsExtractedFromTheGeneratedVideo()
+    {
+        CreatVideoKit.SmallVideo(2);
+        CreatVideoKit.Series("bar");
+        var video = await Generate();
+        var cover = Path.Combine(Path.GetTempPath(), $"cover_{Guid.NewGuid():N}.png");
+
+        Assert.True(await FfmpegMuxer.ExtractFrameAsync(video!, 1.5, cover));
+
+        using var bmp = SKBitmap.Decode(cover);
+        Assert.Equal((240, 428), (bmp.Width, bmp.Height));
+        // The first bar (the smallest value, blue) has grown in by 1.5 s.
+        Assert.True(CreatVideoKit.PixelsOf(bmp, SKColors.Blue) > 20);
+        File.Delete(cover);
+        File.Delete(video!);
+    }
+
+    private sealed class SyncProgress(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
+    }
+}
