@@ -13,12 +13,12 @@ namespace PelbeTro.Tests;
 [Collection("CreatVideo")]
 public class CreatVideoGenerateTests
 {
-    private static (int Width, int Height, double Seconds, bool HasAudio) Probe(string video)
+    private static (int Width, int Height, double Seconds, bool HasAudio, string Comment) Probe(string video)
     {
         var psi = new ProcessStartInfo("ffprobe")
         {
             RedirectStandardOutput = true,
-            ArgumentList = { "-v", "error", "-show_entries", "stream=codec_type,width,height:format=duration", "-of", "default=nw=1", video },
+            ArgumentList = { "-v", "error", "-show_entries", "stream=codec_type,width,height:format=duration:format_tags=comment", "-of", "default=nw=1", video },
         };
         using var p = Process.Start(psi)!;
         var lines = p.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
@@ -27,7 +27,8 @@ public class CreatVideoGenerateTests
         string Get(string key) => lines.First(kv => kv[0] == key)[1];
         return (int.Parse(Get("width")), int.Parse(Get("height")),
                 double.Parse(Get("duration"), CultureInfo.InvariantCulture),
-                lines.Any(kv => kv[0] == "codec_type" && kv[1] == "audio"));
+                lines.Any(kv => kv[0] == "codec_type" && kv[1] == "audio"),
+                lines.FirstOrDefault(kv => kv[0] == "TAG:comment")?[1] ?? "");
     }
 
     private static Task<string?> Generate(IProgress<double>? progress = null)
@@ -45,10 +46,12 @@ public class CreatVideoGenerateTests
         var video = await Generate();
 
         Assert.True(File.Exists(video));
-        var (w, h, seconds, hasAudio) = Probe(video!);
+        var (w, h, seconds, hasAudio, comment) = Probe(video!);
         Assert.Equal((240, 428), (w, h));
         Assert.InRange(seconds, 1.9, 2.2);
-        Assert.False(hasAudio);
+        Assert.False(hasAudio);                                // no music, no voice: no track
+        Assert.Contains("\"Label\":\"1\"", comment);           // the implicit AIGC label
+        Assert.True(VideoRenderOutcome.HasResult);             // title band for the cover crop
         File.Delete(video!);
     }
 
@@ -63,7 +66,7 @@ public class CreatVideoGenerateTests
 
         var video = await Generate();
 
-        var (_, _, seconds, hasAudio) = Probe(video!);
+        var (_, _, seconds, hasAudio, _) = Probe(video!);
         Assert.True(hasAudio);
         Assert.InRange(seconds, 1.9, 2.2);
         Preferences.Remove("SelectedMusicPath");

@@ -16,6 +16,13 @@ namespace PelbeTro.Tests;
 /// <summary>Sets up the create page's inputs (chart type, series, dataset, cards, small video size).</summary>
 internal static class CreatVideoKit
 {
+    // LiveCharts sets itself up on first use and that set-up is not thread-safe: the page's preview
+    // always makes that first use on one thread before any multi-threaded render, so do the same.
+    static CreatVideoKit()
+    {
+        using var _ = new LiveChartsCore.SkiaSharpView.SKCharts.SKCartesianChart { Width = 8, Height = 8 }.GetImage();
+    }
+
     public static void SmallVideo(int seconds, int fps = 10)
     {
         Appsetting.VideoWidth = 240;
@@ -26,6 +33,7 @@ internal static class CreatVideoKit
         Preferences.Set("ConfirmVideoSet", "{}");
         Preferences.Remove("SelectedMusicPath");
         Preferences.Remove("CurrentMusicPath");
+        foreach (var key in new[] { "SelectBackgroundPath", "TakePhotoBackgroundPath", "BackgroundValue" }) Preferences.Remove(key);
     }
 
     public static void Series(string chartType)
