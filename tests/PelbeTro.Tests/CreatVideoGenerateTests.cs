@@ -91,6 +91,33 @@ public class CreatVideoGenerateTests
     }
 
     [Fact]
+    public async Task Pause_HoldsTheRenderUntilResumed()
+    {
+        CreatVideoKit.SmallVideo(3);
+        CreatVideoKit.Series("bar");
+        double last = 0;
+        var paused = new TaskCompletionSource();
+        var progress = new SyncProgress(p =>
+        {
+            last = p;
+            if (p > 0 && !paused.Task.IsCompleted) { GenerationControlHub.Pause(); paused.SetResult(); }
+        });
+
+        var run = Generate(progress);
+        await paused.Task;
+        await Task.Delay(300);
+        var held = last;
+        await Task.Delay(300);
+
+        Assert.Equal(held, last);
+        Assert.False(run.IsCompleted);
+        GenerationControlHub.Resume();
+        var video = await run;
+        Assert.True(File.Exists(video));
+        File.Delete(video!);
+    }
+
+    [Fact]
     public async Task Cover_IsExtractedFromTheGeneratedVideo()
     {
         CreatVideoKit.SmallVideo(2);
