@@ -498,7 +498,6 @@ public sealed class StoryRenderer
                     cues.Add(new VoiceCue
                     {
                         Name = "scene" + segment.Index,
-                        Index = segment.Index,
                         VoicePath = segmentVoicePath,
                         StartMs = director.StartMsOf(segment) + 260
                     });
