@@ -1,5 +1,10 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using PelbeTro.Core.Story;
 using PelbeTro.Service.AI;
+using SkiaSharp;
 using Xunit;
 
 namespace PelbeTro.Tests;
@@ -36,5 +41,84 @@ public class StoryJobTests(StudioServerFixture studio)
         Assert.Equal(("12.6%", "每年都在走"), (filled.Scenes[2].BigNumber, filled.Scenes[2].Caption));
         Assert.Contains("示意数据", filled.Subtitle);
         Assert.All(filled.Scenes, s => Assert.False(SceneCardItem.NeedsData(s)));
+    }
+
+    [Fact]
+    public async Task RenderAsync_WritesAnMp4OfTheStoryboardsLengthWithNarration()
+    {
+        var spec = StoryPresets.Create("ev-market");
+        (spec.Width, spec.Height, spec.Fps) = (160, 90, 10);
+        spec.Scenes = spec.Scenes.Take(2).ToList();
+        spec.Scenes.ForEach(s => (s.Seconds, s.Narration) = (1.5, "Sales doubled."));
+        var log = new List<string>();
+        DisarmWinRtModule();
+
+        var video = await new StoryRenderer().RenderAsync(spec,
+            new StoryRenderSettings { EnableNarration = true, VoiceId = "female-huihui", Log = log.Add });
+
+        var probe = Probe(video);
+        Assert.Contains("旁白：2 段", log);
+        Assert.Contains("width=160", probe);
+        Assert.Contains("codec_type=audio", probe);
+        var seconds = double.Parse(probe.Split('\n').First(l => l.StartsWith("duration=", StringComparison.Ordinal))[9..], CultureInfo.InvariantCulture);
+        Assert.InRange(seconds, 2.9, 3.3);
+        File.Delete(video);
+    }
+
+    /// <summary>
+    /// Narration first asks OneCore (WinRT) for voices. Here CsWinRT's module constructor throws for
+    /// want of the Windows COM library, and the half-built module's finalizer then kills the test
+    /// host. A module without a finalizer lets the activation fail inside the code's own try.
+    /// </summary>
+    private static void DisarmWinRtModule()
+    {
+        var type = Type.GetType("WinRT.WinRTModule, WinRT.Runtime", true)!;
+        var field = type.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!;
+        if (field.GetValue(null) != null) return;
+        var module = RuntimeHelpers.GetUninitializedObject(type);
+        GC.SuppressFinalize(module);
+        field.SetValue(null, module);
+    }
+
+    private static string Probe(string video)
+    {
+        var psi = new ProcessStartInfo("ffprobe")
+        {
+            RedirectStandardOutput = true,
+            ArgumentList = { "-v", "error", "-show_entries", "stream=codec_type,width:format=duration", "-of", "default=nw=1", video },
+        };
+        using var p = Process.Start(psi)!;
+        var text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return text;
+    }
+}
+
+public class StoryRenderTests
+{
+    [Fact]
+    public void RenderStill_PaintsEveryKindAtTheSpecsSize()
+    {
+        var renderer = new StoryRenderer();
+        StoryboardSpec Small(StoryboardSpec spec)
+        {
+            (spec.Width, spec.Height) = (192, 108);
+            return spec;
+        }
+        var unknown = SceneStyleSample.For(SceneStyleCatalog.Get("c-wire"));
+        unknown.Scenes[0].Kind = "no-such-kind";
+        using var bare = renderer.RenderStill(Small(unknown), 0, 0.8);
+
+        foreach (var descriptor in SceneStyleCatalog.All)
+        {
+            using var still = renderer.RenderStill(Small(SceneStyleSample.For(descriptor)), 0, 0.8);
+
+            Assert.Equal((192, 108), (still.Width, still.Height));
+            int changed = 0;
+            for (int y = 0; y < 108; y += 2)
+                for (int x = 0; x < 192; x += 2)
+                    if (still.GetPixel(x, y) != bare.GetPixel(x, y)) changed++;
+            Assert.True(changed > 100, $"{descriptor.Id}: {changed} pixels differ from the bare background");
+        }
     }
 }
