@@ -2,8 +2,10 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Newtonsoft.Json.Linq;
 using PelbeTro.Core.Story;
 using PelbeTro.Service.AI;
+using PelbeTro.Service.Network;
 using SkiaSharp;
 using Xunit;
 
@@ -62,6 +64,29 @@ public class StoryJobTests(StudioServerFixture studio)
         Assert.Contains("codec_type=audio", probe);
         var seconds = double.Parse(probe.Split('\n').First(l => l.StartsWith("duration=", StringComparison.Ordinal))[9..], CultureInfo.InvariantCulture);
         Assert.InRange(seconds, 2.9, 3.3);
+        File.Delete(video);
+    }
+
+    [Fact]
+    public async Task PublishAsync_UploadsCoverAndVideoAndReleasesThePost()
+    {
+        var token = (await studio.SignInAsync("13900000051")).AccessToken!;
+        var spec = StoryPresets.Create("county");
+        (spec.Width, spec.Height, spec.Fps) = (160, 90, 10);
+        spec.Scenes = [spec.Scenes[0]];
+        spec.Scenes[0].Seconds = 1.5;
+        var video = await new StoryRenderer().RenderAsync(spec, new StoryRenderSettings());
+
+        var result = await StoryPublisher.PublishAsync(video, "县城人口去哪儿了", "十年人口流向", "", 2, token, "13900000051");
+
+        Assert.True(result.Ok, result.Message);
+        var list = await ApiClient.GetJsonAsync<JObject>("/reportblack/ugc/video/list?page=1&pageSize=10&keyword=" + Uri.EscapeDataString("县城人口去哪儿了"), token);
+        var item = Assert.Single(list!["data"]!["items"]!.Children<JObject>());
+        Assert.Equal(("十年人口流向", result.CoverUrl, result.VideoUrl), ((string?)item["description"], (string?)item["cover"], (string?)item["url"]));
+        using var http = new HttpClient();
+        var cover = await http.GetByteArrayAsync(Appsetting.ossUrl + "/" + result.CoverUrl);
+        var info = SKBitmap.DecodeBounds(cover);
+        Assert.Equal((160, 90), (info.Width, info.Height));
         File.Delete(video);
     }
 
