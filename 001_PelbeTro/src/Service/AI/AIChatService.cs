@@ -117,7 +117,7 @@ public class AIChatService : IAIChatService
     /// <summary>
     /// 发送消息并获取 AI 回复
     /// </summary>
-    public async Task<string> SendMessageAsync(string userMessage, List<ChatHistoryItem>? chatHistory = null)
+    public async Task<string> SendMessageAsync(string userMessage, List<ChatHistoryItem>? chatHistory = null, string? imageBase64 = null)
     {
         // Blank input returns an error string without touching the config or the network.
         if (string.IsNullOrWhiteSpace(userMessage))
@@ -132,7 +132,7 @@ public class AIChatService : IAIChatService
             var config = await GetCurrentAiConfigAsync();
             // Math.Clamp(1300, 256, 8192) evaluates to 1300; the simple prompt is used, and
             // history comes before the current message.
-            var body = BuildRequestBody(config, BuildSimpleSystemPrompt(), chatHistory, userMessage, null, Math.Clamp(DefaultMaxTokens, 256, 8192));
+            var body = BuildRequestBody(config, BuildSimpleSystemPrompt(), chatHistory, userMessage, imageBase64, Math.Clamp(DefaultMaxTokens, 256, 8192));
             // Uses the default 60-second client even when RequestTimeout is set; only the
             // streaming entry point consults PickClient.
             var responseText = await SendWithAdaptiveRetryAsync(config, body, CancellationToken.None, maxAttempts: 3);
@@ -154,10 +154,14 @@ public class AIChatService : IAIChatService
     public async Task<string> StreamSendMessageAsync(
         string userMessage,
         List<ChatHistoryItem>? chatHistory = null,
-        Action<string>? onProgress = null,
+        Action<string>? onTextReceived = null,
         int? maxTokens = null,
         bool? enableThinking = null,
-        bool allowReasoningFallback = true)
+        bool allowReasoningFallback = true,
+        string? imageBase64 = null,
+        bool enableFailover = true,
+        double? temperature = null,
+        bool skipGlobalPrompts = false)
     {
         // Unlike the other send methods, this one throws on blank input, and nothing below catches
         // exceptions.
@@ -170,7 +174,9 @@ public class AIChatService : IAIChatService
         var config = await GetCurrentAiConfigAsync();
         // The caller's budget is clamped to 256..32768: for example, 100 becomes 256 and 50000
         // becomes 32768; with no budget given, 1300 is used.
-        var body = BuildRequestBody(config, BuildFormatRulesSystemPrompt(), chatHistory, userMessage, null, Math.Clamp(maxTokens ?? DefaultMaxTokens, 256, 32768));
+        var body = BuildRequestBody(config, skipGlobalPrompts ? string.Empty : BuildFormatRulesSystemPrompt(), chatHistory, userMessage, imageBase64, Math.Clamp(maxTokens ?? DefaultMaxTokens, 256, 32768));
+        if (temperature != null)
+            body["temperature"] = temperature.Value;
 
         // 指定 enable_thinking 时写入请求体；关闭时同时去掉 thinking_budget；null = 不修改 body
         if (enableThinking != null)
@@ -192,7 +198,7 @@ public class AIChatService : IAIChatService
         var parsed = ParseAiResponse(responseText, allowReasoningFallback);
         // The whole parsed reply is reported once, after the request has completed, and not piece
         // by piece.
-        onProgress?.Invoke(parsed);
+        onTextReceived?.Invoke(parsed);
         return parsed;
     }
 

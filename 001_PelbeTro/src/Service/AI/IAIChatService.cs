@@ -11,23 +11,31 @@ public interface IAIChatService
     /// <param name="userMessage">用户消息内容</param>
     /// <param name="chatHistory">历史对话记录</param>
     /// <returns>AI 回复文本</returns>
-    Task<string> SendMessageAsync(string userMessage, List<ChatHistoryItem>? chatHistory = null);
+    /// <param name="imageBase64">可选：图片（base64 data URL），随消息一起发给模型</param>
+    Task<string> SendMessageAsync(string userMessage, List<ChatHistoryItem>? chatHistory = null, string? imageBase64 = null);
 
     /// <summary>以流式返回方式发送消息。若 <paramref name="maxTokens"/> 为 null 用 Settings 的 <c>Stream:MaxTokens</c>（见 <c>StreamMaxTokensKeys</c>）。</summary>
     /// <param name="allowReasoningFallback">
     /// 为 <c>true</c> 时，当正文 <c>content</c> 拿到 0 字符而推理链 <c>reasoning</c> 非空
     /// 就把 reasoning 作为最终结果返回（保留原有行为）；为 <c>false</c> 时严格只认正文，
-    /// 只给 <paramref name="onProgress"/> 推 reasoning、不回落。适用于「只能要正课一行字」
+    /// 只给 <paramref name="onTextReceived"/> 推 reasoning、不回落。适用于「只能要正课一行字」
     /// 的场景（如 <c>GenerateBackgroundMusicAsync</c>）——推理链里常有「非歌词部分需 … 匿名关键词」
     /// 等说明字，会实实在在地印进翻译输出。
     /// </param>
+    /// <param name="enableFailover">本服务只有一个上游模型，没有备用模型可切换；参数保留给调用方的调用形式</param>
+    /// <param name="temperature">非 null 时写入请求体的 temperature</param>
+    /// <param name="skipGlobalPrompts">为 <c>true</c> 时不发系统提示词，只用调用方 prompt 自己的要求</param>
     Task<string> StreamSendMessageAsync(
         string userMessage,
         List<ChatHistoryItem>? chatHistory = null,
-        Action<string>? onProgress = null,
+        Action<string>? onTextReceived = null,
         int? maxTokens = null,
         bool? enableThinking = null,
-        bool allowReasoningFallback = true);
+        bool allowReasoningFallback = true,
+        string? imageBase64 = null,
+        bool enableFailover = true,
+        double? temperature = null,
+        bool skipGlobalPrompts = false);
 
     /// <summary>发送消息并获取完整回复，使用 HotTopicPrompt 系统提示词</summary>
     /// <param name="userMessage">用户消息内容</param>
