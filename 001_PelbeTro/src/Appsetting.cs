@@ -125,6 +125,8 @@ public class Appsetting
 
 	public static Microsoft.Maui.Controls.Page CurrentPage { get; set; }
 	public static CreatVideoPage CurrentCreatVideoPage { get; set; }
+	/// <summary>AI 附件菜单禁用标记；回到生成页后复位为 false。</summary>
+	public static bool DisableAiAttachMenu = false;
 	/// <summary>
 	/// Read from Preferences on every access, so a changed setting applies on the next call; it
 	/// defaults to "bar".

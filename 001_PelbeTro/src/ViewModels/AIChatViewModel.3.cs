@@ -403,13 +403,11 @@ namespace PelbeTro.ViewModels
             {
                 // Asks for the top 10 entries of a single series over the computed years.
                 var task = AiFetchTask.Create(
-                    topicName: topic,
-                    topicDescription: string.Empty,
+                    topic: topic,
+                    unit: string.Empty,
                     startYear: startYear,
                     endYear: endYear,
-                    targetTopN: 10,
-                    seriesCount: 1,
-                    customUnit: string.Empty);
+                    topN: 10);
                 task.CategoryTitle = SelectedCategory;
 
                 // Progress<T> posts callbacks to the context captured when it was constructed, so
@@ -612,6 +610,69 @@ namespace PelbeTro.ViewModels
             {
                 // Parse and storage errors end as a toast, and no navigation happens.
                 await ShowToastSafeAsync("跨年线形数据导入失败：" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 导入滚动卡片：按「卡片标题/核心文案/描述/播报/图片」逐行解析，写入 CreationCardStore，
+        /// 并切换到「文字卡滚动」。本地上传数据的卡片（图片写「无」）按标题另行检索配图。
+        /// </summary>
+        private async Task ImportCardsFromPageAsync(ChatMessage message)
+        {
+            if (message == null || string.IsNullOrWhiteSpace(message.Content))
+            {
+                await ShowToastSafeAsync("当前消息没有可导入的数据");
+                return;
+            }
+
+            try
+            {
+                string content = StripTrailingJson(message.Content);
+                if (_uploadedFile != null && _isEncryptEnabled)
+                    content = _uploadedFile.Transform.DecodeTextIn(content);
+
+                var cards = new List<CreationCardItem>();
+                CreationCardItem current = null;
+                foreach (var rawLine in content.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var m = Regex.Match(rawLine.Trim(), @"^(?:\d+[\.、]\s*)?\**(卡片标题|卡片名称|核心文案|核心数据|关键数据|描述|口播|播报|图片)\**\s*[:：]\s*(.*)$");
+                    if (!m.Success) continue;
+                    string key = m.Groups[1].Value, val = m.Groups[2].Value.Trim();
+                    if (key is "卡片标题" or "卡片名称")
+                    {
+                        current = new CreationCardItem { Title = val };
+                        cards.Add(current);
+                    }
+                    else if (current == null) continue;
+                    else if (key is "核心文案" or "核心数据" or "关键数据") current.Amount = val;
+                    else if (key == "描述") current.Description = val;
+                    else if (key is "口播" or "播报") current.VoiceText = val;
+                    else if (val.StartsWith("http", StringComparison.OrdinalIgnoreCase)) current.ImageUrl = val;
+                }
+                cards = cards.Where(c => !string.IsNullOrWhiteSpace(c.Title)).ToList();
+                if (cards.Count == 0)
+                {
+                    await ShowToastSafeAsync("未能解析出卡片，请让 AI 重新生成");
+                    return;
+                }
+
+                // 提示词里承诺：本地上传数据的卡片由 App 另行配图
+                if (_uploadedFile != null)
+                    foreach (var card in cards.Where(c => string.IsNullOrWhiteSpace(c.ImageUrl)))
+                        card.ImageUrl = await SearchPublicImageUrlAsync(_apiHttpClient, card.Title);
+
+                CreationCardStore.Save(cards);
+                Preferences.Set("SwitchChartTypeVal", "card_scroll");
+                Preferences.Set("IsDatafromAI", true.ToString());
+                Preferences.Set("IsAIContentSource", true.ToString());
+
+                TryRefreshCurrentCreatVideoPage();
+                await ShowToastSafeAsync($"已导入 {cards.Count} 张卡片，正在返回视频页...");
+                await AutoNavigateBackToCreatVideoPageAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowToastSafeAsync("卡片导入失败：" + ex.Message);
             }
         }
     }

@@ -334,81 +334,10 @@ namespace PelbeTro.ViewModels
                         // 这只是额外兜底，不改变其它已正常工作的表格操作的行为。
                         try
                         {
-                            // The rebuild is requested only when ShouldRequestRegenerationByRect
-                            // approves this view model.
-                            if ((viewModel != null) && ShouldRequestRegenerationByRect(viewModel))
-                            {
-                                // Reads a public "Type" property by reflection and lower-cases it.
-                                // When the property is missing or null, "videosetoption" is used.
-                                var regenType = viewModel.GetType().GetProperty("Type",
-                                    BindingFlags.Instance | BindingFlags.Public)?.GetValue(viewModel)?.ToString()?.ToLowerInvariant() ?? "videosetoption";
-                                // The year-line mode is chosen either by the type string or by a
-                                // public IsYearLineCreate property that is true.
-                                var isYearLine = regenType == "year_line" || viewModel.GetType().GetProperty("IsYearLineCreate",
-                                    BindingFlags.Instance | BindingFlags.Public)?.GetValue(viewModel) is true;
-                                var isTimeseries = regenType == "timeseries";
-                                // AI 保存视频设置已写入 AISeriesSnapshot；布局编辑后恢复草稿。
-                                // 栈可能停在 AI 晚些时保存描述/趣解时创建的生成页。走面板栈内重建：
-                                // 复用现成 BindingContext，关闭旧截图流水线，用同一套绘制流程重绘，
-                                // 不以整页导航 + Task.Delay 赌耗时。两个视频面板都挂载到栈上时分别重建，
-                                // 否则只有栈顶一个会更新，另一个仍停在布局前。
-                                var rebuiltAny = false;
-                                // First asks WelcomePage to rebuild the panels in place for the
-                                // chosen mode string; a true result counts as done.
-                                if (nav != null &&
-                                    await WelcomePage.RefreshVideoSetPanelUnderLayoutAsync(
-                                        nav, isYearLine ? "year_line" : (isTimeseries ? "timeseries" : "videosetoption")).ConfigureAwait(false))
-                                    rebuiltAny = true;
-
-                                // Fallback: look up a public static rebuild method, named after
-                                // the mode, on the active page's type.
-                                if (!rebuiltAny)
-                                {
-                                    var appRoot = Application.Current?.Windows?.FirstOrDefault()?.Page;
-                                    var target = WelcomePage.GetActivePage(appRoot, viewModel, page) ?? page;
-                                    var methods = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Static)
-                                        .Where(m => m.Name == (isYearLine ? "TriggerGlobalRegenerationAndRebuildYearLine"
-                                            : (isTimeseries ? "TriggerGlobalRegenerationAndRebuildTimeSeries" : "TriggerGlobalRegenerationAndRebuild"))).ToArray();
-                                    // Prefers a single-parameter method that accepts the target's
-                                    // own type, and otherwise one taking VisualElement or Page.
-                                    var rebuildMethod = methods.FirstOrDefault(m =>
-                                    {
-                                        var p = m.GetParameters();
-                                        return p.Length == 1 && p[0].ParameterType.IsAssignableFrom(target.GetType());
-                                    }) ?? methods.FirstOrDefault(m =>
-                                    {
-                                        var p = m.GetParameters();
-                                        return p.Length == 1 && (p[0].ParameterType == typeof(VisualElement)
-                                            || p[0].ParameterType == typeof(Page));
-                                    });
-                                    if (rebuildMethod != null)
-                                    {
-                                        // Called as a static method with the target page as its
-                                        // only argument.
-                                        rebuildMethod.Invoke(null, new object[] { target });
-                                        rebuiltAny = true;
-                                    }
-                                }
-
-                                // QSKIT 等容器页没有 page/jzpage 布局文件，上面的重建会静默落空；
-                                // 主动向 QSKIT 容器发出刷新换皮肤信号兜底，避免留在旧皮肤上。
-                                try
-                                {
-                                    // Runs whether or not a rebuild happened: a quick-skit page
-                                    // gets its skin-invalidate method called when one is found.
-                                    var cur = Appsetting.CurrentAppPage;
-                                    if (cur != null && IsQuickSkitPageType(cur.GetType()))
-                                    {
-                                        await MainThread.InvokeOnMainThreadAsync(() =>
-                                        {
-                                            var method = FindMethodOnPageType(cur.GetType(), "PulseSkinInvalidateMessage",
-                                                BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                                            if (method != null) InvokeBestMethod(cur.GetType(), method, method.GetParameters().Length);
-                                        });
-                                    }
-                                }
-                                catch { }
-                            }
+                            // 桌面版没有 MAUI 的面板栈 / QSKIT 容器页：生成页（CreatVideoView）订阅 "ChartDataCleared"，
+                            // 收到后从持久化恢复图表类型、卡片工具与数据摘要并重建预览，用它代替栈内重建与换皮信号。
+                            if (viewModel != null)
+                                CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Send<string, string>("refresh", "ChartDataCleared");
                         }
                         catch { }
                     }
@@ -530,6 +459,23 @@ namespace PelbeTro.ViewModels
                 System.Diagnostics.Debug.WriteLine($"数据提取异常: {ex.Message}");
             }
 
+            return list;
+        }
+
+        /// <summary>
+        /// 多行格式提取：「数据名」与「数据值」分在两行或以空格隔开时（MultiLineNameValueRegex），
+        /// 数值按 ParseNumberKeepRawValue 换算万/亿。
+        /// </summary>
+        private List<ChatExtractedDataItem> ExtractChartDataMultiLine(string content)
+        {
+            var list = new List<ChatExtractedDataItem>();
+            if (string.IsNullOrWhiteSpace(content)) return list;
+            foreach (Match m in MultiLineNameValueRegex.Matches(content))
+            {
+                string name = m.Groups["name"].Value.Trim().TrimStart('*', '-', '•', '—', ' ');
+                if (string.IsNullOrWhiteSpace(name)) continue;
+                list.Add(new ChatExtractedDataItem { Name = name, Value = ParseNumberKeepRawValue(m.Groups["value"].Value.Trim(), string.Empty) });
+            }
             return list;
         }
 

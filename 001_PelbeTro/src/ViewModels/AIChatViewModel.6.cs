@@ -23,7 +23,7 @@ namespace PelbeTro.ViewModels
         /// Only builds and returns the prompt text. Both branches ask for the same five JSON fields
         /// and differ in their instructions and example values.
         /// </summary>
-        private async Task<string> RequestRankingTopic(string topic)
+        private async Task<string> BuildTrendingTopicPrompt(string topic)
         {
             var classifyList = new List<ClassifyModel>();
             try
@@ -159,7 +159,7 @@ namespace PelbeTro.ViewModels
         /// Takes a free-form message, so there is no separate upload path: any attachment is placed
         /// after the message, and the current-year web-search rule still applies.
         /// </summary>
-        private async Task<string> RequestRankingTopicForChat(string userMessage)
+        private async Task<string> BuildNormalMessagePromptAsync(string userMessage)
         {
             var classifyList = new List<ClassifyModel>();
             try
@@ -228,10 +228,10 @@ namespace PelbeTro.ViewModels
         }
 
         /// <summary>
-        /// Uses the same category fetch and branch order as RequestRankingTopic, but asks for cards
+        /// Uses the same category fetch and branch order as BuildTrendingTopicPrompt, but asks for cards
         /// of five fixed lines each instead of ranked rows.
         /// </summary>
-        private async Task<string> RequestCardTopic(string topic)
+        private async Task<string> BuildCardGenerationPromptAsync(string topic)
         {
             var classifyList = new List<ClassifyModel>();
             try

@@ -20,7 +20,7 @@ namespace PelbeTro.ViewModels;
 
 public partial class AIChatViewModel : INotifyPropertyChanged
 {
-    private async Task<string> BuildPromptAsync(string topic, (int Start, int End)? yearRange)
+    private async Task<string> BuildYearLinePromptAsync(string topic, (int Start, int End)? yearRange)
     {
         // Starts empty, so a missing service, a failed request, a non-200 code or null Data all
         // lead to the "no categories" placeholder instead of an exception.
