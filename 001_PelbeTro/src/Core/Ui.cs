@@ -33,6 +33,15 @@ public static class Ui
         string okText = "确定",
         string cancelText = "取消")
     {
+        // Without the WPF assemblies (off Windows) there is no running application either: nothing
+        // is shown and the result is false.
+        try { return ShowOnDispatcher(title, message, kind, showCancel, okText, cancelText); }
+        catch (FileNotFoundException) { return false; }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool ShowOnDispatcher(string title, string message, AppDialogKind kind, bool showCancel, string okText, string cancelText)
+    {
         // With no running application or dispatcher, nothing is shown and the result is false.
         var app = Application.Current;
         if (app?.Dispatcher == null)

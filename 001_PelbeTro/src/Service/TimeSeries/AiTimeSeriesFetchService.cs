@@ -1578,7 +1578,7 @@ public sealed class AiTimeSeriesFetchService
                 var raw = await _chatService
                     .StreamSendMessageAsync(p, imageBase64: null, onTextReceived: null, maxTokens: 4000, enableFailover: false)
                     .ConfigureAwait(false);
-                var parsed = TimeSeriesJsonParser.ParseNameList(raw, maxCount: cap);
+                var parsed = TimeSeriesJsonParser.ParseNameList(raw, cap: cap);
                 // A reply counts only if it parses and yields at least three names; otherwise the
                 // next attempt runs after the back-off delay.
                 if (parsed.Success && parsed.Names.Count >= 3)

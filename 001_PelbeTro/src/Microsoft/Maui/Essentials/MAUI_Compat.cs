@@ -132,11 +132,30 @@ namespace Microsoft.Maui.ApplicationModel {
         public static bool IsMainThread {
             get {
                 try {
-                    var app = System.Windows.Application.Current;
-                    if (app?.Dispatcher == null) return true;
-                    return app.Dispatcher.CheckAccess();
+                    return OnDispatcherThread();
                 } catch { return true; }
             }
+        }
+
+        // WPF types are touched only inside these two methods, so when the WPF assemblies can't
+        // be loaded (off Windows) the load error is raised inside the callers' try blocks.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool OnDispatcherThread() {
+            var app = System.Windows.Application.Current;
+            if (app?.Dispatcher == null) return true;
+            return app.Dispatcher.CheckAccess();
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void RunOrQueue(Action action) {
+            // Without a WPF Application this falls back to the calling thread's own
+            // dispatcher, whose CheckAccess is true, so the action runs inline on the calling
+            // thread.
+            var disp = System.Windows.Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+            if (disp.CheckAccess())
+                action();
+            else
+                disp.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, action);
         }
 
         /// <summary>
@@ -145,16 +164,9 @@ namespace Microsoft.Maui.ApplicationModel {
         /// </summary>
         public static void BeginInvokeOnMainThread(Action action) {
             try {
-                // Without a WPF Application this falls back to the calling thread's own
-                // dispatcher, whose CheckAccess is true, so the action runs inline on the calling
-                // thread.
-                var disp = System.Windows.Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
                 // If dispatching throws, the catch runs the action directly on the calling thread,
                 // so the action still executes, only possibly off the UI thread.
-                if (disp.CheckAccess())
-                    action();
-                else
-                    disp.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, action);
+                RunOrQueue(action);
             } catch { action(); }
         }
 
