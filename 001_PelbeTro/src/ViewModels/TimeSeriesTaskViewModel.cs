@@ -174,7 +174,7 @@ public class TimeSeriesTaskViewModel : INotifyPropertyChanged
                         "额度已用完",
                         $"本月免费跨年任务额度已用完（{TrialTasksPerMonth}/月）。\n\n开通会员每月可用 {VipMonthlyTaskQuota} 次，是否现在开通？",
                         "去开通会员", "取消"))
-                    MainWindow.Navigate("membership");
+                    _ = Core.DesktopUi.GoToAsync("membership");
                 return;
             }
         }
@@ -226,7 +226,7 @@ public class TimeSeriesTaskViewModel : INotifyPropertyChanged
                 ReloadDatasets();
                 await AiQuotaGate.ConsumeAsync();
                 StatusText = $"✅ 完成：{ds.DisplayTitle}（{ds.YearCount} 年 × {ds.SeriesNames().Count} 系列）";
-                MainWindow.ShowToastStatic("跨年数据抓取完成，可在创作页选「跨年榜单」出片");
+                Core.DesktopUi.Toast("跨年数据抓取完成，可在创作页选「跨年榜单」出片");
             }
             else if (outcome?.Cancelled == true)
             {
@@ -287,8 +287,8 @@ public class TimeSeriesTaskViewModel : INotifyPropertyChanged
             }
             Preferences.Set("IsDatafromAI", "true");
             Preferences.Set("IsAIContentSource", "true");
-            MainWindow.ShowToastStatic("已切换到跨年榜单，去创作页生成视频");
-            MainWindow.Navigate("create");
+            Core.DesktopUi.Toast("已切换到跨年榜单，去创作页生成视频");
+            _ = Core.DesktopUi.GoToAsync("create");
         }
         catch (Exception ex)
         {
