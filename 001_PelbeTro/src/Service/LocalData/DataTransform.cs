@@ -155,7 +155,7 @@ public sealed class DataTransform
             if (!m.Success) { sb.AppendLine(DecodeTextIn(line)); continue; }
             var name = DecodeText(m.Groups["name"].Value.Trim());
             var value = DecodeFormattedNumber(m.Groups["value"].Value.Trim());
-            sb.AppendLine($"{m.Groups[1].Value}{name}{m.Groups[3].Value}{value}{DecodeTextIn(m.Groups["rest"].Value)}");
+            sb.AppendLine($"{m.Groups[1].Value}{name}{m.Groups[2].Value}{value}{DecodeTextIn(m.Groups["rest"].Value)}");
         }
         return sb.ToString().TrimEnd('\n');
     }
