@@ -57,6 +57,18 @@ public class TimeSeriesFetchTests(StudioServerFixture studio)
     }
 
     [Fact]
+    public async Task RigorClassifier_ModelVerdictFirst_ThenKeywords_ThenStrict()
+    {
+        studio.WriteReply("【选题】人口测试甲", "结论：```json\n{\"rigor\":\"Casual \"}\n```");
+        studio.WriteReply("【选题】最美测试城市乙", "无法判断");
+        studio.WriteReply("【选题】无关键词测试丙", "无法判断");
+
+        Assert.Equal(TopicRigorClassifier.Casual, await TopicRigorClassifier.ClassifyAsync("人口测试甲"));
+        Assert.Equal(TopicRigorClassifier.Casual, await TopicRigorClassifier.ClassifyAsync("最美测试城市乙"));
+        Assert.Equal(TopicRigorClassifier.Strict, await TopicRigorClassifier.ClassifyAsync("无关键词测试丙"));
+    }
+
+    [Fact]
     public async Task StartFetch_RefusesWithoutLoginAndOverTheMonthlyTrial()
     {
         var vm = new TimeSeriesTaskViewModel { Topic = "测试拒绝主题", StartYear = "2018", EndYear = "2020", TopN = "5" };

@@ -43,6 +43,20 @@ public class TimeSeriesRulesTests
     }
 
     [Fact]
+    public void NameList_CleansDuplicatesAndCaps_AndFailsOnBrokenJson()
+    {
+        var r = TimeSeriesJsonParser.ParseNameList("名单如下：{\"names\":[{\"name\":\"印度\",\"firstYear\":1950},\"中国（大陆）\",\"印度\",[\"美国\",330],\"日本\"]}", cap: 3);
+        Assert.True(r.Success, r.Error);
+        Assert.Equal(new[] { "印度", "中国", "美国" }, r.Names);
+
+        var spelled = TimeSeriesJsonParser.ParseNameList("{\"names\":\"甲、乙，丙\"}");
+        Assert.Equal(new[] { "甲", "乙", "丙" }, spelled.Names);
+
+        Assert.False(TimeSeriesJsonParser.ParseNameList("{\"names\":[\"甲\",").Success);
+        Assert.False(TimeSeriesJsonParser.ParseNameList("请求失败：429").Success);
+    }
+
+    [Fact]
     public void NameGuard_FilterRoster_DropsPlaceholdersAndNormalizedDuplicates()
     {
         var kept = TimeSeriesNameGuard.FilterRoster(new[] { " 中国 ", "类目名", "中国", "", "Item", "美国" });
