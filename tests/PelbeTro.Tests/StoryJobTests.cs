@@ -46,6 +46,60 @@ public class StoryJobTests(StudioServerFixture studio)
     }
 
     [Fact]
+    public async Task ComposeAsync_BuildsTheStoryboardFromTheModelsOutlineAndData()
+    {
+        studio.WriteReply("设计一条分镜骨架", """
+            {"title":"西北风电十年","subtitle":"装机、出力与弃风","scenes":[
+             {"kind":"t-hero","seconds":8,"heading":"西北风电十年","caption":"风从戈壁来","narration":"十年间西北风电装机翻了几番。","sources":["国家能源局 · 统计公报 · 2024"]},
+             {"kind":"c-wire","seconds":7,"heading":"各省装机","caption":"新疆甘肃领先","narration":"新疆和甘肃的装机最多。"},
+             {"kind":"l-mountain","seconds":8,"heading":"装机走势","caption":"一路向上","narration":"装机量连年增长。"},
+             {"kind":"t-quote","seconds":7,"heading":"风还在吹","caption":"下一个十年","narration":"下一个十年更值得期待。"}]}
+            """);
+        studio.WriteReply("你在给一条数据短片补数据", """
+            {"items":[{"index":1,"unit":"万千瓦","points":[{"name":"新疆","value":3200},{"name":"甘肃","value":2600},{"name":"宁夏","value":1500},{"name":"青海","value":1100}]},
+             {"index":2,"unit":"万千瓦","years":["2021","2022","2023","2024"],"series":[{"name":"装机","values":[6200,7100,8300,9400]}]}]}
+            """);
+
+        var result = await StoryComposer.ComposeAsync(new AIChatService(), "讲讲西北风电", 30, "night-tech");
+
+        Assert.True(result.FromAi, result.Message);
+        var spec = result.Spec;
+        Assert.Equal(["t-hero", "c-wire", "l-mountain", "t-quote"], spec.Scenes.Select(s => s.Kind));
+        Assert.Equal("新疆", spec.Scenes[1].Points[0].Name);
+        Assert.Equal(4, spec.Scenes[2].Years.Count);
+        Assert.Equal(30, spec.TotalSeconds, 0);
+    }
+
+    [Fact]
+    public async Task ComposeAsync_FallsBackToTheLocalTemplateWhenTheModelFails()
+    {
+        studio.WriteReply("南海渔业这些年的兴衰变化", "抱歉，这个问题我无法回答。");
+
+        var result = await StoryComposer.ComposeAsync(new AIChatService(), "南海渔业这些年的兴衰变化", 30, "");
+
+        Assert.False(result.FromAi);
+        Assert.Equal("night-tech", result.Spec.Style);
+        Assert.True(result.Spec.Scenes.Count >= 2);
+        Assert.Equal(30, result.Spec.TotalSeconds, 0);
+    }
+
+    [Fact]
+    public async Task ResolveAsync_TakesTitleAndCategoryFromTheModel()
+    {
+        studio.WriteReply("你是数据短视频的运营编辑", """
+            {"MainTitle":"县城人口竟然这样流走了","SubTitle1":"万人","SubTitle2":"AI 生成的示意数据",
+             "Description":"十年间县城人口持续外流，省会和沿海吸走了大半。","ClassifyId":2,"ClassifyTitle":"人口"}
+            """);
+
+        var info = await StoryVideoInfoPlanner.ResolveAsync(new AIChatService(), StoryPresets.Create("county"));
+
+        Assert.True(info.FromAi);
+        Assert.Equal(("县城人口竟然这样流走了", 2L, "人口"), (info.MainTitle, info.ClassifyId, info.ClassifyTitle));
+        Assert.Equal(StoryVideoInfoPlanner.FallbackSource, info.SubTitle2);
+    }
+
+
+    [Fact]
     public async Task RenderAsync_WritesAnMp4OfTheStoryboardsLengthWithNarration()
     {
         var spec = StoryPresets.Create("ev-market");
