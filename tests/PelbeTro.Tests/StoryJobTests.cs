@@ -98,7 +98,6 @@ public class StoryJobTests(StudioServerFixture studio)
         Assert.Equal(StoryVideoInfoPlanner.FallbackSource, info.SubTitle2);
     }
 
-
     [Fact]
     public async Task RenderAsync_WritesAnMp4OfTheStoryboardsLengthWithNarration()
     {

@@ -148,7 +148,8 @@ public static class SceneInk
     /// <summary>
     /// Named-argument form: <paramref name="fill"/> false leaves the box outline only (fillAlpha
     /// is ignored), <paramref name="radius"/> rounds the corners and <paramref name="pad"/> grows
-    /// the box outward on every side.
+    /// the box outward on every side. The three come last in this order so that positional calls
+    /// (glow, cornerTicks, cornerRadius) still reach the method above.
     /// </summary>
     public static void WireBox(SKCanvas canvas, SKRect rect, SKColor color,
         float stroke, byte lineAlpha, byte fillAlpha, float radius, float pad, bool fill)
