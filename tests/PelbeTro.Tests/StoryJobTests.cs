@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 using PelbeTro.Core.Story;
 using PelbeTro.Service.AI;
@@ -106,8 +104,6 @@ public class StoryJobTests(StudioServerFixture studio)
         spec.Scenes = spec.Scenes.Take(2).ToList();
         spec.Scenes.ForEach(s => (s.Seconds, s.Narration) = (1.5, "Sales doubled."));
         var log = new List<string>();
-        DisarmWinRtModule();
-
         var video = await new StoryRenderer().RenderAsync(spec,
             new StoryRenderSettings { EnableNarration = true, VoiceId = "female-huihui", Log = log.Add });
 
@@ -148,16 +144,6 @@ public class StoryJobTests(StudioServerFixture studio)
     /// want of the Windows COM library, and the half-built module's finalizer then kills the test
     /// host. A module without a finalizer lets the activation fail inside the code's own try.
     /// </summary>
-    private static void DisarmWinRtModule()
-    {
-        var type = Type.GetType("WinRT.WinRTModule, WinRT.Runtime", true)!;
-        var field = type.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!;
-        if (field.GetValue(null) != null) return;
-        var module = RuntimeHelpers.GetUninitializedObject(type);
-        GC.SuppressFinalize(module);
-        field.SetValue(null, module);
-    }
-
     private static string Probe(string video)
     {
         var psi = new ProcessStartInfo("ffprobe")
