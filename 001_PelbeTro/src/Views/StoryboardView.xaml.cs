@@ -1063,7 +1063,7 @@ public partial class StoryboardView : UserControl
         return snapshot;
     }
 
-    private static BitmapImage? ToBitmapImage(byte[] bytes)
+    internal static BitmapImage? ToBitmapImage(byte[] bytes)
     {
         try
         {

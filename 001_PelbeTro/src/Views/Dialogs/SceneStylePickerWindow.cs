@@ -132,7 +132,7 @@ public class SceneStylePickerWindow : Window
             if (_previewCache.ContainsKey(style.Id)) continue;
             var bytes = await Task.Run(() => RenderPreview(style));
             if (bytes == null) continue;
-            var source = ToImage(bytes);
+            var source = StoryboardView.ToBitmapImage(bytes);
             if (source == null) continue;
             _previewCache[style.Id] = source;
             if (_previews.TryGetValue(style.Id, out var image)) image.Source = source;
@@ -152,25 +152,6 @@ public class SceneStylePickerWindow : Window
         catch
         {
             // 预览只是辅助，画不出来就留空。
-            return null;
-        }
-    }
-
-    private static ImageSource? ToImage(byte[] bytes)
-    {
-        try
-        {
-            using var stream = new MemoryStream(bytes);
-            var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.StreamSource = stream;
-            bitmap.EndInit();
-            bitmap.Freeze();
-            return bitmap;
-        }
-        catch
-        {
             return null;
         }
     }
