@@ -15,6 +15,9 @@ public enum TutorialStep
     /// </summary>
     None = 0,
 
+    /// <summary>尚未询问用户是否开启教程：未存过步骤时的默认值，与 None 同为 0</summary>
+    Step0_NotAsked = None,
+
     /// <summary>第 1 步：点击聊天输入框旁的 AI 按钮，转入纯 AI 对话摩擦试作</summary>
     Step1_ClickAIChat = 1,
 

@@ -1,5 +1,7 @@
 /*
- * Declares the single-method interface that switchable content sub-pages implement.
+ * Declares the single-method interface that switchable content sub-pages implement. The page
+ * kinds the views name (IPageAppearing, IRefreshablePage, IAIChatPage) are the same contract, so
+ * they only extend it, and MainWindow calls OnPageAppearing through I on every navigation.
  */
 namespace PelbeTro.Views;
 
@@ -10,3 +12,12 @@ public interface I
 {
     void OnPageAppearing();
 }
+
+/// <summary>出现时重新加载的一级页面（智能体任务、会员中心、我的视频）。</summary>
+public interface IPageAppearing : I { }
+
+/// <summary>出现时刷新列表的页面（上传内容、跨年份抓取任务）。</summary>
+public interface IRefreshablePage : I { }
+
+/// <summary>AI 会话页。</summary>
+public interface IAIChatPage : I { }

@@ -283,9 +283,9 @@ namespace PelbeTro.Views
                 // Appearing hooks run on every navigation, cached or not; the view is checked
                 // first, then its DataContext, and only one of them is called. An exception is
                 // reported after ContentHost already shows the view.
-                if (view is Pages.IStackPageAppearing appearing)
+                if (view is I appearing)
                     appearing.OnPageAppearing();
-                else if (view.DataContext is Pages.IStackPageAppearing vmAppearing)
+                else if (view.DataContext is I vmAppearing)
                     vmAppearing.OnPageAppearing();
             }
             catch (Exception ex)
@@ -468,7 +468,10 @@ namespace PelbeTro.Views
         /// <summary>窗口级静态入口：主窗口未创建时安静跳过（如登录弹窗在主窗口前打开），登录成功后主窗口加载会再刷新一次。</summary>
         public static void RefreshTopBarStatic()
         {
+            // 登录 / 支付后会员状态可能已变：清掉 AI 额度闸门的 VIP 缓存，并重拉 VIP / 额度徽章
+            Services.AiQuotaGate.InvalidateVipCache();
             _instance?.RefreshTopBar();
+            _ = _instance?.RefreshVipAndQuotaAsync();
         }
 
         // ============================================================
