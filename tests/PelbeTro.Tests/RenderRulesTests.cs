@@ -102,7 +102,7 @@ public class RenderRulesTests
     }
 
     [Theory]
-    [InlineData("2024年中国新能源汽车销量排行", "新能源汽车销量", null, true)]
+    [InlineData("2024年中国新能源汽车销量排行", "各国汽车销量", null, true)]  // a shared fragment
     [InlineData("全球手机出货量排行", "各国GDP", "世界各国GDP排名", false)]
     [InlineData("中国", "世界人口", null, true)]                   // only a generic word: no judgement
     [InlineData("GDP growth", "gdp", null, true)]

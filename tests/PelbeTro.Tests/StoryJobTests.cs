@@ -139,11 +139,6 @@ public class StoryJobTests(StudioServerFixture studio)
         File.Delete(video);
     }
 
-    /// <summary>
-    /// Narration first asks OneCore (WinRT) for voices. Here CsWinRT's module constructor throws for
-    /// want of the Windows COM library, and the half-built module's finalizer then kills the test
-    /// host. A module without a finalizer lets the activation fail inside the code's own try.
-    /// </summary>
     private static string Probe(string video)
     {
         var psi = new ProcessStartInfo("ffprobe")

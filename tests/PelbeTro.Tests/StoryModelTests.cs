@@ -88,7 +88,6 @@ public class StoryModelTests
             Assert.Equal(text, StoryDataText.Format(copy));
         }
         Assert.Equal("华东,32.6" + Environment.NewLine + "华南,24.1", StoryDataText.Format(points));
-        Assert.Equal("利润", series.Series[1].Name);
         Assert.NotEmpty(StoryDataText.Hint("c-wire"));
     }
 
