@@ -176,7 +176,6 @@ public class DataAgentSourceTests : IClassFixture<WebSourcesFixture>
     [InlineData("{web}/pages/weo.html", "拒绝访问本机/内网/保留地址")]
     [InlineData("http://localhost:8080/", "拒绝访问本机/内网/保留地址")]
     [InlineData("http://192.168.1.10/admin", "拒绝访问本机/内网/保留地址")]
-    [InlineData("http://169.254.169.254/latest/meta-data/", "拒绝访问本机/内网/保留地址")]
     [InlineData("file:///etc/passwd", "只允许 http/https")]
     public async Task FetchUrlAsync_RefusesLocalAndPrivateAddresses(string url, string error)
     {

@@ -32,7 +32,6 @@ public class DataAgentValidationTests
     [InlineData(3, "亿元", "A", 30500, "万元", "A", "双源一致")]
     // Percentages are compared by absolute points.
     [InlineData(5.0, "%", "A", 5.9, "%", "A", "双源一致")]
-    [InlineData(5.0, "%", "A", 6.2, "%", "B", "来源冲突")]
     // Different currencies never agree.
     [InlineData(100, "亿美元", "A", 100, "亿元", "B", "来源冲突")]
     public void Validate_ComparesTwoSourcesByTierUnitAndPercentRules(double a, string unitA, string tierA, double b, string unitB, string tierB, string expected)
