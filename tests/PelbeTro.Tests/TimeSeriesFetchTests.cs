@@ -73,12 +73,16 @@ public class TimeSeriesFetchTests(StudioServerFixture studio)
     {
         var vm = new TimeSeriesTaskViewModel { Topic = "测试拒绝主题", StartYear = "2018", EndYear = "2020", TopN = "5" };
         int tasksBefore = TimeSeriesStore.ListTasks().Count;
+        // 试用次数未用：未登录的那次只能被登录检查拦下
+        Preferences.Set("TimeSeriesTrialMonth", DateTime.Now.ToString("yyyy-MM"));
+        Preferences.Set("TimeSeriesTrialCount", 0);
 
         Appsetting.AccessToken = "";
         vm.StartFetch();
+        await Task.Delay(300);
+        Assert.Equal(0, Preferences.Get("TimeSeriesTrialCount", 0));
 
         await studio.SignInAsync();
-        Preferences.Set("TimeSeriesTrialMonth", DateTime.Now.ToString("yyyy-MM"));
         Preferences.Set("TimeSeriesTrialCount", 1);
         vm.StartFetch();
         await Task.Delay(300);

@@ -74,7 +74,7 @@ namespace PelbeTro.Services
         public static bool HasPendingTutorial => Get(KEY_TUTORIAL_PENDING, false) && !IsTutorialActive;
 
         // 新手教程是否正在进行
-        public static bool IsTutorialActive => Get(KEY_TUTORIAL_ENABLED, false) && CurrentStep != TutorialStep.None && CurrentStep != TutorialStep.Completed;
+        public static bool IsTutorialActive => Get(KEY_TUTORIAL_ENABLED, false) && CurrentStep != TutorialStep.Step0_NotAsked && CurrentStep != TutorialStep.Completed;
 
         // 是否属于聊天页
         public static bool IsChatPageStep(TutorialStep step)
@@ -114,7 +114,7 @@ namespace PelbeTro.Services
         {
             get
             {
-                var v = Get(KEY_TUTORIAL_CURRENT_STEP, (int)TutorialStep.None);
+                var v = Get(KEY_TUTORIAL_CURRENT_STEP, (int)TutorialStep.Step0_NotAsked);
                 if (!Enum.IsDefined(typeof(TutorialStep), v))
                     return TutorialStep.Completed;
                 return (TutorialStep)v;

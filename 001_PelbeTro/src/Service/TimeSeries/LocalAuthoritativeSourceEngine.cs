@@ -46,9 +46,19 @@ public static class LocalAuthoritativeSourceEngine
             + "\n【来源限定】只使用 " + string.Join("、", authorities) + " 公开发布的数据，source 写实际引用的机构名；这些机构查不到的条目或年份直接省略。";
 
         cancellationToken.ThrowIfCancellationRequested();
-        var raw = await chatService
-            .StreamSendMessageAsync(prompt, imageBase64: null, onTextReceived: null, maxTokens: 4000, enableFailover: false)
-            .ConfigureAwait(false);
+        string raw;
+        try
+        {
+            raw = await chatService
+                .StreamSendMessageAsync(prompt, imageBase64: null, onTextReceived: null, maxTokens: 4000, enableFailover: false)
+                .ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // 调用方不接异常：请求失败同「没取到」，抓取接着走逐年模式
+            report?.Invoke("本地权威源引擎请求失败：" + ex.Message);
+            return (null, null, byName);
+        }
         var parsed = TimeSeriesJsonParser.Parse(raw, years, effectiveUnit, task.TopN, task.StartYear, task.EndYear);
         if (!parsed.Success)
         {
