@@ -19,13 +19,13 @@
  *                    default DataDir/replies
  *   UpdateVersion    version the update check offers; none: no newer version (code 404)
  *   VideoSave        the video-save flag (true/false); default false
- *   DailyQuota       AI calls per token per day; default 10
+ *   DailyQuota       AI calls per user per day; default 10
  *   QrExpireSeconds  life of a QR login ticket; default 120
  *
  * Sign-in and billing are plain: the SMS code is printed on the console and only that code logs
  * in; a QR ticket waits until POST /standin/qrcode/scan marks it scanned; membership is never VIP;
- * an order stays unpaid until POST /standin/payment/paid marks it paid. GET /standin/sms/last
- * reads the last code sent to a phone (for tests).
+ * an order stays unpaid: no route marks it paid, only a test's own in-process call to
+ * MarkOrderPaid. GET /standin/sms/last reads the last code sent to a phone (for tests).
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -44,8 +44,9 @@ public static class StudioServerApp
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = null);
         builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = long.MaxValue);
+        var s = new State(builder.Configuration);
+        builder.Services.AddSingleton(s);
         var app = builder.Build();
-        var s = new State(app.Configuration);
         app.Lifetime.ApplicationStarted.Register(() =>
             Console.WriteLine($"[StudioServer] data: {s.DataDir}  music: {s.MusicDir}  replies: {s.RepliesDir}"));
         MapAuth(app, s);
@@ -56,6 +57,18 @@ public static class StudioServerApp
         MapTimeSeries(app, s);
         MapFiles(app, s);
         return app;
+    }
+
+    /// <summary>Marks an order paid: a test's own in-process call on the state; no route does this.</summary>
+    public static bool MarkOrderPaid(WebApplication app, string orderNo)
+    {
+        var s = app.Services.GetRequiredService<State>();
+        lock (s.Lock)
+        {
+            if (!s.Orders.TryGetValue(orderNo, out var o)) return false;
+            o.PayStatus = 1;
+            return true;
+        }
     }
 
     // ───────── state ─────────
@@ -97,7 +110,7 @@ public static class StudioServerApp
         public readonly Dictionary<string, QrTicket> Tickets = new();
         public readonly List<Video> Videos = new();
         public readonly Dictionary<string, Order> Orders = new();
-        public readonly Dictionary<(string Token, DateOnly Day), int> QuotaUsed = new();
+        public readonly Dictionary<(long Uid, DateOnly Day), int> QuotaUsed = new();
         public readonly ConcurrentDictionary<string, int> TrackCounts = new();
         public long NextUid = 10001;
 
@@ -515,33 +528,24 @@ public static class StudioServerApp
 
         app.MapPost("/api/payment/verify-apple-iap", () => Fail(400, "桌面端不支持 Apple 内购"));
 
-        // stand-in only: a test's own call marks an order paid
-        app.MapPost("/standin/payment/paid", (string orderNo) =>
+        object QuotaData(long uid, bool success)
         {
-            lock (s.Lock)
-            {
-                if (!s.Orders.TryGetValue(orderNo, out var o)) return Fail(404, "订单不存在");
-                o.PayStatus = 1;
-                return Ok(null);
-            }
-        });
-
-        object QuotaData(string token, bool success)
-        {
-            s.QuotaUsed.TryGetValue((token, DateOnly.FromDateTime(DateTime.Now)), out var used);
+            s.QuotaUsed.TryGetValue((uid, DateOnly.FromDateTime(DateTime.Now)), out var used);
             return new { totalQuota = s.DailyQuota, remainingCount = Math.Max(0, s.DailyQuota - used), success };
         }
 
         app.MapGet("/api/payment/user/quota/remaining", (HttpRequest r) =>
         {
-            if (s.UserOf(r) == null) return Fail(401, "登录已失效");
-            lock (s.Lock) return Ok(QuotaData(State.Token(r)!, true));
+            var u = s.UserOf(r);
+            if (u == null) return Fail(401, "登录已失效");
+            lock (s.Lock) return Ok(QuotaData(u.Uid, true));
         });
 
         app.MapPost("/api/payment/user/quota/consume", (HttpRequest r) =>
         {
-            if (s.UserOf(r) == null) return Fail(401, "登录已失效");
-            var key = (State.Token(r)!, DateOnly.FromDateTime(DateTime.Now));
+            var u = s.UserOf(r);
+            if (u == null) return Fail(401, "登录已失效");
+            var key = (u.Uid, DateOnly.FromDateTime(DateTime.Now));
             lock (s.Lock)
             {
                 s.QuotaUsed.TryGetValue(key, out var used);

@@ -45,7 +45,7 @@ public class StudioMembershipTests(StudioServerFixture studio)
         using var generator = new QRCodeGenerator();
         using var data = generator.CreateQrCode(qr.Data!.QrCodeUrl, QRCodeGenerator.ECCLevel.Q);
         var unpaid = await payment.QueryOrderAsync(order.Data.OrderNo);
-        await studio.MarkOrderPaidAsync(order.Data.OrderNo);
+        Assert.True(studio.MarkOrderPaid(order.Data.OrderNo));
         var paid = await payment.QueryOrderAsync(order.Data.OrderNo);
 
         Assert.Equal(product.CurrentPrice, order.Data.PayAmount);

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTro.Tests;
 
-/// <summary>The daily AI quota gate against the studio stand-in (default 10 calls per token per day).</summary>
+/// <summary>The daily AI quota gate against the studio stand-in (default 10 calls per user per day).</summary>
 [Collection("studio")]
 public class StudioQuotaTests(StudioServerFixture studio)
 {
@@ -23,5 +23,8 @@ public class StudioQuotaTests(StudioServerFixture studio)
         Assert.Equal(0, (await AiQuotaService.TryGetRemainingAsync())!.Value.RemainingCount);
         Assert.False(await AiQuotaGate.EnsureCanUseAsync());
         Assert.False((await AiQuotaService.TryConsumeAsync()).Success);
+
+        await studio.SignInAsync("13900000030");
+        Assert.Equal(0, (await AiQuotaService.TryGetRemainingAsync())!.Value.RemainingCount);
     }
 }

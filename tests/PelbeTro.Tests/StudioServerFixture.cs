@@ -15,10 +15,11 @@
  *   WriteReply(keyword, text) writes one.
  * - Start options here: UpdateVersion 9.9.9, VideoSave true, DailyQuota 10, QrExpireSeconds 120.
  *   UsingServerAsync(args, body) runs body against a second instance started with other options.
- * - Stand-in-only calls: LastSmsCodeAsync(phone), ScanQrTicketAsync(ticket, phone),
- *   MarkOrderPaidAsync(orderNo). SignInAsync(phone) logs in through the program's own SMS Login and
- *   stores the login as the login view does (Preferences "UserLoginInfo", Appsetting.AccessToken,
- *   userModel, IsLogin); each call gives a fresh token, so a fresh daily AI quota.
+ * - Stand-in-only calls: LastSmsCodeAsync(phone), ScanQrTicketAsync(ticket, phone) over HTTP, and
+ *   MarkOrderPaid(orderNo), an in-process call on the stand-in's state (no route marks an order paid).
+ *   SignInAsync(phone) logs in through the program's own SMS Login and stores the login as the login
+ *   view does (Preferences "UserLoginInfo", Appsetting.AccessToken, userModel, IsLogin); each call
+ *   gives a fresh token, but the daily AI quota is counted per user.
  */
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -100,8 +101,7 @@ public sealed class StudioServerFixture : IAsyncLifetime
     public Task ScanQrTicketAsync(string ticket, string phone = "13800000000") =>
         PostAsync($"/standin/qrcode/scan?ticket={Uri.EscapeDataString(ticket)}&phone={phone}");
 
-    public Task MarkOrderPaidAsync(string orderNo) =>
-        PostAsync($"/standin/payment/paid?orderNo={Uri.EscapeDataString(orderNo)}");
+    public bool MarkOrderPaid(string orderNo) => StudioServer.StudioServerApp.MarkOrderPaid(_app!, orderNo);
 
     private async Task PostAsync(string path)
     {
