@@ -116,6 +116,8 @@ namespace PelbeTro.Views
             DataContext = _vm;
 
             _vm.MusicService = new MusicService();
+            // PieSeries and the empty chart must exist before the restore and the chip switches.
+            _vm.IniLiveCharts();
             // d458：AI 已导入的本地数据
             _vm.TryRestoreLocalSeriesData();
             // 数据被清空时（例如成功抓到 AI 真数据），从持久化恢复图表类型选择
@@ -174,6 +176,19 @@ namespace PelbeTro.Views
             _current.UpdateDataSummary();
             _current.RefreshBackgroundFromPrefs();
             _current.MarkSceneDirty();
+        }
+
+        /// <summary>
+        /// The title and video-settings dialogs save their titles in ConfirmVideoSet, while the
+        /// preview and the render read the view model: their Save_Click hands the saved titles on
+        /// here, and the dialog's Closed hook (NotifyCreationChanged) rebuilds the preview.
+        /// </summary>
+        public static void ApplySavedTitles(VideoSetModel model)
+        {
+            if (_current == null) return;
+            _current._vm.MainTitle = model.MainTitle;
+            _current._vm.SubTitle1 = model.SubTitle1;
+            _current._vm.SubTitle2 = model.SubTitle2;
         }
 
         // 布局诊断：把预览区尺寸与位置写入 layout.log
@@ -464,6 +479,8 @@ namespace PelbeTro.Views
             var win = new CrossYearDataWindow(TimeSeriesStore.GetCurrentDataset()?.Id);
             MainWindow.SetOwnerIfShown(win);
             win.ShowDialog();
+            // Opened directly, not through a modal route, so no Closed hook refreshes the page.
+            NotifyCreationChanged();
         }
 
         /// <summary>
@@ -985,12 +1002,12 @@ namespace PelbeTro.Views
             {
                 // Reads the saved chart type, defaulting to "bar"; clips are synthesised only for
                 // cross-year charts whose dataset has a style with voice, and only when the
-                // announcer is available.
+                // announcer is available (the async form readies the voice on first use).
                 if (Preferences.Get("SwitchChartTypeVal", "bar") is not ("race" or "year_line" or "year_pie"))
                     return;
                 var ds = TimeSeriesStore.GetCurrentDataset();
                 if (ds == null || !ds.Styles.Any(s => s.HasVoice)) return;
-                if (!SeriesVoiceAnnouncer.IsAvailable) return;
+                if (!await SeriesVoiceAnnouncer.IsAvailableAsync()) return;
 
                 await SeriesVoiceAnnouncer.EnsureClipsAsync(ds);
             }

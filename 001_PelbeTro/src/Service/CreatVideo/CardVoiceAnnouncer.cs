@@ -60,4 +60,19 @@ public static class CardVoiceAnnouncer
         }
         return generated;
     }
+
+    /// <summary>删除某卡片已生成的配音并清空 VoicePath（朗读文案改动后调用），下次 EnsureCardVoicesAsync 重新合成。</summary>
+    public static void InvalidateClip(CreationCardItem card)
+    {
+        if (card == null) return;
+        try
+        {
+            File.Delete(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "CardVoices", "card_" + card.Id + ".wav"));
+        }
+        catch (Exception)
+        {
+            // 文件占用/IO 失败时不阻断清空本身
+        }
+        card.VoicePath = string.Empty;
+    }
 }

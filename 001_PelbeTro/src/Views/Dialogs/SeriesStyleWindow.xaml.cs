@@ -176,7 +176,10 @@ public partial class SeriesStyleWindow : Window
             st.ColorHex = row.ColorHex ?? "";
             if (!string.IsNullOrWhiteSpace(st.ColorHex)) customColorCount++;
             st.Highlight = row.IsHighlight;
-            st.VoiceText = row.VoiceText?.Trim() ?? "";
+            var voiceText = row.VoiceText?.Trim() ?? "";
+            // A changed text drops the old clips, so EnsureClipsAsync below speaks the new one.
+            if (st.VoiceText != voiceText) SeriesVoiceAnnouncer.InvalidateClips(st);
+            st.VoiceText = voiceText;
         }
         TimeSeriesStore.SaveDataset(_dataset);
 

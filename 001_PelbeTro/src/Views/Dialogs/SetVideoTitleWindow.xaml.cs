@@ -193,6 +193,7 @@ namespace PelbeTro.Views.Dialogs {
 
             var json = JsonConvert.SerializeObject(model);
             Preferences.Set("ConfirmVideoSet", json, null);
+            CreatVideoView.ApplySavedTitles(model);
 
             // These keys and formats are exactly what LoadState reads back: markers or hex for
             // text colours, "R%%G%%B" for the line colour.

@@ -330,6 +330,7 @@ namespace PelbeTro.Views.Dialogs
                 IsQuotevOpen = QuoteCheck.IsChecked.GetValueOrDefault()
             };
             Preferences.Set("ConfirmVideoSet", JsonConvert.SerializeObject(model), (string?)null);
+            CreatVideoView.ApplySavedTitles(model);
             Preferences.Set("VideoDescription", model.VideoDescription, (string?)null);
             // The chosen category is also saved as its own JSON, so the next load reselects it by
             // Id before consulting the settings record.
