@@ -23,7 +23,7 @@ namespace PelbeTro.Core.Agent;
 /// <summary>
 /// 记者兵总管的执行器：理解任务 → 抓取数据 → 渲染视频 → 发布。
 ///
-/// 进度回报用 <c>Action&lt;Action&gt;</c> 注入（生产环境传 MainThread.BeginInvokeOnMainThread），
+/// 进度回报用 <c>Action&lt;Action&gt;</c> 注入（生产环境传同步的 Dispatcher.Invoke），
 /// 逻辑本身不依赖 WPF，绑定层额外套一层 Dispatcher 即可。
 /// </summary>
 public sealed class AgentRunner
@@ -146,7 +146,7 @@ public sealed class AgentRunner
             {
             }
             // The job is persisted on every outcome; both catch blocks below save it too.
-            AgentJobStore.Save(job);
+            OnUi(() => AgentJobStore.Save(job));
         }
         catch (OperationCanceledException)
         {
@@ -165,7 +165,7 @@ public sealed class AgentRunner
                 }
             });
             Log(job, "任务已取消");
-            AgentJobStore.Save(job);
+            OnUi(() => AgentJobStore.Save(job));
         }
         catch (Exception ex)
         {
@@ -199,7 +199,7 @@ public sealed class AgentRunner
             {
                 Log(job, "  " + frame.Trim());
             }
-            AgentJobStore.Save(job);
+            OnUi(() => AgentJobStore.Save(job));
         }
     }
 
