@@ -227,7 +227,7 @@ namespace PelbeTro.Core.Agent
             }
 
             // 3) 单位：从用户原话抽取「单位：万辆」这类明确写法，作为强制口径覆盖 AI 规划（AI 可能不认口径、仍按亿计数）。
-            var mUnit = Regex.Match(instruction ?? string.Empty, @"单位\s*[:：]?\s*([^\s，,。；;、]{1,8})");
+            var mUnit = Regex.Match(instruction ?? string.Empty, @"(?<!为)单位\s*[:：]?\s*([^\s，,。；;、]{1,8})");
             if (!mUnit.Success)
                 mUnit = Regex.Match(instruction ?? string.Empty, @"以\s*([^\s，,。；;、]{1,12})\s*为单位");
             if (mUnit.Success)
