@@ -860,6 +860,7 @@ public sealed class ColumnSceneBody
             var cx = grid.Center(i);
             for (int k = 0; k < ss.Count; k++)
             {
+                if (i >= ss[k].Values.Count) continue;
                 var h = Math.Max(1.5f, (float)(grid.MaxH * (ss[k].Values[i] / maxV) * Math.Max(0, grew)));
                 // The first series sits left and the second right of the centre by 0.62 of a bar
                 // width, which leaves a gap of 0.24 bar widths between them.
