@@ -1225,9 +1225,10 @@ public sealed class LineSceneBody
             float y = plot.Bottom - plot.Height * (0.22f + 0.24f * k);
             SceneInk.Line(ctx.Canvas, new SKPoint(plot.Left, y), new SKPoint(plot.Left + plot.Width * (float)prog, y),
                 style.InkFaint, 1f, (byte)(k == 3 ? 90 : 55), false, SceneInk.Dash(b.Width * 0.008f, b.Width * 0.006f));
-            // The level labels step evenly from Min to Max in thirds and are drawn to the right of
-            // the plot.
-            double val = data.Min + (data.Max - data.Min) * (k / 3.0);
+            // Each level label shows the data value at that line's height under the same padded
+            // mapping the curve uses, and is drawn to the right of the plot.
+            double frac = 0.22 + 0.24 * k;
+            double val = data.Min + (data.Max - data.Min) * (frac * 1.2 - 0.10);
             StoryCanvas.DrawTextLeft(ctx.Canvas, SceneBodyShared.Value(val), plot.Right + b.Width * 0.008f, y + b.Height * 0.006f, labelFont, labelPaint);
         }
         using (var curve = StoryCanvas.SmoothPath(pts, 0.45f))
@@ -1315,6 +1316,7 @@ public sealed class LineSceneBody
         double cum = 0;
         double[] cumPlus = new double[vals.Count], cumMinus = new double[vals.Count];
         double maxCum = 0;
+        double minCum = 0;
         for (int i = 0; i < vals.Count; i++)
         {
             cumMinus[i] = cum;
@@ -1323,11 +1325,13 @@ public sealed class LineSceneBody
             // maxCum also considers each raw value, so a single large step never exceeds the
             // scale.
             maxCum = Math.Max(maxCum, Math.Max(Math.Abs(cum), Math.Abs(vals[i])));
+            minCum = Math.Min(minCum, cum);
         }
         // All-zero data would give a zero scale; 1 keeps the division finite.
         if (maxCum <= 0) maxCum = 1;
-        // Running total 0 maps to the plot bottom and maxCum to the top, with no padding.
-        float Y(double v) => plot.Bottom - (float)(v / maxCum * plot.Height);
+        // The lowest running total (or 0 if none is negative) maps to the plot bottom and maxCum
+        // to the top, with no padding.
+        float Y(double v) => plot.Bottom - (float)((v - minCum) / (maxCum - minCum) * plot.Height);
         // One slot per value. Each bar is 52% of its slot wide and centred in it.
         float slot = plot.Width / vals.Count;
         float bw = slot * 0.52f;
