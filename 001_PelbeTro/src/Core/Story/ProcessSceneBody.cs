@@ -598,7 +598,7 @@ public sealed class ProcessSceneBody
             float frac = n == 1 ? 0.5f : (float)i / (n - 1);
             float ang = (180 + 180 * frac) * MathF.PI / 180f;
             float x = b.MidX + MathF.Cos(ang) * rX;
-            float y = baseY - MathF.Sin(ang) * rY;
+            float y = baseY + MathF.Sin(ang) * rY;
             // 落差轴仅到当前进度
             if (frac <= t0)
             {
