@@ -272,7 +272,10 @@ public static class SceneMotifs
         using var stripe = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 3f, Color = StoryStyle.Alpha(ctx.Style.Accent3, (byte)(46f * s)) };
         // Each stripe rises from the strip's bottom to its top, shifted right by the strip height,
         // so it slants at 45°. Stripes are spaced 12 px apart.
+        ctx.Canvas.Save();
+        ctx.Canvas.ClipRect(berry);
         for (float x = -berry.Width; x < berry.Width * 2; x += 12f) ctx.Canvas.DrawLine(x, berry.Bottom, x + berry.Height, berry.Top, stripe);
+        ctx.Canvas.Restore();
     }
 
     static void DrawDots(SceneRenderContext ctx, float s)
