@@ -166,9 +166,9 @@ public sealed class StoryAssets : IDisposable
                         // the rest stay fully transparent. Neutral pixels skip the Range call, so
                         // the sequence advances by one or two values per pixel.
                         var delta = (byte)(darkened ? rng.Range(30, 120) : 0);
-                        pixels[offset + 0] = 255;
-                        pixels[offset + 1] = 255;
-                        pixels[offset + 2] = 255;
+                        pixels[offset + 0] = 0;
+                        pixels[offset + 1] = 0;
+                        pixels[offset + 2] = 0;
                         pixels[offset + 3] = delta;
                     }
                 }
