@@ -537,7 +537,15 @@ public static class StoryCanvas
         // forceClosed is false, so open contours are measured as open; measure.Length reports the
         // contour the measure currently sits on, starting with the first.
         using var measure = new SKPathMeasure(source, false, 1f);
-        var length = measure.Length;
+        var length = 0f;
+        using (var total = new SKPathMeasure(source, false, 1f))
+        {
+            // The target is taken from the summed length of every contour.
+            do
+            {
+                length += total.Length;
+            } while (total.NextContour());
+        }
         if (length <= 0)
         {
             return result;
