@@ -1513,6 +1513,7 @@ namespace PelbeTro.Core.Story
             // totalSeconds held between count × 2.5 and count × maxSeconds. Each scene's effective
             // seconds are clamped into that range before scaling.
             double maxSeconds = MaxSceneSeconds(totalSeconds, spec.Scenes.Count);
+            maxSeconds = Math.Max(maxSeconds, totalSeconds / spec.Scenes.Count);
             double target = Math.Clamp(totalSeconds, spec.Scenes.Count * 2.5, spec.Scenes.Count * maxSeconds);
             double sum = spec.Scenes.Sum(s => Math.Clamp(s.EffectiveSeconds, 2.5, maxSeconds));
             if (sum <= 0)
