@@ -152,7 +152,8 @@ public static class StoryPlanner
         if (m.Success)
         {
             var n = ParseNumberToken(m.Groups[1].Value);
-            if (n.HasValue) return Clamp(n.Value);
+            // 「一个」「一项」多为泛指的量词短语，不当作条数。
+            if (n.HasValue && n.Value > 1) return Clamp(n.Value);
         }
 
         return null;
