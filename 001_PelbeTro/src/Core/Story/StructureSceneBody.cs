@@ -215,7 +215,7 @@ public sealed class StructureSceneBody
             if (ph <= 0.001) continue;
             float x = left + colW * (i + 0.5f);
             float cardY = rootY;
-            SceneInk.Elbow(ctx.Canvas, new SKPoint(root.X, rootRect.Bottom), new SKPoint(x, cardY - b.Height * 0.026f), style.Accent2, 1.2f, (byte)(140 * ph), midY: root.Y + b.Height * 0.45f);
+            SceneInk.Elbow(ctx.Canvas, new SKPoint(root.X, rootRect.Bottom), new SKPoint(x, cardY - b.Height * 0.026f), style.Accent2, 1.2f, (byte)(140 * ph), midY: (rootRect.Bottom + cardY - b.Height * 0.026f) / 2f);
             // child card behind value
             var card = new SKRect(x - colW * 0.42f, cardY - b.Height * 0.026f, x + colW * 0.42f, cardY + b.Height * 0.026f);
             SceneInk.WireBox(ctx.Canvas, card, style.Accent2, 1.3f, (byte)(200 * ph), (byte)(22 * ph), fill: false, radius: 0f, pad: b.Height * 0.008f);
