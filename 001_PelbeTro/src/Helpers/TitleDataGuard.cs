@@ -1,8 +1,9 @@
 /*
  * Decides whether a title plausibly matches a dataset's text. Both strings are first reduced to
- * lowercase letters and digits. If either is too short to judge, or one contains the other, they
- * count as related. Otherwise each string is split into ASCII runs and CJK character pairs, common
- * words are removed, and any shared fragment means related. A side left with no fragments also
+ * lowercase letters and digits, with any other character turned into a space. If either is too
+ * short to judge, or one contains the other, they count as related. Otherwise each string is
+ * split into ASCII runs and CJK character pairs, common words are removed, and any shared fragment
+ * means related. A side left with no fragments also
  * counts as related.
  */
 using System.Text.RegularExpressions;
@@ -43,8 +44,8 @@ public static class TitleDataGuard
 
     public static bool LooksRelatedToDataset(string? title, string? datasetTopic, string? datasetTitle)
     {
-        // Clean later strips the joining space, so the end of the topic and the start of the title
-        // can merge into one fragment.
+        // Clean keeps the joining space, so the end of the topic and the start of the title stay
+        // separate fragments.
         var text = $"{datasetTopic ?? ""} {datasetTitle ?? ""}".Trim();
         return LooksRelated(title, text);
     }
@@ -53,14 +54,14 @@ public static class TitleDataGuard
     {
         if (string.IsNullOrWhiteSpace(text))
             return string.Empty;
-        return new string(text.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+        return new string(text.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray()).Trim();
     }
 
     private static HashSet<string> Grams(string text)
     {
         var set = new HashSet<string>(StringComparer.Ordinal);
-        // Clean has already removed separators, so "gdp growth" becomes the single run
-        // "gdpgrowth", and a lone ASCII letter never becomes a fragment.
+        // Clean turns separators into spaces, so "gdp growth" gives the runs "gdp" and
+        // "growth", and a lone ASCII letter never becomes a fragment.
         foreach (Match m in Regex.Matches(text, @"[a-z0-9]{2,}"))
             set.Add(m.Value);
 
