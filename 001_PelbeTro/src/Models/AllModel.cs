@@ -58,7 +58,7 @@ namespace PelbeTro.Models
         /// </summary>
         public string Value { get; set; }
 
-        Color UnderLineColorVal = new Color(21f, 72f, 117f, 1f);
+        Color UnderLineColorVal = Color.FromRgb(21, 72, 117);
         /// <summary>
         /// The setter raises "UnderLineColor" on every assignment, even when the value is
         /// unchanged.
