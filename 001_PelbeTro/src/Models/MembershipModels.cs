@@ -178,7 +178,8 @@ namespace PelbeTro.Models
                 if (token is Newtonsoft.Json.Linq.JArray array)
                 {
                     return array
-                        .Values<string>()
+                        .OfType<Newtonsoft.Json.Linq.JValue>()
+                        .Select(value => (string?)value)
                         .Where(value => !string.IsNullOrWhiteSpace(value))
                         .Select(value => value!.Trim())
                         .Take(4)
