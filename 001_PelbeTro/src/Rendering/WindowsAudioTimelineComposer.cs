@@ -185,17 +185,16 @@ public sealed class WindowsAudioTimelineComposer : IAudioTimelineComposer
     /// <summary>把 bgm 循环铺满 target，头尾做等功率交叉淡化（环绕交叉淡化）+ 收尾淡出。</summary>
     private static void FillLooped(float[] bgm, float[] target, int crossfadeMs, int endFadeMs)
     {
-        // With crossfadeMs 500, xfade is 8,000 samples. Each pass copies at most bgm.Length −
-        // xfade samples, and posInBgm wraps modulo that length, so the music repeats with that
-        // period.
+        // With crossfadeMs 500, xfade is 8,000 samples. The first pass copies the whole track; later
+        // passes resume at posInBgm = xfade and copy bgm.Length − xfade samples, so the music
+        // repeats with that period.
         int xfade = Math.Max(0, crossfadeMs * TargetSampleRate / 1000);
         int endLen = Math.Max(1, endFadeMs * TargetSampleRate / 1000);
 
         int pos = 0, posInBgm = 0;
         while (pos < target.Length)
         {
-            int chunkLen = Math.Min(Math.Min(bgm.Length - posInBgm, target.Length - pos),
-                                    Math.Max(1, bgm.Length - xfade));
+            int chunkLen = Math.Min(bgm.Length - posInBgm, target.Length - pos);
             for (int i = 0; i < chunkLen; i++)
             {
                 float s = bgm[posInBgm + i];
@@ -215,7 +214,7 @@ public sealed class WindowsAudioTimelineComposer : IAudioTimelineComposer
 
             // 只有不足一个交叉淡化区就结束，余下部分走收尾淡出
             if (chunkLen < xfade + 1) break;
-            posInBgm = (posInBgm + chunkLen) % Math.Max(1, bgm.Length - xfade);
+            posInBgm = xfade;
             if (bgm.Length - xfade <= 0) break;
         }
 
