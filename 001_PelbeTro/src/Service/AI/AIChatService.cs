@@ -819,9 +819,10 @@ public class AIChatService : IAIChatService
                         ? await SendStreamingRequestAsync(config, attemptBody, cancellationToken, client)
                         : await SendPostRequestAsync(config, attemptBody, cancellationToken, client);
 
-                    // The check is a substring search, so any text containing "429", "rate limit"
-                    // or "too many requests" waits and retries. This happens only while attempts
-                    // remain, and the wait uses the back-off for this attempt.
+                    // Only error strings from the send helpers are checked: a 429 status, or an
+                    // error mentioning "rate limit" or "too many requests", waits and retries.
+                    // This happens only while attempts remain, and the wait uses the back-off for
+                    // this attempt.
                     if (IsRateLimitError(responseText) && attempt < maxAttempts - 1)
                     {
                         await Task.Delay(GetRetryDelay(attempt), cancellationToken);
@@ -1630,9 +1631,9 @@ public class AIChatService : IAIChatService
 
     private static bool IsRateLimitError(string? responseText)
     {
-        if (string.IsNullOrWhiteSpace(responseText)) return false;
-        // Matches "429" anywhere in the text, not only in the status prefix.
-        return responseText.Contains("429") || responseText.Contains("rate limit", StringComparison.OrdinalIgnoreCase) || responseText.Contains("too many requests", StringComparison.OrdinalIgnoreCase);
+        if (string.IsNullOrWhiteSpace(responseText) || !responseText.StartsWith("请求失败", StringComparison.Ordinal)) return false;
+        // Matches "429" only in the status prefix of an error string.
+        return responseText.StartsWith("请求失败 (429", StringComparison.Ordinal) || responseText.Contains("rate limit", StringComparison.OrdinalIgnoreCase) || responseText.Contains("too many requests", StringComparison.OrdinalIgnoreCase);
     }
 
     #endregion
