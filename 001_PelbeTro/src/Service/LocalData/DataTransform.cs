@@ -60,7 +60,7 @@ public sealed class DataTransform
     {
         if (string.IsNullOrEmpty(content) || _codedToOriginal.Count == 0) return content ?? string.Empty;
         var result = content;
-        foreach (var kv in _codedToOriginal)
+        foreach (var kv in _codedToOriginal.OrderByDescending(k => k.Key.Length))
         {
             if (result.Contains(kv.Key, StringComparison.Ordinal))
                 result = result.Replace(kv.Key, kv.Value, StringComparison.Ordinal);
