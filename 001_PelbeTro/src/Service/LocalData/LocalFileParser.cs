@@ -192,7 +192,8 @@ public static class LocalFileParser
                 {
                     var id = (int?)nf.Attribute("numFmtId");
                     var code = (string?)nf.Attribute("formatCode") ?? string.Empty;
-                    if (id is not null && Regex.IsMatch(code, "[yY]{2,}|[mM]{1,2}[/月]|d{1,2}[日]?|[hH]{1,2}:"))
+                    var bare = Regex.Replace(code, @"\[[^\]]*\]", string.Empty);
+                    if (id is not null && Regex.IsMatch(bare, "[yY]{2,}|[mM]{1,2}[/月]|d{1,2}[日]?|[hH]{1,2}:"))
                         builtInDateFormats.Add(id.Value);
                 }
             }
@@ -531,7 +532,7 @@ public static class LocalFileParser
             return new ParsedTable { FileName = fileName, SheetName = sheetName };
 
         // 剔除全空的列
-        var widest = rows[0].Count;
+        var widest = rows.Max(r => r.Count);
         var keepCols = new List<int>();
         for (int c = 0; c < widest; c++)
         {
