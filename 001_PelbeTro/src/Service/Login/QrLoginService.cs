@@ -100,12 +100,21 @@ public class QrLoginService
             + "&_t=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();  // 反缓存
 
         using var request = ApiClient.CreateRequest(HttpMethod.Get, url);
-        using var response = await ApiClient.Shared.SendAsync(request, cancellationToken);
-        var body = await response.Content.ReadAsStringAsync(cancellationToken);
-        if (!response.IsSuccessStatusCode || string.IsNullOrWhiteSpace(body))
-            return null;
+        ApiEnvelope<QrStatus>? envelope;
+        try
+        {
+            using var response = await ApiClient.Shared.SendAsync(request, cancellationToken);
+            var body = await response.Content.ReadAsStringAsync(cancellationToken);
+            if (!response.IsSuccessStatusCode || string.IsNullOrWhiteSpace(body))
+                return null;
 
-        var envelope = JsonConvert.DeserializeObject<ApiEnvelope<QrStatus>>(body);
+            envelope = JsonConvert.DeserializeObject<ApiEnvelope<QrStatus>>(body);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException
+            || (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+        {
+            return null;
+        }
         if (envelope == null)
             return null;
 
