@@ -18,6 +18,7 @@ public class MusicService : IMusicService
     private static readonly TimeSpan CacheTtl = TimeSpan.FromMinutes(5);
 
     private readonly object _sync = new object();
+    private readonly object _playSync = new object();
     /// <summary>
     /// MinValue makes the first validity check fail, so the first call always goes to the server.
     /// </summary>
@@ -208,27 +209,30 @@ public class MusicService : IMusicService
     {
         return Task.Run(() =>
         {
-            try
+            lock (_playSync)
             {
-                // Stopping first disposes the previous output and reader, so switching tracks does
-                // not leave an audio device or file handle open.
-                StopInternal();
+                try
+                {
+                    // Stopping first disposes the previous output and reader, so switching tracks does
+                    // not leave an audio device or file handle open.
+                    StopInternal();
 
-                var path = ResolvePath(fileName);
-                // When the name cannot be resolved, playback stays stopped and the current file
-                // keeps its previous value.
-                if (path == null) return;
+                    var path = ResolvePath(fileName);
+                    // When the name cannot be resolved, playback stays stopped and the current file
+                    // keeps its previous value.
+                    if (path == null) return;
 
-                _reader = new AudioFileReader(path);
-                _output = new WaveOutEvent();
-                _output.Init(_reader);
-                _output.Play();
-                // Set only after Play succeeds, so a failed Init or Play leaves the previous value
-                // in place.
-                _currentFile = path;
-            }
-            catch (Exception)
-            {
+                    _reader = new AudioFileReader(path);
+                    _output = new WaveOutEvent();
+                    _output.Init(_reader);
+                    _output.Play();
+                    // Set only after Play succeeds, so a failed Init or Play leaves the previous value
+                    // in place.
+                    _currentFile = path;
+                }
+                catch (Exception)
+                {
+                }
             }
         });
     }
@@ -257,14 +261,17 @@ public class MusicService : IMusicService
 
     private void StopInternal()
     {
-        try { _output?.Stop(); } catch { }
-        try { _output?.Dispose(); } catch { }
-        try { _reader?.Dispose(); } catch { }
+        lock (_playSync)
+        {
+            try { _output?.Stop(); } catch { }
+            try { _output?.Dispose(); } catch { }
+            try { _reader?.Dispose(); } catch { }
 
-        // Nulling the fields makes a later Pause or Stop do nothing instead of touching disposed
-        // objects.
-        _output = null;
-        _reader = null;
+            // Nulling the fields makes a later Pause or Stop do nothing instead of touching disposed
+            // objects.
+            _output = null;
+            _reader = null;
+        }
     }
 
     /// <summary>
