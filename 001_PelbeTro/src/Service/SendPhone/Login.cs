@@ -70,14 +70,14 @@ namespace PelbeTro.Service.SendPhone
                 };
                 Models.RequestModel? resultModel = null;
                 // Up to three posts, with a one-second wait after the first and second tries and
-                // none after the third. Here the loop stops only when the reply has Data and a
-                // Code other than 0, so a reply with Code 0 is retried even if it carries Data.
+                // none after the third. The loop stops once the reply has a non-zero Code or any
+                // Data, so only a null reply, or a Code 0 reply without Data, is retried.
                 for (int attempt = 0; attempt < 3; attempt++)
                 {
                     resultModel = await ApiClient.PostJsonAsync<Models.RequestModel>(
                         "/auth/phone/login",
                         model);
-                    if (resultModel?.Data != null && resultModel.Code != 0) break;
+                    if (resultModel != null && (resultModel.Code != 0 || resultModel.Data != null)) break;
                     if (attempt < 2) await Task.Delay(1000);
                 }
                 // If no attempt passes the check, the last reply is returned as it is, which may
