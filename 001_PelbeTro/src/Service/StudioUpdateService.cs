@@ -274,10 +274,8 @@ namespace PelbeTro.Service
                 using (var head = new HttpRequestMessage(HttpMethod.Head, uri))
                 using (var resp = await DownloadHttp.SendAsync(head, timeoutCts.Token).ConfigureAwait(false))
                 {
-                    if (!resp.IsSuccessStatusCode)
-                        return (false, null, $"下载地址返回 {(int)resp.StatusCode}");
-
-                    var total = resp.Content.Headers.ContentLength ?? -1;
+                    // HEAD 不被支持时跳过本地缓存检查，直接走 GET 下载
+                    var total = resp.IsSuccessStatusCode ? (resp.Content.Headers.ContentLength ?? -1) : -1;
                     if (File.Exists(localPath) && total > 0 && new FileInfo(localPath).Length == total)
                     {
                         progress?.Report(100);
