@@ -793,7 +793,7 @@ public sealed class AiTimeSeriesFetchService
                         // Anchors are the items of the latest earlier frame, even an empty one.
                         sameCategoryAnchors = dataset.Frames
                             .OrderByDescending(f => f.Year)
-                            .FirstOrDefault(f => f.Year < year)?.Items;
+                            .FirstOrDefault(f => f.Year < year)?.Items.ToList();
                     }
                     finally { gateForRoster.Release(); }
 
