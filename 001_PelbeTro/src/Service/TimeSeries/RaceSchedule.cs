@@ -255,16 +255,16 @@ public sealed class RaceSchedule
         schedule.TotalDurationMs = (int)Math.Round(
             schedule.IntroEndMs + msPerYear * schedule._years.Count + schedule.TailHoldMs);
 
-        // 安全：若段长把总时长推到上限之上，整体缩短（段长不低于 400ms）
+        // 安全：若段长把总时长推到上限之上，整体缩短
         if (schedule.TotalDurationMs > maxDurationMs)
         {
             // Example: max 10000, intro 1000, tail 1000, 10 years, floor 1200 gives a total of
-            // 14000. The shrink is 8000/14000 ≈ 0.571, so MsPerYear ≈ 685.7 (at least 400) and
+            // 14000. The shrink is 8000/14000 ≈ 0.571, so MsPerYear ≈ 685.7 and
             // TotalDurationMs is set to 10000.
             double shrink = (double)(maxDurationMs - schedule.IntroEndMs - schedule.TailHoldMs)
                             / schedule.TotalDurationMs;
 
-            schedule.MsPerYear = Math.Max(400, schedule.MsPerYear * shrink);
+            schedule.MsPerYear = shrink > 0 ? schedule.MsPerYear * shrink : 400;
             schedule.TransitionMs = schedule.MsPerYear * ratio;
             schedule.TotalDurationMs = maxDurationMs;
         }
