@@ -10,6 +10,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
@@ -131,7 +132,7 @@ public static class SeriesVoiceAnnouncer
                 // The path depends only on series name and year, so a changed template or value
                 // still reuses the old file until InvalidateClips removes it.
                 string file = Path.Combine(
-                    dir, $"{SafeName(style.SeriesName)}_{frame.Year}.wav");
+                    dir, $"{SafeName(style.SeriesName)}_{NameKey(style.SeriesName)}_{frame.Year}.wav");
 
                 VoiceClipRef exist = style.VoiceClips.FirstOrDefault(
                     c => c.Year == frame.Year);
@@ -281,6 +282,13 @@ public static class SeriesVoiceAnnouncer
         }
 
         return name.Length > 20 ? name[..20] : name;
+    }
+
+    private static string NameKey(string raw)
+    {
+        // Stable digest of the full raw name, so distinct names never share a file.
+        byte[] hash = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(raw ?? string.Empty));
+        return Convert.ToHexString(hash)[..16];
     }
 
     private const string Tag = "[Voice]";
