@@ -5,8 +5,8 @@
  * CollectFrames walks the parsed tree and hands each recognised year object to TryReadFrame and
  * ReadPointsFromArray; Parse then merges duplicate years and filters them against the requested
  * list. Every numeric string passes through ParseNumeric, which scales by the magnitude words in
- * Magnitudes and divides by the dataset unit's factor from UnitMultiplierOf, so values share the
- * dataset's scale. ParseNameList reuses the same extraction and CleanName to build a deduplicated
+ * Magnitudes and, only when such a word is present, divides by the dataset unit's factor from
+ * UnitMultiplierOf, so values share the dataset's scale. ParseNameList reuses the same extraction and CleanName to build a deduplicated
  * name list with title, unit and up to three sources; the class keeps no mutable state.
  */
 using System;
@@ -1095,8 +1095,8 @@ public static class TimeSeriesJsonParser
         }
 
         var raw01 = number * magnitude;
-        // A non-positive multiplier leaves the scaled value as it is.
-        return unitMultiplier > 0 ? raw01 / unitMultiplier : raw01;
+        // A non-positive multiplier, or a number without a magnitude word, leaves the value as it is.
+        return unitMultiplier > 0 && magnitude != 1d ? raw01 / unitMultiplier : raw01;
     }
 
     /// <summary>
