@@ -73,11 +73,17 @@ public sealed class YearLineSchedule
 		schedule.EndYear = schedule._years[^1];
 
 		// Series beyond Appsetting.YearLineMaxSeries are dropped. With no series names, Build
-		// returns here with the year range set but without computing tangents, year maxima, the
-		// axis bottom or timing.
+		// returns here with the year range set, year maxima of 100 and the same fallback timing
+		// as an empty dataset, but without computing tangents or the axis bottom.
 		var names = dataset.SeriesNames().Take(Appsetting.YearLineMaxSeries).ToList();
 		if (names.Count == 0)
+		{
+			foreach (var _ in schedule._years)
+				schedule._maxAtYear.Add(100);
+			schedule.TotalDurationMs = Math.Max(1000, introEndMs + tailHoldMs);
+			schedule.MsPerYear = 1000;
 			return schedule;
+		}
 
 		var paletteIndex = 0;
 		double seriesMin = double.MaxValue;
@@ -170,10 +176,9 @@ public sealed class YearLineSchedule
 		{
 			// Example: 30 years with maxDurationMs 20000 and intro and tail of 1000 each. 18000/29
 			// is about 621, which is raised to 1500, making the total 45500. The ratio 18000/45500
-			// shrinks MsPerYear to about 593, the 600 floor lifts it to 600, and the total is
-			// reported as 20000.
+			// shrinks MsPerYear to about 593, and the total is reported as 20000.
 			var ratio = (double)(maxDurationMs - schedule.IntroEndMs - schedule.TailHoldMs) / schedule.TotalDurationMs;
-			schedule.MsPerYear = Math.Max(600, schedule.MsPerYear * ratio);
+			schedule.MsPerYear = ratio > 0 ? schedule.MsPerYear * ratio : 600;
 			schedule.TotalDurationMs = maxDurationMs;
 		}
 		return schedule;
