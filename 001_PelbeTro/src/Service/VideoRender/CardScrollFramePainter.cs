@@ -281,10 +281,10 @@ public static class CardScrollFramePainter
         }
         catch { /* 忽略解码失败 */ }
 
-        // 从 URL 解析（委托给调用方提供的加载器）
+        // 从 URL 解析（委托给调用方提供的加载器）；本地路径解析不到时再按 URL 解析
         if (img == null && imageResolver != null)
         {
-            try { img = imageResolver(cacheKey); }
+            try { img = imageResolver(cacheKey) ?? (!string.IsNullOrWhiteSpace(card.ImageUrl) && card.ImageUrl != cacheKey ? imageResolver(card.ImageUrl) : null); }
             catch { /* 忽略 */ }
         }
 
