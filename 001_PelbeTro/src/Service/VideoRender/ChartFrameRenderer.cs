@@ -321,7 +321,7 @@ public sealed class ChartFrameRenderer
             var cue = visible[i];
             // The palette is used only when the item has no paint of its own. It cycles by index,
             // so with 5 colors the sixth slice reuses the first.
-            var color = cue.Item.Paint?.Color ?? _style.PiePalette[i % _style.PiePalette.Length];
+            var color = cue.Item?.Paint?.Color ?? _style.PiePalette[i % _style.PiePalette.Length];
             var displayName = ToTwoLines(cue.Name, _style.LabelSplitLength);
 
             series.Add(new PieSeries<double>
