@@ -232,9 +232,10 @@ public static class PieFramePainter
             float valueTw = font.MeasureText(value);
             float textW = Math.Max(nameTw, valueTw);
             // On the +1 side the text starts after the elbow; on the other side it ends before it.
-            // It is then clamped so the wider of the two lines stays inside the rect horizontally.
+            // It is then clamped so the wider of the two lines stays inside the rect horizontally;
+            // a line wider than the rect starts at its left edge.
             float textX = side > 0 ? kx + gap : kx - gap - textW;
-            textX = Math.Clamp(textX, rect.Left, rect.Right - textW);
+            textX = Math.Clamp(textX, rect.Left, Math.Max(rect.Left, rect.Right - textW));
             float itemTop = labelY - itemH / 2f;
             // The item is two lines tall: the name is centred in the upper line and the value in
             // the lower one.
