@@ -129,8 +129,9 @@ public class CreatVideoGenerateTests
 
         using var bmp = SKBitmap.Decode(cover);
         Assert.Equal((240, 428), (bmp.Width, bmp.Height));
-        // The first bar (the smallest value, blue) has grown in by 1.5 s.
-        Assert.True(CreatVideoKit.PixelsOf(bmp, SKColors.Blue) > 20);
+        // The first bar (the smallest value, blue) has grown in by 1.5 s; H.264's 4:2:0 round trip
+        // brings pure blue back as about (15, 14, 239).
+        Assert.True(CreatVideoKit.PixelsOf(bmp, new SKColor(15, 14, 239)) > 20);
         File.Delete(cover);
         File.Delete(video!);
     }

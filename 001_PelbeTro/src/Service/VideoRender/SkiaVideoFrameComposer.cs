@@ -259,9 +259,9 @@ public sealed class SkiaVideoFrameComposer : IDisposable
         }
         else
         {
-            // The title top inset plus capsule padding is converted to pixels, and the title
-            // height measured by replaying DrawTitle's layout is added to it.
-            chartTopInset = _options.Px(_scene.TitleTopInsetDp + TitlePaddingTop + TitlePaddingBottom) + MeasureTitleHeight();
+            // The capsule padding is converted to pixels, and the capsule bottom measured by
+            // replaying DrawTitle's layout (which already includes the title top inset) is added to it.
+            chartTopInset = _options.Px(TitlePaddingTop + TitlePaddingBottom) + MeasureTitleHeight();
             // This value is subtracted from the frame width to set the chart's right edge. A width
             // of 1080 gives max(Px(10), 162) = 162, so the chart ends at x = 918.
             bottomInset = Math.Max(_options.Px(10.0), (float)(_options.Width * sideMarginFactor));
