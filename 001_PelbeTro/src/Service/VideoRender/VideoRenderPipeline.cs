@@ -225,7 +225,7 @@ namespace PelbeTro.Service.VideoRender
                                     // worker waits until the encoder has released that slot; with
                                     // 8 slots, frame 8 waits for frame 0 to be encoded.
                                     int slot = frame % windowSize;
-                                    emptyEvents[slot].WaitOne();
+                                    WaitHandle.WaitAny(new WaitHandle[] { emptyEvents[slot], renderCts.Token.WaitHandle });
                                     // Rechecks the token after each blocking wait, so cancellation
                                     // is seen before drawing starts.
                                     if (renderCts.Token.IsCancellationRequested) break;
@@ -275,6 +275,8 @@ namespace PelbeTro.Service.VideoRender
                     }
 
                     int lastProgressPercentB = -1;
+                    try
+                    {
                     for (int frame = 0; frame < totalFrames; frame++)
                     {
                         // Checked before each frame, so a worker failure surfaces on the calling
@@ -319,12 +321,15 @@ namespace PelbeTro.Service.VideoRender
                                          $"({stopwatch.Elapsed.TotalMilliseconds / frame:F1} ms/帧)");
                         }
                     }
-
+                    }
+                    finally
+                    {
+                    renderCts.Cancel();
                     // 等所有工作线程退场
                     foreach (var thread in threads)
                     {
-                        // Waits up to 2 s per worker; every frame has been encoded by now, so each
-                        // worker's next claim is past the last frame.
+                        // Waits up to 2 s per worker; after a full run every frame has been
+                        // encoded, and otherwise the cancelled source ends each worker's loop.
                         thread.Join(2000);
                     }
 
@@ -333,6 +338,7 @@ namespace PelbeTro.Service.VideoRender
                     {
                         canvasWindow[i]?.Dispose();
                         bitmapWindow[i]?.Dispose();
+                    }
                     }
                 }
 
