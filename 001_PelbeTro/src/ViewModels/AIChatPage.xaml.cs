@@ -333,9 +333,8 @@ namespace PelbeTro.ViewModels
             }
             else if (command == YearLineCommandPrefix || command == YearPieCommandPrefix)
             {
-                // The flag is set here, before any early return. It is read later to tag the AI
-                // reply with ImportKind "year_pie", and the local agent receives it as a
-                // parameter.
+                // The flag tags the AI reply with ImportKind "year_pie", and the local agent
+                // receives it as a parameter; every path below clears it.
                 _pendingPieImport = command == YearPieCommandPrefix;
                 string t = textForCommandDetection;
                 string topicText = string.IsNullOrWhiteSpace(t) ? SelectedCategory : t;
@@ -370,6 +369,7 @@ namespace PelbeTro.ViewModels
                             }
                         });
                         // 不把这条消息追加到聊天框，让用户直接编辑年份继续发送
+                        _pendingPieImport = false;
                         FocusMessageInput();
                         return;
                     }
@@ -548,6 +548,7 @@ namespace PelbeTro.ViewModels
             {
                 // 无论成功失败都关闭加载动画
                 IsLoading = false;
+                _pendingPieImport = false;
             }
             if (aiSucceeded)
             {
@@ -662,7 +663,7 @@ namespace PelbeTro.ViewModels
             }
 
             // 单独带「年」的两位或三位数（如「30年」）：按近 N 年处理，只接受 10-999
-            var m3 = Regex.Match(topic, @"(\d{2,3})\s*年");
+            var m3 = Regex.Match(topic, @"(?<!\d)(\d{2,3})\s*年");
             if (m3.Success && int.TryParse(m3.Groups[1].Value, out int n2) && n2 >= 10 && n2 <= 999)
             {
                 int now = DateTime.Now.Year;

@@ -578,11 +578,8 @@ namespace PelbeTro.ViewModels
                 TimeSeriesStore.SetCurrentDatasetId(dataset.Id);
 
                 // 根据触发命令切换图表类型
-                bool wantsPie = _pendingPieImport
+                bool wantsPie = message.ImportKind == "year_pie"
                     || (message.Content ?? string.Empty).Contains("饼图", StringComparison.Ordinal);
-                // The pending pie flag is cleared after each import. The next import draws a line
-                // chart unless it is flagged again or its text mentions 饼图.
-                _pendingPieImport = false;
                 Preferences.Set("SwitchChartTypeVal", wantsPie ? "year_pie" : "year_line");
 
                 // 同步 AI 标记与标题
