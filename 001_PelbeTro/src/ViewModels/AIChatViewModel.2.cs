@@ -19,6 +19,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
@@ -789,7 +790,7 @@ namespace PelbeTro.ViewModels
         }
 
         /// <summary>
-        /// Removes markdown emphasis and backticks, then leading bullets, digits, dots and quotes,
+        /// Removes markdown emphasis and backticks, then leading bullets, list numbers, dots and quotes,
         /// then surrounding quotes and brackets, and finally collapses runs of spaces and tabs.
         /// Example: "  3. **Top scorers**  list " becomes "Top scorers list".
         /// </summary>
@@ -803,7 +804,8 @@ namespace PelbeTro.ViewModels
                 .Replace("`", "");
 
             // 去掉常见无意义前缀
-            cleanText = cleanText.TrimStart('-', '•', '·', '*', '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', '.', '、', '[', ']', '"', '“', '”', '（', '(', ' ');
+            cleanText = cleanText.TrimStart('-', '•', '·', '*', '.', '、', '[', ']', '"', '“', '”', '（', '(', ' ');
+            cleanText = Regex.Replace(cleanText, @"^\d+[.、．)）](?!\d)\s*", string.Empty);
 
             // 去掉首尾引号/括号/空白
             cleanText = cleanText.Trim('"', '“', '”', '[', ']', ' ', '\t');
