@@ -187,9 +187,13 @@ namespace PelbeTro.ViewModels
             var attachBlock = BuildAttachmentDataBlock();
             // With no upload this is empty, leaving only a blank line after the message.
             var attachSection = attachBlock == null ? string.Empty : $"\n{attachBlock}\n{AttachmentRules}\n";
+            // 加密开启时，AI 只能看到密文
+            var messageForAi = attachBlock != null && _uploadedFile != null && _isEncryptEnabled
+                ? _uploadedFile.Transform.EncodeTextIn(userMessage)
+                : userMessage;
 
             // The number rules ask for plain digits such as 18000 with no thousands separators.
-            var prompt = $@"{userMessage}
+            var prompt = $@"{messageForAi}
 {attachSection}
 重要规则：
 1. 输出数字时，不要使用千分位分隔符
