@@ -88,7 +88,7 @@ $$$"""
 
 【输出格式（严格照此结构，series 数量 = 你选的类目数，values 数量 = endYear-startYear+1）】
 {"topic":"本地数据跨年对比","unit":"数值单位（表头单位，没有写无）","source":"本地文件整理","startYear":{{{(yearRange?.Start ?? 2000)}}},"endYear":{{{(yearRange?.End ?? thisYear)}}},（示例中的年份仅为格式示意：实际必须用本地数据里的真实年份范围，用户指定范围时严格用指定值）
-"series":[{"name":"类目A","estimated":false,"values":[120,140,160]}]},
+"series":[{"name":"类目A","estimated":false,"values":[120,140,160]}],
 "videoInfo":{"MainTitle":"10-16字爆款标题","SubTitle1":"单位","SubTitle2":"本地文件整理","ClassifyId":2,"ClassifyTitle":"分类名"}}
 
 其中 videoInfo 各字段要求：
@@ -132,7 +132,7 @@ $$$"""
 
 【输出格式（严格照此结构，series 数量 = 你选的类目数，values 数量 = endYear-startYear+1）】
 {"topic":"{{{topic}}}","unit":"数值单位","source":"数据来源","startYear":{{{yearRange?.Start ?? (thisYear - 15)}}},"endYear":{{{yearRange?.End ?? thisYear}}},
-"series":[{"name":"类目A","estimated":false,"values":[1.2,1.4,1.6]},{"name":"类目B","estimated":false,"values":[0.8,0.9,1.1]}]},
+"series":[{"name":"类目A","estimated":false,"values":[1.2,1.4,1.6]},{"name":"类目B","estimated":false,"values":[0.8,0.9,1.1]}],
 "videoInfo":{"MainTitle":"10-16字爆款标题","SubTitle1":"单位","SubTitle2":"来源","ClassifyId":2,"ClassifyTitle":"分类名"}}
 
 其中 videoInfo 各字段要求：
