@@ -1182,7 +1182,8 @@ public class CreatVideoViewModel : INotifyPropertyChanged
                     Appsetting.SeriesData.Remove(targetInSource);
                 }
 
-                // _data has not been refreshed since the removal, so SortData reads the old items.
+                // _data is refreshed after the removal, so SortData reads the remaining items.
+                _data = new ObservableCollection<PilotInfo>(Appsetting.SeriesData);
                 var resortedData = SortData();
                 _data = new ObservableCollection<PilotInfo>(resortedData);
 
@@ -1842,13 +1843,17 @@ public class CreatVideoViewModel : INotifyPropertyChanged
             var item = pilotInfo;
             var currentPage = (Microsoft.Maui.Controls.Page)Appsetting.CurrentPage;
 
-            // The stored index is the position of the first entry with the same name in SeriesData
-            // order. When nothing matches, the previously stored index stays in place.
-            foreach (var i in Appsetting.SeriesData)
+            // The stored index is the position of the first entry with the same name, in
+            // value-sorted order for bar mode and SeriesData order otherwise. When nothing
+            // matches, the previously stored index stays in place.
+            var indexSource = GetCurrentChartType() == "bar"
+                ? Appsetting.SeriesData.OrderBy(x => x.Value.GetValueOrDefault()).ToList()
+                : Appsetting.SeriesData.ToList();
+            foreach (var i in indexSource)
             {
                 if (i.Name == item.Name)
                 {
-                    Preferences.Set("UpdateChartColorDataIndex", Appsetting.SeriesData.IndexOf(i).ToString());
+                    Preferences.Set("UpdateChartColorDataIndex", indexSource.IndexOf(i).ToString());
                     break;
                 }
             }
