@@ -121,7 +121,11 @@ namespace PelbeTro.ViewModels
                     .OrderByDescending(p => p.IsRecommend).ThenBy(p => p.SortOrder).ThenBy(p => p.Id))
                     Products.Add(p);
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                Products.Clear();
+                Core.Ui.Error("提示", "商品加载失败，请检查网络");
+            }
         }
 
         public void SelectCategory(MembershipCategory category)
