@@ -87,6 +87,10 @@ namespace PelbeTro.ViewModels
         /// to ignore repeats.
         /// </summary>
         private string _searchKeyword = string.Empty;
+        /// <summary>
+        /// Set when a keyword change arrives while a load is running, so a refresh follows it.
+        /// </summary>
+        private bool _refreshPending;
         private const int PageSize = 12;
 
         public MyVideoViewModel()
@@ -173,6 +177,7 @@ namespace PelbeTro.ViewModels
             OnUi(() =>
             {
                 _isBusy = false;
+                _refreshPending = false;
                 _hasMoreData = true;
                 _currentPageIndex = 1;
                 _searchKeyword = string.Empty;
@@ -395,8 +400,21 @@ namespace PelbeTro.ViewModels
             finally
             {
                 if (generation == _sessionGeneration)
+                {
                     _isBusy = false;
+                    if (_refreshPending)
+                    {
+                        _refreshPending = false;
+                        _ = RunPendingRefreshAsync();
+                    }
+                }
             }
+        }
+
+        private async Task RunPendingRefreshAsync()
+        {
+            await Task.Yield();
+            await RefreshAsync();
         }
 
         /// <summary>
@@ -510,6 +528,12 @@ namespace PelbeTro.ViewModels
             // continuation runs.
             if (ct.IsCancellationRequested)
                 return;
+
+            if (_isBusy)
+            {
+                _refreshPending = true;
+                return;
+            }
 
             await RefreshAsync();
         }
