@@ -139,16 +139,17 @@ public partial class AgentJobView : UserControl, IPageAppearing
             return;
         }
 
+        _running = true;
         // AI 额度不足时不执行任务
         if (!await AiQuotaGate.EnsureCanUseAsync(
                 "今日 AI 额度已用完，无法再执行任务",
                 "开通会员可无限使用 AI 数据功能。"))
         {
+            _running = false;
             return;
         }
 
         AgentJobState.ClearPreviousVideo(_job, instruction);
-        _running = true;
         StartBtn.IsEnabled = false;
         StartBtn.Content = "执行中...";
         CancelBtn.Visibility = Visibility.Visible;
