@@ -244,7 +244,7 @@ namespace PelbeTro.Views.Dialogs
             var n = 1;
             while (string.IsNullOrWhiteSpace(chosen) || _seriesNames.Contains(chosen))
             {
-                chosen = name != null ? $"{name}{++n}" : $"系列{_seriesNames.Count + 1}";
+                chosen = name != null ? $"{name}{++n}" : $"系列{_seriesNames.Count + n++}";
                 if (name != null && n > 50)
                     chosen = $"系列{DateTime.Now.Ticks % 1000}";
             }
