@@ -574,6 +574,8 @@ namespace PelbeTro.Views.Dialogs
                 if (point != null)
                 {
                     point.Value = val;
+                    var oldRow = _items.FirstOrDefault(r => r.Year == year && r.SeriesName == name);
+                    if (oldRow != null) _items.Remove(oldRow);
                 }
                 else
                 {
