@@ -50,12 +50,16 @@ namespace PelbeTro.Views.Dialogs
         private async Task LoadAsync()
         {
             VideoSetModel? videoSetModel = null;
-            // ConfirmVideoSet holds the JSON that Save_Click writes. A missing or blank value
-            // skips restoring the fields and leaves videoSetModel null for the category lookup.
+            // ConfirmVideoSet holds the JSON that Save_Click writes. A missing, blank or malformed
+            // value skips restoring the fields and leaves videoSetModel null for the category lookup.
             string json = Preferences.Get("ConfirmVideoSet", (string?)null, (string?)null);
             if (!string.IsNullOrWhiteSpace(json))
             {
-                videoSetModel = JsonConvert.DeserializeObject<VideoSetModel>(json);
+                try
+                {
+                    videoSetModel = JsonConvert.DeserializeObject<VideoSetModel>(json);
+                }
+                catch (JsonException) { }
                 if (videoSetModel != null)
                 {
                     MainTitleBox.Text = videoSetModel.MainTitle ?? "";
@@ -171,7 +175,8 @@ namespace PelbeTro.Views.Dialogs
             string saved = Preferences.Get("ConfirmVideoSet", (string?)null, (string?)null);
             if (!string.IsNullOrWhiteSpace(saved))
             {
-                existing = JsonConvert.DeserializeObject<VideoSetModel>(saved) ?? new VideoSetModel();
+                try { existing = JsonConvert.DeserializeObject<VideoSetModel>(saved) ?? new VideoSetModel(); }
+                catch (JsonException) { }
             }
             await LoadClassifyAsync(existing);
         }
