@@ -38,8 +38,9 @@ public partial class LoginView
     private System.Windows.Threading.DispatcherTimer? _qrTimer;
     private int _qrSecondsLeft;
     /// <summary>
-    /// Set while StartQrLoginAsync runs, so a second start from a tab re-check or a refresh click
-    /// returns at once instead of creating a parallel session.
+    /// Set while StartQrLoginAsync runs for the current _qrCts, so a second start from a tab
+    /// re-check or a refresh click returns at once instead of creating a parallel session; after
+    /// StopQrLogin clears _qrCts a new start proceeds.
     /// </summary>
     private bool _qrStarting;
 
@@ -212,7 +213,7 @@ public partial class LoginView
 
     private async Task StartQrLoginAsync()
     {
-        if (_qrStarting) return;
+        if (_qrStarting && _qrCts != null) return;
         _qrStarting = true;
         // Cancels any previous session before the new token source is stored, so an old poll loop
         // or timer stops before the new one starts.
@@ -250,7 +251,7 @@ public partial class LoginView
         }
         finally
         {
-            _qrStarting = false;
+            if (ReferenceEquals(_qrCts, cts)) _qrStarting = false;
         }
     }
 
