@@ -26,7 +26,8 @@ namespace PelbeTro.Views
         private readonly Action? _onPaid;
 
         /// <summary>
-        /// Owns the token of the running poll loop; null when none is running.
+        /// Owns the token of the running order flow (order, QR request and poll loop); null when none
+        /// is running.
         /// </summary>
         private CancellationTokenSource? _pollCts;
         private string? _orderNo;
@@ -173,8 +174,12 @@ namespace PelbeTro.Views
                 CreateOrderBtn.IsEnabled = false;
                 CreateOrderBtn.Content = "创建订单中...";
 
+                _pollCts = new CancellationTokenSource();
+                var token = _pollCts.Token;
+
                 var payment = new PaymentApiService();
                 var orderResp = await payment.CreateOrderAsync(_product.Id);
+                token.ThrowIfCancellationRequested();
                 // An answer without an order number counts as failed; the message prefers Msg,
                 // then Message, then a fixed text.
                 if (orderResp?.Data == null || string.IsNullOrWhiteSpace(orderResp.Data.OrderNo))
@@ -191,6 +196,7 @@ namespace PelbeTro.Views
                 // Each click creates a fresh order, so this QR request always uses the order
                 // number just returned.
                 var qrResp = await payment.CreateQrPayAsync(_orderNo, method);
+                token.ThrowIfCancellationRequested();
                 if (qrResp?.Data == null || string.IsNullOrWhiteSpace(qrResp.Data.QrCodeUrl))
                 {
                     string msg = qrResp?.Msg ?? qrResp?.Message ?? "服务端未返回二维码内容";
@@ -209,9 +215,8 @@ namespace PelbeTro.Views
                 CreateOrderBtn.Content = "重新生成二维码";
 
                 // The handler stays suspended on the poll loop until it ends; a later click,
-                // method switch or close cancels it through this source.
-                _pollCts = new CancellationTokenSource();
-                await PollPaymentAsync(payment, method, _orderNo, _pollCts.Token);
+                // method switch or close cancels it through the source created above.
+                await PollPaymentAsync(payment, method, _orderNo, token);
             }
             catch (System.OperationCanceledException)
             {
