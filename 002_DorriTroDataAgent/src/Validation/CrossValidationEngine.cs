@@ -125,8 +125,9 @@ public static class CrossValidationEngine
         var sourceCount = Math.Max(1, distinctSources.Count);
 
         var allEstimated = group.All(r => r.Estimated);
-        // WeightedAverage expresses the result in the unit of the first agreeing record.
-        var aggregate = WeightedAverage(agreeing);
+        // WeightedAverage expresses the result in the unit of the first record it receives, so the
+        // primary record is passed first.
+        var aggregate = WeightedAverage(agreeing.OrderBy(r => ReferenceEquals(r, primary) ? 0 : 1).ToList());
         var unit = ChooseUnit(agreeing, request.Unit, out var converted);
         // If the requested unit cannot be reached, the primary record's unit is kept as the label.
         if (!converted && !string.IsNullOrWhiteSpace(primary.Unit))
@@ -357,9 +358,9 @@ public static class CrossValidationEngine
     {
         var u = NormalizeUnit(unit);
         if (u.Contains("美元") || u.Contains("usd") || u.Contains("美金")) return "USD";
-        if (u.Contains("人民币") || u.Contains("元") || u.Contains("rmb") || u.Contains("cny")) return "CNY";
         if (u.Contains("欧元") || u.Contains("eur")) return "EUR";
         if (u.Contains("日元") || u.Contains("jpy")) return "JPY";
+        if (u.Contains("人民币") || u.Contains("元") || u.Contains("rmb") || u.Contains("cny")) return "CNY";
         if (u.Contains("英镑") || u.Contains("gbp")) return "GBP";
         return string.Empty;
     }
@@ -371,6 +372,8 @@ public static class CrossValidationEngine
         // counts as 1.
         if (u.Contains("万亿")) return 1e12;
         if (u.Contains("亿")) return 1e8;
+        if (u.Contains("千万")) return 1e7;
+        if (u.Contains("百万")) return 1e6;
         if (u.Contains("万")) return 1e4;
         if (u.Contains("千")) return 1e3;
         if (u.Contains("百")) return 1e2;
