@@ -774,20 +774,21 @@ public sealed class ColumnSceneBody
         var b = ctx.Bounds; var s = ctx.Style;
         var grid = new Grid(ctx, pts.Count);
         // 累计：以柱序为阶梯；最大端点作基准保证正负两侧统一比例
-        double cum = 0; var start = new double[pts.Count]; var end = new double[pts.Count]; double maxCum = 0;
-        // Y reads maxCum when called, not when declared, so it must only be used after the loop
+        double cum = 0; var start = new double[pts.Count]; var end = new double[pts.Count]; double maxCum = 0, minCum = 0;
+        // Y reads maxCum and minCum when called, not when declared, so it must only be used after the loop
         // and the zero fallback below have set the scale.
-        float Y(double v) => grid.BaseY - (float)(v / maxCum * grid.MaxH);
+        float Y(double v) => grid.BaseY - (float)((v - minCum) / (maxCum - minCum) * grid.MaxH);
         // The scale is the largest absolute running total or single value. For values 50, -20 and
         // 30 the totals are 50, 30 and 60, so maxCum is 60 and the first bar spans 50/60 of MaxH.
-        for (int i = 0; i < pts.Count; i++) { start[i] = cum; cum += pts[i].Value; end[i] = cum; maxCum = Math.Max(maxCum, Math.Max(Math.Abs(cum), Math.Abs(pts[i].Value))); }
+        for (int i = 0; i < pts.Count; i++) { start[i] = cum; cum += pts[i].Value; end[i] = cum; maxCum = Math.Max(maxCum, Math.Max(Math.Abs(cum), Math.Abs(pts[i].Value))); minCum = Math.Min(minCum, cum); }
         // Only all-zero values leave maxCum at zero; using 1 then avoids dividing by zero and
         // draws flat bars on the zero line.
         if (maxCum <= 0) maxCum = 1;
         using var label = new SKFont(ctx.Assets.CjkTypeface, b.Height * 0.0215f) { Embolden = true };
         using var value = new SKFont(ctx.Assets.DisplayTypeface, b.Height * 0.027f) { Embolden = true };
         using var pTx = new SKPaint { IsAntialias = true };
-        // The zero line is drawn through Y(0), which is the grid baseline.
+        // The zero line is drawn through Y(0), which is the grid baseline unless a running total
+        // is negative.
         SceneInk.Line(ctx.Canvas, new SKPoint(grid.Left, Y(0)), new SKPoint(grid.Right, Y(0)), s.Ink, 1.4f, 150);
         float w = grid.Slot * 0.52f;
         for (int i = 0; i < pts.Count; i++)
