@@ -400,10 +400,9 @@ public sealed class ProcessSceneBody
             // mid-height. Example: four leaves land at 32%, about 44.3%, about 56.7% and 69%.
             float by = n == 1 ? midY : topY + (botY - topY) * i / Math.Max(1, n - 1);
             // The connector runs from the root box's right edge at mid-height to just before the
-            // split dot. splitX - 0.05w is passed as the final argument.
+            // split dot, bending halfway between the two heights.
             SceneInk.Elbow(ctx.Canvas, new SKPoint(rootRect.Right, midY),
-                new SKPoint(splitX - b.Width * 0.02f, by), s.Accent2, 1.1f, (byte)(150 * t),
-                splitX - b.Width * 0.05f);
+                new SKPoint(splitX - b.Width * 0.02f, by), s.Accent2, 1.1f, (byte)(150 * t));
             // 分叉点
             var sp = new SKPoint(splitX, by);
             using (var pt = new SKPaint { IsAntialias = true, Color = StoryStyle.Alpha(s.Accent2, (byte)(220 * t)) })
