@@ -160,7 +160,10 @@ public class TimeSeriesTaskViewModel : INotifyPropertyChanged
         }
         // The daily AI gate is only checked here; it is consumed further down, and only after a
         // run produces data.
-        if (!await AiQuotaGate.EnsureCanUseAsync("今日 AI 额度已用完，无法继续抓取数据", "开通会员可无限使用 AI 数据功能。"))
+        IsRunning = true;
+        var canUse = await AiQuotaGate.EnsureCanUseAsync("今日 AI 额度已用完，无法继续抓取数据", "开通会员可无限使用 AI 数据功能。");
+        IsRunning = false;
+        if (!canUse)
         {
             return;
         }

@@ -1109,13 +1109,14 @@ public partial class StoryboardView : UserControl
         }
 
         // Checked before the view turns busy. The quota is consumed only after a successful fill.
+        _running = true;
         if (!await AiQuotaGate.EnsureCanUseAsync("今日 AI 额度已用完，无法补全分镜", "开通会员可无限使用 AI 数据功能。"))
         {
+            _running = false;
             ProgressText.Text = "今日 AI 额度已用完";
             return;
         }
 
-        _running = true;
         SetBusy(true);
         ProgressText.Text = $"AI 正在补全 {_cards.Count} 页分镜...";
         Log($"开始补全：{_spec.Title}（{_cards.Count} 页）");
@@ -1285,13 +1286,14 @@ public partial class StoryboardView : UserControl
         // value in "0.#" format, so 30.5 stays "30.5" and 45 shows "45".
         var total = StoryComposer.ParseSeconds(TotalSecondsBox.Text, 45);
         TotalSecondsBox.Text = total.ToString("0.#");
+        _running = true;
         if (!await AiQuotaGate.EnsureCanUseAsync("今日 AI 额度已用完，无法使用一句话出片", "开通会员可无限使用 AI 数据功能。"))
         {
+            _running = false;
             ComposeStatus.Text = "今日 AI 额度已用完";
             return;
         }
 
-        _running = true;
         SetBusy(true);
         ComposeStatus.Text = $"AI 正在编排 {total:0.#} 秒...";
         ProgressText.Text = "AI 编排中...";
@@ -1445,12 +1447,13 @@ public partial class StoryboardView : UserControl
             return;
         }
 
+        _running = true;
         if (!await AiQuotaGate.EnsureCanUseAsync("今日 AI 额度已用完，无法生成并发布视频", "开通会员可无限使用 AI 数据功能。"))
         {
+            _running = false;
             return;
         }
 
-        _running = true;
         SetBusy(true);
         _cts = new CancellationTokenSource();
         // Reset here, so the bar for this run may start from 0.
