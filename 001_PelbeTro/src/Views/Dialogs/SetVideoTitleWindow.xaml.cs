@@ -180,11 +180,16 @@ namespace PelbeTro.Views.Dialogs {
 
         private void Save_Click(object sender, RoutedEventArgs e) {
             // Deserializing the old JSON first means VideoSetModel properties this dialog does not
-            // edit keep their stored values. A null result falls back to a new model.
+            // edit keep their stored values. A null result or malformed JSON falls back to a new model.
             var jsonOld = Preferences.Get("ConfirmVideoSet", null);
-            var model = !string.IsNullOrWhiteSpace(jsonOld)
-                ? JsonConvert.DeserializeObject<VideoSetModel>(jsonOld) ?? new VideoSetModel()
-                : new VideoSetModel();
+            VideoSetModel model;
+            try
+            {
+                model = !string.IsNullOrWhiteSpace(jsonOld)
+                    ? JsonConvert.DeserializeObject<VideoSetModel>(jsonOld) ?? new VideoSetModel()
+                    : new VideoSetModel();
+            }
+            catch (JsonException) { model = new VideoSetModel(); }
 
             model.MainTitle = MainTitleBox.Text.Trim();
             model.SubTitle1 = SubTitle1Box.Text.Trim();
