@@ -244,7 +244,7 @@ public partial class LoginView
             // goes on until the token is cancelled or a final status arrives.
             _ = PollQrStatusAsync(session, cts);
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { }
         catch (Exception)
         {
             ShowQrRetry("二维码生成失败，请检查网络后重试");
