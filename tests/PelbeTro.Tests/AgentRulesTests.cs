@@ -30,6 +30,7 @@ public class AgentRulesTests
         Assert.Equal("2023年各省粮食产量占比", rules.Topic);
         Assert.Equal("pie", rules.ChartType);
         Assert.Equal((2023, 2023), (rules.StartYear, rules.EndYear));
+        Assert.Equal("万辆", JobSpecParser.ParseByRules("2015到2020年新能源车销量以万辆为单位统计").Unit);
 
         var noYears = JobSpecParser.ParseByRules("手机品牌销量");
         Assert.Equal("race", noYears.ChartType);

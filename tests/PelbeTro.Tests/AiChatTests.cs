@@ -168,6 +168,11 @@ public class AiChatTests(StudioServerFixture studio)
         var codedRow = masked.Split('\n')[1].Split(" | ");
         var decoded = transform.DecodeChartRowsText($"数据名: {codedRow[0]}, 数据值: {codedRow[1]}, 数据单位: 辆");
         Assert.Equal("数据名: 杭州, 数据值: 1200, 数据单位: 辆", decoded);
+
+        // Past 26 names the codes carry a number; the longer code is restored whole.
+        var many = new DataTransform(7);
+        for (int i = 0; i < 27; i++) many.EncodeText("城市" + i);
+        Assert.Equal("城市26 领先 城市0", many.DecodeTextIn("类目A2 领先 类目A"));
     }
 
     /// <summary>A minimal xlsx (inline strings) with the given rows.</summary>

@@ -59,6 +59,11 @@ public class CreatVideoPageTests
         }
     }
 
+    /// <summary>The announcers keep the first TTS they resolve, so the tests share this one.</summary>
+    private static readonly RecordingTts Tts = new();
+
+    static CreatVideoPageTests() => DependencyService.Register<ITtsService>(Tts);
+
     /// <summary>A TTS that writes a short silent WAV and records what it was asked to say.</summary>
     private sealed class RecordingTts : ITtsService
     {
@@ -78,8 +83,7 @@ public class CreatVideoPageTests
     [Fact]
     public async Task EditedNarration_IsSpokenAgainOnlyAfterItsClipsAreDropped()
     {
-        var tts = new RecordingTts();
-        DependencyService.Register<ITtsService>(tts);
+        var tts = Tts;
         var dataset = new TimeSeriesDataset { Topic = "播报", Unit = "亿" };
         for (int year = 2000; year <= 2001; year++)
             dataset.Frames.Add(new TimeSeriesFrame { Year = year, Items = { new TimeSeriesPoint { Name = "甲", Value = 3 } } });
@@ -102,5 +106,32 @@ public class CreatVideoPageTests
         Assert.Equal(1, await CardVoiceAnnouncer.EnsureCardVoicesAsync(new[] { card }));
         Assert.Equal(new[] { "新文案2000", "新文案2001", "新卡片" }, tts.Spoken.TakeLast(3));
         Assert.All(style.VoiceClips, c => Assert.True(File.Exists(c.Path)));
+    }
+
+    [Fact]
+    public void BarChip_RemovingABar_TakesItsLabelOffTheChart()
+    {
+        CreatVideoKit.Series("bar");
+        var vm = new CreatVideoViewModel();
+        vm.IniLiveCharts();
+        vm.TryRestoreLocalSeriesData();
+        vm.SwitchCharts("bar");
+
+        vm.RemoveData(0); // bars are ordered by value, so index 0 is 丙 (10)
+
+        Assert.Equal(new[] { "甲", "乙" }, Appsetting.SeriesData.Select(p => p.Name));
+        Assert.Equal(new[] { "乙", "甲" }, vm.YAxes[0].Labels!);
+    }
+
+    [Fact]
+    public async Task SeriesSharingTheirFirstTwentyCharacters_EachGetTheirOwnClip()
+    {
+        var dataset = new TimeSeriesDataset { Topic = "播报", Unit = "亿" };
+        string a = new string('甲', 20) + "一", b = new string('甲', 20) + "二";
+        dataset.Frames.Add(new TimeSeriesFrame { Year = 2000, Items = { new TimeSeriesPoint { Name = a, Value = 1 }, new TimeSeriesPoint { Name = b, Value = 2 } } });
+        dataset.GetOrCreateStyle(a).VoiceText = "{name}";
+        dataset.GetOrCreateStyle(b).VoiceText = "{name}";
+
+        Assert.Equal(2, await SeriesVoiceAnnouncer.EnsureClipsAsync(dataset));
     }
 }

@@ -186,4 +186,12 @@ public class DataAgentSourceTests : IClassFixture<WebSourcesFixture>
         Assert.Equal(0, page.StatusCode);
         Assert.Equal(error, page.Error);
     }
+
+    [Fact]
+    public void Parse_IndonesiaTopicIsNotTakenForIndia()
+    {
+        var profile = TopicProfileParser.Parse("印度尼西亚人口");
+
+        Assert.Equal(("印度尼西亚", "global"), (profile.Region, profile.RegionType));
+    }
 }

@@ -34,10 +34,23 @@ public class DataAgentValidationTests
     [InlineData(5.0, "%", "A", 5.9, "%", "A", "双源一致")]
     // Different currencies never agree.
     [InlineData(100, "亿美元", "A", 100, "亿元", "B", "来源冲突")]
+    [InlineData(100, "亿欧元", "A", 100, "亿元", "B", "来源冲突")]
+    // 百万 and 千万 are magnitudes of their own, not 万.
+    [InlineData(100, "百万元", "A", 1, "亿元", "B", "双源一致")]
     public void Validate_ComparesTwoSourcesByTierUnitAndPercentRules(double a, string unitA, string tierA, double b, string unitB, string tierB, string expected)
     {
         var (points, _) = CrossValidationEngine.Validate([Rec(a, unitA, "甲", tierA), Rec(b, unitB, "乙", tierB)], new AgentFetchRequest());
 
         Assert.Equal(expected, Assert.Single(points).Verification);
+    }
+
+    [Fact]
+    public void Validate_AveragesInThePrimaryRecordsUnit()
+    {
+        // 30500 万元 is primary (same tier, larger value); 3 亿元 is 30000 万元.
+        var (points, _) = CrossValidationEngine.Validate([Rec(3, "亿元", "甲", "A"), Rec(30500, "万元", "乙", "A")], new AgentFetchRequest());
+
+        var point = Assert.Single(points);
+        Assert.Equal(("万元", 30250.0), (point.Unit, point.Value));
     }
 }

@@ -144,4 +144,16 @@ public class RenderPreviewTests
             Assert.True(CreatVideoKit.PixelsOf(bmp, colour) > 20, $"{chartType}: {colour} missing");
         if (png != null) File.Delete(png);
     }
+
+    [Fact]
+    public void PieFrame_LabelWiderThanTheChartArea_StillDraws()
+    {
+        using var bmp = new SKBitmap(200, 200);
+        using var canvas = new SKCanvas(bmp);
+        var state = new RaceFrameState { Year = 2020, Bars = [new RaceBar { Name = new string('W', 40), Value = 1, Color = SKColors.Red }] };
+
+        PieFramePainter.Draw(canvas, new SKRect(0, 0, 100, 100), state, new PiePaintStyle(), topN: 5);
+
+        Assert.True(CreatVideoKit.PixelsOf(bmp, SKColors.Red) > 20);
+    }
 }

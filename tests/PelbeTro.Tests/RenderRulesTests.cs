@@ -45,6 +45,11 @@ public class RenderRulesTests
 
         Assert.Equal(10000, race.TotalDurationMs);
         Assert.Equal(8000.0 / 14000 * 1200, race.MsPerYear, 6);
+
+        // Sixty years in 20 s need less than the 400 ms default floor; every year still shows.
+        var many = RaceSchedule.Build(Years(1960, 2019, _ => [("A", 1)]), topN: 10, maxDurationMs: 20000,
+            introEndMs: 1000, tailHoldMs: 1000);
+        Assert.Equal(2019, many.YearAt(19999));
     }
 
     [Fact]
@@ -134,5 +139,15 @@ public class RenderRulesTests
 
         Assert.Equal(1, TimeSeriesGapFiller.CalibrateMagnitudes(dataset));
         Assert.Equal(100, dataset.FrameOf(2002)!.Items[0].Value, 6);
+    }
+
+    [Fact]
+    public void YearLineSchedule_FramesWithoutSeries_GiveEmptyStates()
+    {
+        var line = YearLineSchedule.Build(Years(2000, 2002, _ => []), maxDurationMs: 20000,
+            introEndMs: 1000, tailHoldMs: 1000);
+
+        Assert.True(line.StateAt(500).IsBeforeStart);
+        Assert.Empty(line.StateAt(3000).Series);
     }
 }

@@ -180,4 +180,17 @@ public class StoryRenderTests
             Assert.True(changed > 100, $"{descriptor.Id}: {changed} pixels differ from the bare background");
         }
     }
+
+    [Fact]
+    public void RenderStill_DualColumnsWithAShorterSecondSeries()
+    {
+        var spec = SceneStyleSample.For(SceneStyleCatalog.Get("c-dual"));
+        (spec.Width, spec.Height) = (192, 108);
+        var second = spec.Scenes[0].Series[1].Values;
+        second.RemoveAt(second.Count - 1);
+
+        using var still = new StoryRenderer().RenderStill(spec, 0, 0.8);
+
+        Assert.Equal((192, 108), (still.Width, still.Height));
+    }
 }

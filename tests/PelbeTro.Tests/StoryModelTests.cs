@@ -105,4 +105,21 @@ public class StoryModelTests
         Assert.Equal("原有", Assert.Single(scene.Points).Name);
         Assert.Equal("2020", Assert.Single(scene.Years));
     }
+
+    [Fact]
+    public void Rebalance_StretchesFewScenesToALongFilm()
+    {
+        var spec = new StoryboardSpec { Scenes = Enumerable.Range(0, 12).Select(_ => new StorySceneSpec { Kind = "c-wire" }).ToList() };
+
+        StoryComposer.Rebalance(spec, 300);
+
+        Assert.Equal(300, spec.TotalSeconds, 1);
+    }
+
+    [Fact]
+    public void ParseRequestedCount_ReadsCountsButNotTheArticleOneGe()
+    {
+        Assert.Null(StoryPlanner.ParseRequestedCount("这是一个越来越大的市场"));
+        Assert.Equal(3, StoryPlanner.ParseRequestedCount("三个城市的对比"));
+    }
 }

@@ -54,4 +54,12 @@ public class StudioMembershipTests(StudioServerFixture studio)
         Assert.Equal(0, unpaid.Data!.PayStatus);
         Assert.Equal(1, paid.Data!.PayStatus);
     }
+
+    [Fact]
+    public void Product_DetailArrayWithObjectElements_KeepsItsStrings()
+    {
+        var product = new PelbeTro.Models.MembershipProduct { DetailInfo = "[{\"tip\":\"高清\"},\"无广告\"]" };
+
+        Assert.Equal(new[] { "无广告" }, product.BenefitItems);
+    }
 }

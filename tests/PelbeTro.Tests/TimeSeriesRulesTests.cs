@@ -72,4 +72,15 @@ public class TimeSeriesRulesTests
         Assert.True(TimeSeriesNameGuard.LooksLikeSourceRoster(new[] { "开封市统计局", "中国汽车工业协会" }, null));
         Assert.False(TimeSeriesNameGuard.LooksLikeSourceRoster(new[] { "比亚迪", "中国汽车工业协会" }, null));
     }
+
+    [Fact]
+    public void JsonParser_PlainNumericString_IsNotDividedByTheUnit()
+    {
+        const string json = "{\"years\":[{\"year\":2020,\"items\":[{\"name\":\"甲\",\"value\":\"3.5\"},{\"name\":\"乙\",\"value\":\"35000万\"}]}]}";
+
+        var r = TimeSeriesJsonParser.Parse(json, new[] { 2020 }, "亿元", 5);
+
+        Assert.True(r.Success, r.Error);
+        Assert.Equal(new[] { 3.5, 3.5 }, Assert.Single(r.Frames).Items.Select(i => Math.Round(i.Value, 6)));
+    }
 }
