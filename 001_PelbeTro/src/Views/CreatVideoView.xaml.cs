@@ -47,7 +47,7 @@ namespace PelbeTro.Views
     /// <summary>
     /// 数据视频页：编辑数据 → 选图表 → 左侧实时预览 → 一键生成。
     /// </summary>
-    public partial class CreatVideoView : UserControl, I
+    public partial class CreatVideoView : UserControl, ISwitchablePage
     {
         /// <summary>
         /// The view model is both the DataContext and the object handed to VideoSceneFactory and

@@ -283,9 +283,9 @@ namespace PelbeTro.Views
                 // Appearing hooks run on every navigation, cached or not; the view is checked
                 // first, then its DataContext, and only one of them is called. An exception is
                 // reported after ContentHost already shows the view.
-                if (view is I appearing)
+                if (view is ISwitchablePage appearing)
                     appearing.OnPageAppearing();
-                else if (view.DataContext is I vmAppearing)
+                else if (view.DataContext is ISwitchablePage vmAppearing)
                     vmAppearing.OnPageAppearing();
             }
             catch (Exception ex)
