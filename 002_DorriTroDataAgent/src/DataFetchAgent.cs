@@ -101,7 +101,7 @@ public sealed class DataFetchAgent
                 var response = await agent.RunAsync(prompt, cancellationToken: ct).ConfigureAwait(false);
                 var text = response?.Text ?? string.Empty;
                 if (!string.IsNullOrWhiteSpace(text))
-                    _progress?.Invoke("取数 Agent：" + Trim(text, 240));
+                    _progress?.Invoke("取数 Agent：" + Truncate(text, 240));
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -362,6 +362,6 @@ public sealed class DataFetchAgent
     /// Used to shorten the agent's reply for progress output: a 300-character reply becomes its
     /// first 240 characters plus an ellipsis, and null or empty text becomes empty.
     /// </summary>
-    private static string Trim(string text, int max)
+    private static string Truncate(string text, int max)
         => string.IsNullOrEmpty(text) ? string.Empty : text.Length <= max ? text : text[..max] + "…";
 }

@@ -102,7 +102,7 @@ public sealed class PromptToolChatClient : IChatClient
                 // is never blank.
                 var schema = tool.JsonSchema.ValueKind == JsonValueKind.Undefined ? "{}" : tool.JsonSchema.GetRawText();
                 sb.Append("- ").Append(tool.Name).Append("：").AppendLine(tool.Description ?? string.Empty);
-                sb.Append("  参数 Schema：").AppendLine(Trim(schema, 1800));
+                sb.Append("  参数 Schema：").AppendLine(Truncate(schema, 1800));
             }
             sb.AppendLine();
         }
@@ -115,7 +115,7 @@ public sealed class PromptToolChatClient : IChatClient
             var text = FormatMessage(message);
             if (string.IsNullOrWhiteSpace(text)) continue;
             sb.Append('[').Append(RoleName(message.Role)).Append("] ");
-            sb.AppendLine(Trim(text, 2200));
+            sb.AppendLine(Truncate(text, 2200));
         }
 
         sb.AppendLine();
@@ -158,7 +158,7 @@ public sealed class PromptToolChatClient : IChatClient
                     var name = _callNames.TryGetValue(result.CallId ?? string.Empty, out var known) ? known : "工具";
                     // Tool output is cut to 4500 chars here, but the whole message is cut again to
                     // 2200 when it is added to the prompt, so the smaller cap wins.
-                    sb.Append("[工具结果 ").Append(name).Append("] ").AppendLine(Trim(FormatResult(result.Result), 4500));
+                    sb.Append("[工具结果 ").Append(name).Append("] ").AppendLine(Truncate(FormatResult(result.Result), 4500));
                     break;
                 case DataContent data:
                     sb.Append("[数据内容] ").AppendLine(data.MediaType ?? "unknown");
@@ -338,10 +338,10 @@ public sealed class PromptToolChatClient : IChatClient
         return text.Substring(start, end - start + 1);
     }
 
-    private static string Trim(string text, int max)
+    private static string Truncate(string text, int max)
     {
         if (string.IsNullOrEmpty(text)) return string.Empty;
-        // A cut string is max characters plus one ellipsis, so Trim(text, 2200) can return 2201
+        // A cut string is max characters plus one ellipsis, so Truncate(text, 2200) can return 2201
         // characters.
         return text.Length <= max ? text : text.Substring(0, max) + "…";
     }

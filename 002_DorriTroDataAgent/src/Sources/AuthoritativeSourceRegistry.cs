@@ -169,8 +169,8 @@ public static class AuthoritativeSourceRegistry
             foreach (var s in All.Where(s => s.Id is "nbs" or "nbs_yearbook" or "nbs_press" or "cei" or "eps")) add(s);
 
             // 按行业追加领域部委 + 省统计局
-            if (!string.IsNullOrWhiteSpace(profile.Industry) && IndustryAuthorities.TryGetValue(profile.Industry, out var mins))
-                foreach (var name in mins) { var m = All.FirstOrDefault(s => s.Name.Contains(name, StringComparison.Ordinal) || name.Contains(s.Name, StringComparison.Ordinal)); if (m is not null) add(m); }
+            if (!string.IsNullOrWhiteSpace(profile.Industry) && IndustryAuthorities.TryGetValue(profile.Industry, out var authorityNames))
+                foreach (var name in authorityNames) { var m = All.FirstOrDefault(s => s.Name.Contains(name, StringComparison.Ordinal) || name.Contains(s.Name, StringComparison.Ordinal)); if (m is not null) add(m); }
             // Only province or city profiles whose Province is a key of ProvinceStatsUrls get a
             // synthesized entry. Its Id is "province_" plus the province name, and no Id in All
             // starts that way, so it cannot collide. For a city profile, Province must already

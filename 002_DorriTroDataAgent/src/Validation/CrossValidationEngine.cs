@@ -280,8 +280,8 @@ public static class CrossValidationEngine
             return diff < 1e-9;
 
         var relative = diff / denom;
-        var aAuthoritative = TierScore(a.Tier) >= 3 && TierScore(b.Tier) >= 3;
-        return relative <= (aAuthoritative ? 0.05 : 0.10);
+        var bothAuthoritative = TierScore(a.Tier) >= 3 && TierScore(b.Tier) >= 3;
+        return relative <= (bothAuthoritative ? 0.05 : 0.10);
     }
 
     /// <summary>

@@ -322,7 +322,7 @@ namespace PelbeTro.Views.Dialogs
                 Background = (Brush)Application.Current.Resources["BrushPanel"],
             };
             var inner = new StackPanel { Margin = new Thickness(16) };
-            var grid = new WrapPanel();
+            var swatchPanel = new WrapPanel();
             foreach (var hex in SeriesColorMap.Palette)
             {
                 var sw = new Button
@@ -346,9 +346,9 @@ namespace PelbeTro.Views.Dialogs
                     CreatVideoView.NotifyCreationChanged();
                     win.Close();
                 };
-                grid.Children.Add(sw);
+                swatchPanel.Children.Add(sw);
             }
-            inner.Children.Add(grid);
+            inner.Children.Add(swatchPanel);
             var cancel = new Button
             {
                 Content = "取消",
