@@ -182,7 +182,7 @@ public sealed class DataFetchAgent
         {
             try
             {
-                var em = await HttpSourceFetchers.FetchEastMoneyAsync(request.Roster.Count > 0 ? request.Roster : [],
+                var em = await HttpSourceFetchers.FetchEastMoneyAsync(request.Roster,
                     request.StartYear, request.EndYear, ct).ConfigureAwait(false);
                 var added = context.AddRecords(em, "东方财富证券历史行情", "https://www.eastmoney.com/");
                 context.Attempts.Add(new AgentSourceAttempt

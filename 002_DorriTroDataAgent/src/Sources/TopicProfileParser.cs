@@ -156,7 +156,7 @@ public static class TopicProfileParser
                 {
                     // Any topic that matched no city, province, global word or listed country ends
                     // here as the national profile.
-                    profile.Region = ChinaWords.Any(w => text.Contains(w, StringComparison.Ordinal)) ? "全国" : "全国";
+                    profile.Region = "全国";
                     profile.RegionType = "national";
                 }
             }
@@ -387,10 +387,9 @@ public static class TopicProfileParser
         // 按常见分隔符切，保留长度合理的片段
         foreach (var part in text.Split(new[] { ' ', '，', ',', '、', '；', ';', '：', ':', '/', '|', '（', '）', '(', ')' }, StringSplitOptions.RemoveEmptyEntries))
         {
-            var p = part.Length;
             // Fragments face a tighter limit of 2–20 characters before passing through add's own
             // checks.
-            if (p is >= 2 and <= 20)
+            if (part.Length is >= 2 and <= 20)
             {
                 add(part);
             }
