@@ -224,7 +224,7 @@ public class Appsetting
 	{
 		if (yearCount <= 0)
 		{
-			return 31;
+			return NormalVideoDurationSeconds;
 		}
 		// With defaults, 10 years without intro: 10×4800 + 2500 = 50500 ms, rounded up to 51 s;
 		// with intro add 3500 for 54 s; 1 year gives 8 s, raised to 10; 40 years give 195 s,
@@ -238,7 +238,7 @@ public class Appsetting
 	{
 		if (yearCount <= 0)
 		{
-			return 31;
+			return NormalVideoDurationSeconds;
 		}
 		// Counts the steps between years, with at least one, so 1 and 2 years both give 4200 +
 		// 2500 = 6700 ms, 7 s, raised to 10; 11 years give 10×4200 + 2500 = 44500 ms, 45 s.

@@ -118,7 +118,7 @@ namespace PelbeTro.Views
             _vm.MusicService = new MusicService();
             // PieSeries and the empty chart must exist before the restore and the chip switches.
             _vm.IniLiveCharts();
-            // d458：AI 已导入的本地数据
+            // AI 已导入的本地数据
             _vm.TryRestoreLocalSeriesData();
             // 数据被清空时（例如成功抓到 AI 真数据），从持久化恢复图表类型选择
             WeakReferenceMessenger.Default.Register<CreatVideoView, string, string>(
@@ -1155,7 +1155,7 @@ namespace PelbeTro.Views
                         if (cropH < 0.2f) cropH = 0.3f;
                         cropY = (float)(_recordedTitleCenterYRatio - (cropH / 2.0));
                         if (cropY < 0f) cropY = 0f;
-                        if (cropY + cropH > 1f) cropY = (float)(1f - cropH);
+                        if (cropY + cropH > 1f) cropY = 1f - cropH;
                     }
                     catch { /* ignored */ }
 

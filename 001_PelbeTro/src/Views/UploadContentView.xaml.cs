@@ -103,8 +103,7 @@ public partial class UploadContentView : UserControl, IRefreshablePage
         if (string.IsNullOrEmpty(_coverPath) || !File.Exists(_coverPath)) { Ui.Error("提示", "请选择封面图片"); return; }
         if (string.IsNullOrWhiteSpace(TitleBox.Text)) { Ui.Error("提示", "请填写标题"); return; }
         if (string.IsNullOrWhiteSpace(SourceBox.Text)) { Ui.Error("提示", "请填写数据来源"); return; }
-        var selItem = ClassifyBox.SelectedItem;
-        var classify = selItem as ClassifyModel;
+        var classify = ClassifyBox.SelectedItem as ClassifyModel;
         // SelectedItem is null when the categories failed to load, so this also catches that case.
         if (classify == null) { Ui.Error("提示", "请选择发布分区"); return; }
 

@@ -1,13 +1,6 @@
 /*
- * Lists five dialog kinds; the WPF types are imported under Wpf-prefixed aliases so they cannot
- * clash with same-named types.
+ * Lists five dialog kinds.
  */
-using PelbeTro.Core;
-using WpfApplicationWindow = System.Windows.Application;
-using WpfColor = System.Windows.Media.Color;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace PelbeTro.Views.Dialogs;
 

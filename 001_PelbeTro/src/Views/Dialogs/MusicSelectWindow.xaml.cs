@@ -89,9 +89,8 @@ public partial class MusicSelectWindow : Window
             if (_all.Count == 0)
                 SubtitleText.Text = "曲库还没有音乐，请先在后台「背景音乐库」上传";
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             await LoadBuiltinAsync();
         }
     }

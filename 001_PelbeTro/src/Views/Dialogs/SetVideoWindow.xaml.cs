@@ -157,7 +157,7 @@ namespace PelbeTro.Views.Dialogs
                 ClassifyStatus.MouseLeftButtonDown -= new MouseButtonEventHandler(ClassifyStatus_Retry);
                 ClassifyStatus.MouseLeftButtonDown += new MouseButtonEventHandler(ClassifyStatus_Retry);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 ClassifyStatus.Text = "分区加载失败，点此重试";
                 ClassifyStatus.Cursor = Cursors.Hand;
