@@ -184,8 +184,8 @@ public static class AgentJobState
             // 2) 由 ApplyToPreferences 写的口径
             foreach (var k in PerVideoPreferenceKeys) Preferences.Remove(k);
             // 3) 视频级参数（时长/码率）+ 音频时长归零 —— UI「视频参数」由此恢复默认
-            Appsetting.VideoDurationSeconds = 31;       // 31 秒
-            Appsetting.VideoBitRate = 20000000;         // 20 Mbps
+            Appsetting.VideoDurationSeconds = Appsetting.NormalVideoDurationSeconds;
+            Appsetting.VideoBitRate = Appsetting.NormalVideoBitRate;
             // The audio duration is reset to zero until a new audio track sets it.
             Appsetting.VideoAudioDurationMs = 0;
         }

@@ -11,7 +11,7 @@ public enum AgentStepState
     Running,
     /// <summary>成功完成（产物已落盘）。</summary>
     Done,
-    /// <summary>执行失败，<see cref="AgentStepStatus.Note"/> 应包含回退动作。</summary>
+    /// <summary>执行失败，<see cref="AgentStep.Detail"/> 应包含回退动作。</summary>
     Failed,
     /// <summary>可选步骤被跳过（例如前端传了 <c>skipVoice</c>）。</summary>
     Skipped,

@@ -110,7 +110,7 @@ namespace PelbeTro.Core.Agent
               .Append("「饼图/占比/比例/构成」→ year_pie/pie；")
               .Append("「条形图/柱状图」→ race（跨年）或 bar（单年）；")
               .Append("「跳动/竞赛」→ race；「卡片」→ card。\n");
-            sb.Append("1. 用户没说年份时，取 ").Append(currentYear - 5).Append(" 到 ").Append(currentYear).Append("。\n");
+            sb.Append("1. 用户没说年份时，取 ").Append(currentYear - DefaultYearSpan).Append(" 到 ").Append(currentYear).Append("。\n");
             sb.Append("2. 没有明确图型时，出现「排名/榜单/排行/对比/第一」且跨多个年份 → race。\n");
             sb.Append("3. 没有明确图型时，出现「占比/比例/构成」→ year_pie（跨年）或 pie（单年）。\n");
             sb.Append("4. 没有明确图型时，出现「趋势/走势/变化/增长」→ year_line（跨年）或 line（单年）。\n");

@@ -85,7 +85,7 @@ public sealed class ColumnSceneBody
         public Grid(SceneRenderContext ctx, int count)
         {
             var b = ctx.Bounds;
-            Left = b.Width * 0.09f; Right = b.Width * 0.91f;
+            Left = b.Width * SceneBodyShared.PlotLeft; Right = b.Width * SceneBodyShared.PlotRight;
             // Math.Max keeps a zero count from dividing by zero; the slot then spans the whole
             // plot width.
             Slot = (Right - Left) / Math.Max(1, count);
@@ -711,7 +711,7 @@ public sealed class ColumnSceneBody
         double total = SceneBodyShared.Sum(pts);
         // This style does not use Grid: it takes the same 9% to 91% span but draws one strip
         // instead of columns.
-        float left = b.Width * 0.09f, right = b.Width * 0.91f, span = right - left;
+        float left = b.Width * SceneBodyShared.PlotLeft, right = b.Width * SceneBodyShared.PlotRight, span = right - left;
         // The strip's top edge is at 40% of the height (MaxBar) and it is 14% of the height tall.
         float baseY = b.Height * MaxBar, stripH = b.Height * 0.14f;
         using var label = new SKFont(ctx.Assets.CjkTypeface, b.Height * 0.0215f) { Embolden = true };
@@ -849,7 +849,6 @@ public sealed class ColumnSceneBody
         // is positive it becomes 1.
         var maxV = ss.Max(z => z.Values.Count > 0 ? z.Values.Max() : 0); if (maxV <= 0) maxV = 1;
         using var label = new SKFont(ctx.Assets.CjkTypeface, b.Height * 0.0205f);
-        using var value = new SKFont(ctx.Assets.DisplayTypeface, b.Height * 0.024f) { Embolden = true };
         using var pTx = new SKPaint { IsAntialias = true };
         SceneInk.Line(ctx.Canvas, new SKPoint(grid.Left, grid.BaseY), new SKPoint(grid.Right, grid.BaseY), s.Ink, 1.4f, 150);
         // The bar width is 30% of the slot but no more than 3.6% of the height, so few categories

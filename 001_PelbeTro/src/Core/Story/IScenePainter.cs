@@ -3,7 +3,7 @@ using SkiaSharp;
 namespace PelbeTro.Core.Story;
 
 /// <summary>
-/// 场景画师接口；每种 <c>scene_kind</c> 一个实例，由 <see cref="ScenePainterRegistry"/> 统一调度。
+/// 场景画师接口；每种 <c>scene_kind</c> 一个实例，由 <see cref="StoryRenderer"/> 统一调度。
 /// 画师实现要求：
 /// 1. 无状态（或只读静态字段），同输入两次调用的画面应像素级一致；
 /// 2. 所有几何尺寸由 <see cref="SceneRenderContext.Scale"/> 派生，保证 720p/上架都清晰；

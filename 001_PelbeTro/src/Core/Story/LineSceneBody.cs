@@ -924,7 +924,6 @@ public sealed class LineSceneBody
         float cellH = Math.Min(b.Height * 0.20f, (b.Height * 0.46f - gapY * (rows - 1)) / Math.Max(1, rows));
         using var yearFont = new SKFont(ctx.Assets.CjkTypeface, b.Height * 0.019f) { Embolden = true };
 
-        using var valueBig = new SKFont(ctx.Assets.DisplayTypeface, b.Height * 0.045f) { Embolden = true };
         using var deltaFont = new SKFont(ctx.Assets.DisplayTypeface, b.Height * 0.018f);
         using var paint = new SKPaint { IsAntialias = true };
         for (int i = 0; i < data.Count; i++)

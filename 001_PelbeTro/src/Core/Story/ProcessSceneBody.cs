@@ -11,7 +11,7 @@ using SkiaSharp;
 namespace PelbeTro.Core.Story;
 
 /// <summary>
-/// P5 流程型场景主体：横向/竖向流程、甘特、里程碑轴、环形循环、分支树、地铁线路、
+/// 流程型场景主体：横向/竖向流程、甘特、里程碑轴、环形循环、分支树、地铁线路、
 /// 攀高、拱桥、阶梯卡片、扫描雷达、丝线。
 /// </summary>
 public sealed class ProcessSceneBody

@@ -15,7 +15,7 @@ namespace PelbeTro.Core.Story;
 
 /// <summary>
 /// 排名类场景正文。这是"书本感"的灵魂：领奖台、计分板、阶梯、塔楼、卡片、公转、
-/// 表格、打字机、词云、勋章、进度条、列表。每种手法都按 <see cref="LocalT"/>
+/// 表格、打字机、词云、勋章、进度条、列表。每种手法都按 <see cref="SceneRenderContext.LocalT"/>
 /// 做入场动画，让数据"长出来"而不是印上去——呈现方式由场景声明（bodyVariant），
 /// 而不是模板替它做决定。
 /// </summary>

@@ -769,12 +769,10 @@ public static class SceneInk
     public static void IsoWireBox(SKCanvas canvas, float cx, float baseY, float halfSize, float height,
         SKColor color, float stroke = 1.5f, byte alpha = 215, byte fillAlpha = 0)
     {
-        // 0.8660254 is √3/2, the standard isometric horizontal factor.
-        const float c60 = 0.8660254f;
         // P maps box coordinates (x and y in −1..1, z in pixels of height) to the screen. Corner
         // (1,1,0) lands at (cx, baseY+halfSize), the nearest bottom corner, and (−1,−1,0) at (cx,
         // baseY−halfSize). With halfSize 20, (1,−1,0) lands at (cx+34.64, baseY).
-        SKPoint P(float x, float y, float z) => new(cx + (x - y) * c60 * halfSize, baseY + (x + y) * 0.5f * halfSize - z);
+        SKPoint P(float x, float y, float z) => new(cx + (x - y) * StoryCanvas.IsoCos * halfSize, baseY + (x + y) * 0.5f * halfSize - z);
         // Boxes with height or halfSize of 0.6 px or less draw nothing.
         if (height <= 0.6f || halfSize <= 0.6f)
         {

@@ -17,9 +17,6 @@ public static class SceneMotifs
     {
         // None returns before any paint or shader is created, so nothing is drawn.
         if (motif == SceneMotif.None) return;
-        var b = ctx.Bounds;
-        var ink = ctx.Style.Ink;
-        var accent = ctx.Style.Accent;
         // Clamping to 0.15–1.6 keeps the layer faint but present: 0 becomes 0.15 and 3 becomes
         // 1.6. The largest base alpha used below is 150 (the horizon line), and 150 × 1.6 = 240
         // still fits in a byte.
@@ -266,15 +263,15 @@ public static class SceneMotifs
         var b = ctx.Bounds;
         // The strip starts 2% of the width left of the canvas edge, so it looks as though it runs
         // off-page, and ends at 20% of the width.
-        var berry = new SKRect(-b.Width * 0.02f, b.Height * 0.02f, b.Width * 0.20f, b.Height * 0.09f);
+        var tapeStrip = new SKRect(-b.Width * 0.02f, b.Height * 0.02f, b.Width * 0.20f, b.Height * 0.09f);
         using var fill = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Fill, Color = StoryStyle.Alpha(ctx.Style.Accent, (byte)(34f * s)) };
-        ctx.Canvas.DrawRect(berry, fill);
+        ctx.Canvas.DrawRect(tapeStrip, fill);
         using var stripe = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 3f, Color = StoryStyle.Alpha(ctx.Style.Accent3, (byte)(46f * s)) };
         // Each stripe rises from the strip's bottom to its top, shifted right by the strip height,
         // so it slants at 45°. Stripes are spaced 12 px apart.
         ctx.Canvas.Save();
-        ctx.Canvas.ClipRect(berry);
-        for (float x = -berry.Width; x < berry.Width * 2; x += 12f) ctx.Canvas.DrawLine(x, berry.Bottom, x + berry.Height, berry.Top, stripe);
+        ctx.Canvas.ClipRect(tapeStrip);
+        for (float x = -tapeStrip.Width; x < tapeStrip.Width * 2; x += 12f) ctx.Canvas.DrawLine(x, tapeStrip.Bottom, x + tapeStrip.Height, tapeStrip.Top, stripe);
         ctx.Canvas.Restore();
     }
 

@@ -10,7 +10,7 @@ using SkiaSharp;
 namespace PelbeTro.Core.Story;
 
 /// <summary>
-/// Data-panel visual pass, part 1: the texture layer.
+/// The texture layer.
 ///
 /// Everything here is computed once, sized to the story canvas, and shared
 /// by reference: the star field, the paper-grain shader and the typefaces.
@@ -165,11 +165,11 @@ public sealed class StoryAssets : IDisposable
                         // About 18% of pixels pass the 0.82 test and get an alpha of 30 to 120;
                         // the rest stay fully transparent. Neutral pixels skip the Range call, so
                         // the sequence advances by one or two values per pixel.
-                        var delta = (byte)(darkened ? rng.Range(30, 120) : 0);
+                        var alpha = (byte)(darkened ? rng.Range(30, 120) : 0);
                         pixels[offset + 0] = 0;
                         pixels[offset + 1] = 0;
                         pixels[offset + 2] = 0;
-                        pixels[offset + 3] = delta;
+                        pixels[offset + 3] = alpha;
                     }
                 }
             }

@@ -152,8 +152,7 @@ public static class StoryCanvas
         {
             // Each star is tinted with the style's ink color at the star's own alpha, so the stars
             // follow the palette while the asset list holds no colors.
-            var alpha = (byte)Math.Clamp((int)star.Alpha, 0, 255);
-            paint.Color = new SKColor(style.Ink.Red, style.Ink.Green, style.Ink.Blue, alpha);
+            paint.Color = new SKColor(style.Ink.Red, style.Ink.Green, style.Ink.Blue, star.Alpha);
             canvas.DrawCircle(star.X, star.Y, star.Radius, paint);
         }
     }

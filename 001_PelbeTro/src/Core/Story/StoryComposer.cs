@@ -267,7 +267,7 @@ namespace PelbeTro.Core.Story
                 // it, gets SafeDataStyles[3], which is c-dots.
                 if (!SceneStyleCatalog.TryGet(scene.Kind, out _) || string.IsNullOrWhiteSpace(scene.Kind))
                 {
-                    scene.Kind = SafeDataStyles[Math.Abs(spec.Scenes.Count) % SafeDataStyles.Length];
+                    scene.Kind = SafeDataStyles[spec.Scenes.Count % SafeDataStyles.Length];
                 }
 
                 spec.Scenes.Add(scene);
@@ -500,8 +500,8 @@ namespace PelbeTro.Core.Story
                 // HasUsableData. A failing page takes TextStyles[i % 5], so scene 7 becomes
                 // t-chapter. Its chart data is cleared, while Unit is left as it was.
                 StorySceneSpec scene = spec.Scenes[i];
-                SceneStyleDescriptor need = SceneStyleCatalog.Get(scene.Kind);
-                if (!HasUsableData(scene, need))
+                SceneStyleDescriptor descriptor = SceneStyleCatalog.Get(scene.Kind);
+                if (!HasUsableData(scene, descriptor))
                 {
                     scene.Kind = TextStyles[i % TextStyles.Length];
                     scene.Points.Clear();
@@ -1278,7 +1278,7 @@ namespace PelbeTro.Core.Story
                 // the same rule as in the outline parser.
                 if (!SceneStyleCatalog.TryGet(scene.Kind, out _) || string.IsNullOrWhiteSpace(scene.Kind))
                 {
-                    scene.Kind = SafeDataStyles[Math.Abs(spec.Scenes.Count) % SafeDataStyles.Length];
+                    scene.Kind = SafeDataStyles[spec.Scenes.Count % SafeDataStyles.Length];
                 }
 
                 JArray points = item["points"] as JArray;

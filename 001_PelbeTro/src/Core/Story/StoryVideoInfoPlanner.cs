@@ -268,7 +268,7 @@ namespace PelbeTro.Core.Story
             if (classifies.Count > 0)
             {
                 foreach (var c in classifies)
-                    sb.AppendLine($"{FormatClassify(c)}");
+                    sb.AppendLine(FormatClassify(c));
             }
             else
             {
