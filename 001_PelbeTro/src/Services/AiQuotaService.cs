@@ -141,13 +141,13 @@ namespace PelbeTro.Services
         {
             try
             {
-                var uljson = Preferences.Get("UserLoginInfo", null);
-                if (string.IsNullOrWhiteSpace(uljson))
+                var loginJson = Preferences.Get("UserLoginInfo", null);
+                if (string.IsNullOrWhiteSpace(loginJson))
                 {
                     return null;
                 }
 
-                var loginInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<UserLoginInfo>(uljson);
+                var loginInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<UserLoginInfo>(loginJson);
                 return loginInfo?.AccessToken;
             }
             catch

@@ -47,11 +47,11 @@ namespace PelbeTro.Services
             {
                 try
                 {
-                    var uljson = Preferences.Get("UserLoginInfo", null);
-                    if (string.IsNullOrWhiteSpace(uljson))
+                    var loginJson = Preferences.Get("UserLoginInfo", null);
+                    if (string.IsNullOrWhiteSpace(loginJson))
                         return false;
 
-                    var json = Newtonsoft.Json.Linq.JObject.Parse(uljson);
+                    var json = Newtonsoft.Json.Linq.JObject.Parse(loginJson);
                     var uid = json.SelectToken("userId")?.ToString()
                         ?? json.SelectToken("UserId")?.ToString()
                         ?? json.SelectToken("id")?.ToString()

@@ -184,7 +184,7 @@ public static class LocalFileParser
             if (entry is null) return indexes;
             var doc = XElement.Load(ReadEntry(entry));
             var ns = doc.Name.Namespace;
-            var builtInDateFormats = new HashSet<int> { 14, 15, 16, 17, 18, 19, 20, 21, 22, 45, 46, 47 };
+            var dateNumFmtIds = new HashSet<int> { 14, 15, 16, 17, 18, 19, 20, 21, 22, 45, 46, 47 };
             var numFmts = doc.Element(ns + "numFmts");
             if (numFmts is not null)
             {
@@ -194,7 +194,7 @@ public static class LocalFileParser
                     var code = (string?)nf.Attribute("formatCode") ?? string.Empty;
                     var bare = Regex.Replace(code, @"\[[^\]]*\]", string.Empty);
                     if (id is not null && Regex.IsMatch(bare, "[yY]{2,}|[mM]{1,2}[/月]|d{1,2}[日]?|[hH]{1,2}:"))
-                        builtInDateFormats.Add(id.Value);
+                        dateNumFmtIds.Add(id.Value);
                 }
             }
             var cellXfs = doc.Element(ns + "cellXfs");
@@ -203,7 +203,7 @@ public static class LocalFileParser
             foreach (var xf in cellXfs.Elements(ns + "xf"))
             {
                 var numFmtId = (int?)xf.Attribute("numFmtId");
-                if (numFmtId is not null && builtInDateFormats.Contains(numFmtId.Value)) indexes.Add(i);
+                if (numFmtId is not null && dateNumFmtIds.Contains(numFmtId.Value)) indexes.Add(i);
                 i++;
             }
         }

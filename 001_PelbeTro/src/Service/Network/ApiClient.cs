@@ -113,9 +113,9 @@ public static class ApiClient
 			using var req = CreateRequest(HttpMethod.Get, pathOrUrl, token);
 			// Status codes are not checked. Any body, including one from an error response, is
 			// deserialized as T, and an empty or whitespace body returns default.
-			using var http = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
+			using var response = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
 				.ConfigureAwait(false);
-			var json = await http.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+			var json = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 
 			if (string.IsNullOrWhiteSpace(json))
 				return default;
@@ -137,9 +137,9 @@ public static class ApiClient
 				req.Content = new StringContent(json, Encoding.UTF8, "application/json");
 			}
 
-			using var http = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
+			using var response = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
 				.ConfigureAwait(false);
-			var raw = await http.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+			var raw = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 
 			if (string.IsNullOrWhiteSpace(raw))
 				return default;
@@ -162,9 +162,9 @@ public static class ApiClient
 				req.Content = new StringContent(json, Encoding.UTF8, "application/json");
 			}
 
-			using var http = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
+			using var response = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
 				.ConfigureAwait(false);
-			var raw = await http.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+			var raw = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 
 			if (string.IsNullOrWhiteSpace(raw))
 				return default;
@@ -182,9 +182,9 @@ public static class ApiClient
 		{
 			using var req = CreateRequest(HttpMethod.Delete, pathOrUrl, token);
 
-			using var http = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
+			using var response = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
 				.ConfigureAwait(false);
-			var raw = await http.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+			var raw = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 
 			if (string.IsNullOrWhiteSpace(raw))
 				return default;
@@ -204,8 +204,8 @@ public static class ApiClient
 		if (content != null)
 			req.Content = content;
 
-		using var http = await Shared.SendAsync(req, cancellationToken).ConfigureAwait(false);
-		return await http.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+		using var response = await Shared.SendAsync(req, cancellationToken).ConfigureAwait(false);
+		return await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
 	}
 
 	private static async Task<T?> ExecuteWithRetryAsync<T>(Func<CancellationToken, Task<T?>> action, int maxRetries, CancellationToken cancellationToken)

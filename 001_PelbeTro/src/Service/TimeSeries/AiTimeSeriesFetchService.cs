@@ -921,15 +921,15 @@ public sealed class AiTimeSeriesFetchService
         else
         {
             // 名册不可用 → 逐年排行抓取
-            var yearsHist = task.NextYear > task.EndYear
+            var yearsToFetch = task.NextYear > task.EndYear
                 ? new List<int>()
                 : TimeSeriesPrompt.ExpandYears(task.NextYear, task.EndYear);
             // Year batches of task.BatchYears each, run one after another with a 200 ms pause
             // after each successful batch.
-            var batchesHist = TimeSeriesPrompt.Chunk(yearsHist, task.BatchYears);
-            var anyBatchSucceededHist = false;
-            var lastBatchErrorHist = string.Empty;
-            foreach (var batch in batchesHist)
+            var batches = TimeSeriesPrompt.Chunk(yearsToFetch, task.BatchYears);
+            var anyBatchSucceeded = false;
+            var lastBatchError = string.Empty;
+            foreach (var batch in batches)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -949,13 +949,13 @@ public sealed class AiTimeSeriesFetchService
                     // those years stay listed in SkippedYears.
                     task.NextYear = batch.Last() + 1;
                     task.CurrentYearAttempts = 0;
-                    lastBatchErrorHist = string.IsNullOrWhiteSpace(batchError) ? "检索失败" : batchError;
+                    lastBatchError = string.IsNullOrWhiteSpace(batchError) ? "检索失败" : batchError;
                     TimeSeriesStore.SaveTask(task);
                     Report(progress, task, batch, "检索失败，已跳过 " + DescribeBatch(batch) + "，继续抓后面的年份");
                     continue;
                 }
 
-                anyBatchSucceededHist = true;
+                anyBatchSucceeded = true;
                 // MergeFrames replaces each returned year's frame as a whole, dropping any items
                 // stored for that year before.
                 MergeFrames(dataset, frames);
@@ -975,10 +975,10 @@ public sealed class AiTimeSeriesFetchService
 
             // Fails when no year holds data, or when there were batches and none succeeded, even
             // if years remain from an earlier run; the last batch error becomes the message.
-            if (dataset.YearCount == 0 || (batchesHist.Count > 0 && !anyBatchSucceededHist))
+            if (dataset.YearCount == 0 || (batches.Count > 0 && !anyBatchSucceeded))
             {
                 task.Status = AiFetchTaskStatus.Failed;
-                task.LastError = string.IsNullOrWhiteSpace(lastBatchErrorHist) ? "所有年份都检索失败" : lastBatchErrorHist;
+                task.LastError = string.IsNullOrWhiteSpace(lastBatchError) ? "所有年份都检索失败" : lastBatchError;
                 TimeSeriesStore.SaveTask(task);
                 return new AiFetchOutcome { Task = task, Dataset = dataset, Completed = false, Error = task.LastError };
             }
@@ -1021,7 +1021,7 @@ public sealed class AiTimeSeriesFetchService
 
         // Interpolation fills what remains; the check below then counts years that contain at
         // least one non-estimated item.
-        var fixedCount = TimeSeriesGapFiller.InterpolateRemaining(dataset);
+        var interpolatedCount = TimeSeriesGapFiller.InterpolateRemaining(dataset);
         var realCount = dataset.Frames.Count(f => f.Items.Any(i => !i.Estimated));
         // Ten years of which only two contain any non-estimated item fail the task, with the
         // interpolated values still saved.
@@ -1040,7 +1040,7 @@ public sealed class AiTimeSeriesFetchService
         var extended = TimeSeriesGapFiller.ExtendFutureYears(dataset, task.EndYear);
         var extendedLeading = TimeSeriesGapFiller.ExtendLeadingYears(dataset, task.StartYear);
         // Saves and reports only when at least one repair or fill step changed something.
-        if (calibrated > 0 || yearScaleFixed > 0 || outlierFixed > 0 || reviewRepairs > 0 || fixedCount > 0 || extended > 0 || extendedLeading > 0)
+        if (calibrated > 0 || yearScaleFixed > 0 || outlierFixed > 0 || reviewRepairs > 0 || interpolatedCount > 0 || extended > 0 || extendedLeading > 0)
         {
             TimeSeriesStore.SaveDataset(dataset);
             var repairParts = new List<string>();
@@ -1048,7 +1048,7 @@ public sealed class AiTimeSeriesFetchService
             if (yearScaleFixed > 0) repairParts.Add($"整年单位修正 {yearScaleFixed} 年");
             if (outlierFixed > 0) repairParts.Add($"孤立异常修正 {outlierFixed} 处");
             if (reviewRepairs > 0) repairParts.Add($"逻辑审查修正 {reviewRepairs} 处");
-            if (fixedCount > 0) repairParts.Add($"插值补齐 {fixedCount} 条");
+            if (interpolatedCount > 0) repairParts.Add($"插值补齐 {interpolatedCount} 条");
             if (extended > 0) repairParts.Add($"尾年预测补全 {extended} 年");
             if (extendedLeading > 0) repairParts.Add($"首年预测补全 {extendedLeading} 年");
             Report(progress, task, new List<int> { dataset.StartYear }, $"收尾完成（{string.Join("，", repairParts)}）");

@@ -36,10 +36,10 @@ public static class TimeSeriesCategoryService
     {
         try
         {
-            var get = DependencyService.Get<IGetClassify>(DependencyFetchTarget.GlobalInstance);
-            if (get != null)
+            var classifyService = DependencyService.Get<IGetClassify>(DependencyFetchTarget.GlobalInstance);
+            if (classifyService != null)
             {
-                var result = await get.ClassifyFromWeb().ConfigureAwait(false);
+                var result = await classifyService.ClassifyFromWeb().ConfigureAwait(false);
                 // Only a 200 code with a non-empty list counts as success; anything else,
                 // including an empty list, goes on to the cache instead of replacing it with
                 // nothing.

@@ -249,15 +249,15 @@ public sealed class YearLineSchedule
 		var windowStart = Math.Clamp(progress - windowSpan, 0, maxWindowStart);
 
 		// Y 轴上限在年 N 段内（进度 0→1）从本年最大值线性走到下一年最大值，再留出顶部余量。
-		var curMax = (int)Math.Floor(progress);
+		var yearIndex = (int)Math.Floor(progress);
 		// Example: progress 2.4 with a year maximum of 80 at index 2 and 100 at index 3 gives 88,
 		// and the 1.15 headroom makes YMax 101.2. At the last year there is no next maximum, so
 		// the top stops moving.
-		if (curMax > _years.Count - 1)
-			curMax = _years.Count - 1;
-		var t = progress - curMax;
-		var prevMax = _maxAtYear[curMax];
-		var nextMax = curMax + 1 < _maxAtYear.Count ? _maxAtYear[curMax + 1] : prevMax;
+		if (yearIndex > _years.Count - 1)
+			yearIndex = _years.Count - 1;
+		var t = progress - yearIndex;
+		var prevMax = _maxAtYear[yearIndex];
+		var nextMax = yearIndex + 1 < _maxAtYear.Count ? _maxAtYear[yearIndex + 1] : prevMax;
 		if (prevMax <= 0) prevMax = 100;
 		if (nextMax <= 0) nextMax = prevMax;
 		var fullMax = Math.Max(0.000001, (prevMax + (nextMax - prevMax) * t) * 1.15);

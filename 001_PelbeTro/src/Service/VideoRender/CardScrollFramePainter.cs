@@ -300,9 +300,9 @@ public static class CardScrollFramePainter
         float scale  = Math.Max(scaleX, scaleY);
         float w = image.Width  * scale;
         float h = image.Height * scale;
-        float cx = dest.Left + (dest.Width  - w) / 2f;
-        float cy = dest.Top  + (dest.Height - h) / 2f;
-        return new SKRect(cx, cy, cx + w, cy + h);
+        float left = dest.Left + (dest.Width  - w) / 2f;
+        float top = dest.Top  + (dest.Height - h) / 2f;
+        return new SKRect(left, top, left + w, top + h);
     }
 
     private static List<string> WrapText(string text, SKFont font, float maxWidth, int maxLines)

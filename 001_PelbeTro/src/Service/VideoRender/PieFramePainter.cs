@@ -58,7 +58,7 @@ public static class PieFramePainter
         using var pctFont = new SKFont(cjk, (float)(style.PercentSizeDp * scale)) { Embolden = true };
         using var yearFont = new SKFont(cjk, (float)(style.YearSizeDp * scale)) { Embolden = true };
         using var fillPaint = new SKPaint { IsAntialias = true };
-        using var gapPaint = new SKPaint
+        using var leaderPaint = new SKPaint
         {
             IsAntialias = true,
             StrokeWidth = MathF.Max(1f, scale * 0.8f),
@@ -151,8 +151,8 @@ public static class PieFramePainter
         float leader2 = leader1 + 6f * scale;
         float lineH = labelFont.Size * 1.22f;
         float itemH = lineH * 2f;
-        var left = new List<(Slice s, float y, string name, string value)>();
-        var right = new List<(Slice s, float y, string name, string value)>();
+        var rightSideLabels = new List<(Slice s, float y, string name, string value)>();
+        var leftSideLabels = new List<(Slice s, float y, string name, string value)>();
         foreach (var s in slices)
         {
             // Slices under 0.8% get no side label at all.
@@ -165,16 +165,16 @@ public static class PieFramePainter
             float mid = (s.StartDeg + s.SweepDeg / 2f) * MathF.PI / 180f;
             float midSin = MathF.Sin(mid);
             float targetY = cy + midSin * (r + 12f * scale);
-            // Slices whose mid-angle is on the right half (cos ≥ 0) go into `left`, which is drawn
-            // with side +1, so their labels extend rightwards; the others extend leftwards.
-            if (MathF.Cos(mid) >= 0) left.Add((s, targetY, s.Name, valueLine));
-            else right.Add((s, targetY, s.Name, valueLine));
+            // Slices whose mid-angle is on the right half (cos ≥ 0) are drawn with side +1, so their
+            // labels extend rightwards; the others extend leftwards.
+            if (MathF.Cos(mid) >= 0) rightSideLabels.Add((s, targetY, s.Name, valueLine));
+            else leftSideLabels.Add((s, targetY, s.Name, valueLine));
         }
 
-        DrawSideLabels(canvas, left, +1, cx, cy, leader1, leader2, lineH, itemH,
-            rect, labelFont, textPaint, gapPaint, scale);
-        DrawSideLabels(canvas, right, -1, cx, cy, leader1, leader2, lineH, itemH,
-            rect, labelFont, textPaint, gapPaint, scale);
+        DrawSideLabels(canvas, rightSideLabels, +1, cx, cy, leader1, leader2, lineH, itemH,
+            rect, labelFont, textPaint, leaderPaint, scale);
+        DrawSideLabels(canvas, leftSideLabels, -1, cx, cy, leader1, leader2, lineH, itemH,
+            rect, labelFont, textPaint, leaderPaint, scale);
 
         // 年份(饼图中心,宽度不超过中心孔)
         if (style.ShowYear)

@@ -204,14 +204,14 @@ public static class RaceFramePainter
         float lastBottom = float.MinValue;
         foreach (var layout in sorted)
         {
-            float maxY = layout.CenterY;
-            if (maxY - itemHeight / 2 < lastBottom)
-                maxY = lastBottom + itemHeight / 2;
+            float centerY = layout.CenterY;
+            if (centerY - itemHeight / 2 < lastBottom)
+                centerY = lastBottom + itemHeight / 2;
             var middleY = (layout.BarRect.Top + layout.BarRect.Bottom) / 2;
-            if (maxY > middleY + halfItemHeight) maxY = middleY + halfItemHeight;
-            if (maxY < middleY - halfItemHeight) maxY = middleY - halfItemHeight;
-            layout.FinalCenterY = maxY;
-            lastBottom = maxY + itemHeight / 2;
+            if (centerY > middleY + halfItemHeight) centerY = middleY + halfItemHeight;
+            if (centerY < middleY - halfItemHeight) centerY = middleY - halfItemHeight;
+            layout.FinalCenterY = centerY;
+            lastBottom = centerY + itemHeight / 2;
         }
 
         foreach (var layout in sorted)

@@ -151,7 +151,7 @@ namespace PelbeTro.Service.VideoRender
                         }
                         // Colour diagnostics run once, sampling the first bitmap the encoder is
                         // about to receive.
-                        if (frame == 0) LogStageB(bitmap, composer.WatermarkLogoRect, _log);
+                        if (frame == 0) LogEncoderInputColorSamples(bitmap, composer.WatermarkLogoRect, _log);
                         if (debugFrameDirectory != null && ShouldDumpFrame(scene.Options, frame))
                             DumpFrame(bitmap, debugFrameDirectory, frame);
                         encoder.EncodeFrame(bitmap, frame);
@@ -274,7 +274,7 @@ namespace PelbeTro.Service.VideoRender
                         threads[t].Start();
                     }
 
-                    int lastProgressPercentB = -1;
+                    int lastProgressPercent = -1;
                     try
                     {
                     for (int frame = 0; frame < totalFrames; frame++)
@@ -296,20 +296,20 @@ namespace PelbeTro.Service.VideoRender
                         if (encodeException != null) throw encodeException;
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        var parsedBitmap = bitmapWindow[slot];
-                        if (frame == 0) LogStageB(parsedBitmap, watermarkRectHolder[0], _log);
+                        var drawnBitmap = bitmapWindow[slot];
+                        if (frame == 0) LogEncoderInputColorSamples(drawnBitmap, watermarkRectHolder[0], _log);
                         if (debugFrameDirectory != null && ShouldDumpFrame(scene.Options, frame))
-                            DumpFrame(parsedBitmap, debugFrameDirectory, frame);
+                            DumpFrame(drawnBitmap, debugFrameDirectory, frame);
                         // Encoding happens on the calling thread in frame order, whichever worker
                         // drew the frame.
-                        encoder.EncodeFrame(parsedBitmap, frame);
+                        encoder.EncodeFrame(drawnBitmap, frame);
                         // Released only after encoding, so a worker cannot overwrite a bitmap the
                         // encoder is still reading.
                         emptyEvents[slot].Set();
                         int percent = (int)(frame * 100.0 / totalFrames);
-                        if (percent != lastProgressPercentB)
+                        if (percent != lastProgressPercent)
                         {
-                            lastProgressPercentB = percent;
+                            lastProgressPercent = percent;
                             progress?.Report(frame / (double)totalFrames * 0.95d);
                         }
 
@@ -434,7 +434,7 @@ namespace PelbeTro.Service.VideoRender
         }
 
         /// <summary>[色彩诊断-B] 直接采样编码器吃进去的 SKBitmap 像素。</summary>
-        private static void LogStageB(SKBitmap bmp, SKRect watermarkRect, Action<string>? log)
+        private static void LogEncoderInputColorSamples(SKBitmap bmp, SKRect watermarkRect, Action<string>? log)
         {
             // Samples five fixed points and, when known, the watermark centre, then appends their
             // RGBA values to one log line; a failure is logged instead of thrown.
