@@ -601,8 +601,8 @@ public sealed class RaceSchedule
 
         // Called with the previous index from StateAt, whose fallback is the current axis, so a
         // year with no positive values never drags the axis toward zero.
-        return _maxByYear.TryGetValue(year, out double y) && y > 0
-            ? y * AxisHeadroom
+        return _maxByYear.TryGetValue(year, out double max) && max > 0
+            ? max * AxisHeadroom
             : fallback;
     }
 

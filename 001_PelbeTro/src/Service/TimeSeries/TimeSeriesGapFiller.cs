@@ -452,7 +452,7 @@ public static class TimeSeriesGapFiller
             return 0;
 
         // 候选类目：末年有正值，且至少在 2 个不同年份出现过该类目
-        var cataCandidates = new Dictionary<string, double>(StringComparer.Ordinal);
+        var growthRateByKey = new Dictionary<string, double>(StringComparer.Ordinal);
         foreach (var p in lastFrame.Items)
         {
             if (p == null || string.IsNullOrWhiteSpace(p.Name) || p.Value <= 0) continue;
@@ -463,15 +463,15 @@ public static class TimeSeriesGapFiller
                 i != null && i.Value > 0 && NormalizeKey(i.Name) == norm));
             if (metCount < 2) continue;
             // The cap of 0.08 keeps each category's rate between −8% and +8% a year.
-            cataCandidates[norm] = EstimateAnnualGrowth(ordered, p.Name, 0.08);
+            growthRateByKey[norm] = EstimateAnnualGrowth(ordered, p.Name, 0.08);
         }
 
-        if (cataCandidates.Count == 0) return 0;
+        if (growthRateByKey.Count == 0) return 0;
 
         // Median of the candidate rates, taking the upper middle for an even count; it serves
         // last-year points that are not candidates, such as categories seen in only one year.
         // Rates 0.02, 0.05 and 0.08 give 0.05.
-        double representativeRate = cataCandidates.Values.OrderBy(v => v).ElementAt(cataCandidates.Count / 2);
+        double representativeRate = growthRateByKey.Values.OrderBy(v => v).ElementAt(growthRateByKey.Count / 2);
 
         // Snapshot of the last year's positive points; each entry is moved forward year by year
         // and is the base for the next projection.
@@ -492,7 +492,7 @@ public static class TimeSeriesGapFiller
                 string norm = NormalizeKey(lastYearPoint.Name);
                 if (!targetFrame.Items.Any(i => NormalizeKey(i.Name) == norm))
                 {
-                    double rate = cataCandidates.TryGetValue(norm, out double specific) ? specific : representativeRate;
+                    double rate = growthRateByKey.TryGetValue(norm, out double specific) ? specific : representativeRate;
                     // Example: a base of 121 at rate 0.08 gives 130.68 for the next year, rounded
                     // to two decimals.
                     double nextVal = Math.Round(lastYearPoint.Value * (1 + rate), 2);
@@ -764,7 +764,7 @@ public static class TimeSeriesGapFiller
             return 0;
 
         // 候选类目：首年有正值，且至少在 2 个不同年份出现过该类目
-        var cataCandidates = new Dictionary<string, double>(StringComparer.Ordinal);
+        var growthRateByKey = new Dictionary<string, double>(StringComparer.Ordinal);
         foreach (var p in firstFrame.Items)
         {
             if (p == null || string.IsNullOrWhiteSpace(p.Name) || p.Value <= 0) continue;
@@ -772,11 +772,11 @@ public static class TimeSeriesGapFiller
             int metCount = ordered.Count(f => f.Items.Any(i =>
                 i != null && i.Value > 0 && NormalizeKey(i.Name) == norm));
             if (metCount < 2) continue;
-            cataCandidates[norm] = EstimateLeadingGrowth(ordered, p.Name, 0.08);
+            growthRateByKey[norm] = EstimateLeadingGrowth(ordered, p.Name, 0.08);
         }
-        if (cataCandidates.Count == 0) return 0;
+        if (growthRateByKey.Count == 0) return 0;
 
-        double representativeRate = cataCandidates.Values.OrderBy(v => v).ElementAt(cataCandidates.Count / 2);
+        double representativeRate = growthRateByKey.Values.OrderBy(v => v).ElementAt(growthRateByKey.Count / 2);
 
         var firstYearPoints = firstFrame.Items.Where(i => i != null && !string.IsNullOrWhiteSpace(i.Name) && i.Value > 0).Select(i => new { Name = i.Name, Value = i.Value }).ToList();
         int added = 0;
@@ -796,7 +796,7 @@ public static class TimeSeriesGapFiller
                 string norm = NormalizeKey(firstYearPoint.Name);
                 if (!targetFrame.Items.Any(i => NormalizeKey(i.Name) == norm))
                 {
-                    double rate = cataCandidates.TryGetValue(norm, out double specific) ? specific : representativeRate;
+                    double rate = growthRateByKey.TryGetValue(norm, out double specific) ? specific : representativeRate;
                     // Dividing undoes one year of growth: 100 at a rate of 0.05 gives 95.24 for
                     // the year before.
                     double nextVal = Math.Round(firstYearPoint.Value / (1 + rate), 2);

@@ -431,10 +431,10 @@ public static class TimeSeriesJsonParser
                     // year but no items-like array, or no usable points, leaves matched unchanged.
                     if (child is JObject cObj && ReadYear(cObj) > 0)
                     {
-                        var df = TryReadFrame(cObj, unitMultiplier, topN);
-                        if (df != null)
+                        var frame = TryReadFrame(cObj, unitMultiplier, topN);
+                        if (frame != null)
                         {
-                            frames.Add(df);
+                            frames.Add(frame);
                             matched = true;
                         }
                     }
@@ -513,14 +513,14 @@ public static class TimeSeriesJsonParser
 
                     if (arr != null)
                     {
-                        var df = TryReadFrame(new JObject
+                        var frame = TryReadFrame(new JObject
                         {
                             ["year"] = year,
                             ["items"] = arr.DeepClone()
                         }, unitMultiplier, topN);
-                        if (df != null)
+                        if (frame != null)
                         {
-                            frames.Add(df);
+                            frames.Add(frame);
                             matched = true;
                         }
                     }
@@ -812,8 +812,8 @@ public static class TimeSeriesJsonParser
         // The pattern needs the name field directly before the value field inside the same brace,
         // with a plain unquoted number. Entries written value-first, with quoted numbers or with
         // unit words, are not recovered, and names are limited to 1..60 non-quote characters.
-        const string nameKey = @"\{\s*""(?:name|Name|类目|item)""\s*:\s*""(?<n>[^""]{1,60})""\s*,\s*""(?:value|Value|数值|amount)""\s*:\s*(?<v>-?[0-9]+(?:\.[0-9]+)?)";
-        foreach (Match m in Regex.Matches(text, nameKey))
+        const string namedPointPattern = @"\{\s*""(?:name|Name|类目|item)""\s*:\s*""(?<n>[^""]{1,60})""\s*,\s*""(?:value|Value|数值|amount)""\s*:\s*(?<v>-?[0-9]+(?:\.[0-9]+)?)";
+        foreach (Match m in Regex.Matches(text, namedPointPattern))
         {
             var name = CleanName(m.Groups["n"].Value);
             if (string.IsNullOrWhiteSpace(name))

@@ -382,15 +382,15 @@ public sealed class SkiaVideoFrameComposer : IDisposable
         // get at least 60 px and the source values at least 80 px.
         var block1Width = Math.Max(60f * scale, totalAvailableWidth - layout.UnitLabelW - layout.Spacing);
         var block2Width = Math.Max(80f * scale, totalAvailableWidth - layout.SourceLabelW - layout.Spacing);
-        layout.Lines1 = BuildLines(values1, subValueFont, block1Width, MaxSubLines);
+        layout.UnitLines = BuildLines(values1, subValueFont, block1Width, MaxSubLines);
         // Sources are first split and de-duplicated, then rejoined with 、 into one string, so they
         // flow together instead of taking one line per source.
-        layout.Lines2 = BuildLines(JoinSources(values2), subValueFont, block2Width, MaxSubLines);
-        layout.Width1 = 0f;
-        layout.Width2 = 0f;
+        layout.SourceLines = BuildLines(JoinSources(values2), subValueFont, block2Width, MaxSubLines);
+        layout.UnitWidth = 0f;
+        layout.SourceWidth = 0f;
         // BuildLines always returns at least one line per block, so at scale 1 the block height is
         // at least 2 × 18.2 + 6 = 42.4 px.
-        layout.BlockH = (layout.Lines1.Count + layout.Lines2.Count) * layout.LineH + layout.StackedGap;
+        layout.BlockH = (layout.UnitLines.Count + layout.SourceLines.Count) * layout.LineH + layout.StackedGap;
         return layout;
     }
 
@@ -508,34 +508,34 @@ public sealed class SkiaVideoFrameComposer : IDisposable
         using (var v2p = new SKPaint { IsAntialias = true, Color = _scene.SubTitle2Color })
         if (layout.Stacked)
         {
-            var block1H = layout.Lines1.Count * layout.LineH;
+            var block1H = layout.UnitLines.Count * layout.LineH;
             // Half a line height plus 0.36 of the font size places the label baseline so the text
             // sits roughly centered on the first line slot.
             var label1Y = subtitleBlockTop + layout.LineH / 2f + labelFont.Size * 0.36f;
             canvas.DrawText(UnitLabel, new SKPoint(layout.InnerLeft, label1Y), labelFont, labelP);
-            DrawStackedLines(canvas, layout.Lines1, subFont, v1p, layout.InnerLeft + layout.UnitLabelW + layout.Spacing, subtitleBlockTop, block1H, layout.LineH);
+            DrawStackedLines(canvas, layout.UnitLines, subFont, v1p, layout.InnerLeft + layout.UnitLabelW + layout.Spacing, subtitleBlockTop, block1H, layout.LineH);
 
             // 单位块与数据源块之间隔开 StackedGap。
             var gap = block1H + layout.StackedGap;
-            var block2H = layout.Lines2.Count * layout.LineH;
+            var block2H = layout.SourceLines.Count * layout.LineH;
             // The source label lines up with the first line of the second block, which starts
             // after all unit lines plus StackedGap.
             var label2Y = subtitleBlockTop + gap + layout.LineH / 2f + labelFont.Size * 0.36f;
             canvas.DrawText(SourceLabel, new SKPoint(layout.InnerLeft, label2Y), labelFont, labelP);
-            DrawStackedLines(canvas, layout.Lines2, subFont, v2p, layout.InnerLeft + layout.SourceLabelW + layout.Spacing, subtitleBlockTop + gap, block2H, layout.LineH);
+            DrawStackedLines(canvas, layout.SourceLines, subFont, v2p, layout.InnerLeft + layout.SourceLabelW + layout.Spacing, subtitleBlockTop + gap, block2H, layout.LineH);
         }
         else
         {
-            var label1Y = subtitleBlockTop + (layout.BlockH - layout.Lines1.Count * layout.LineH) / 2f
+            var label1Y = subtitleBlockTop + (layout.BlockH - layout.UnitLines.Count * layout.LineH) / 2f
                           + layout.LineH / 2f + labelFont.Size * 0.36f;
             canvas.DrawText(UnitLabel, new SKPoint(layout.LeftGroupX, label1Y), labelFont, labelP);
-            DrawStackedLines(canvas, layout.Lines1, subFont, v1p, layout.LeftGroupX + layout.UnitLabelW + layout.Spacing, subtitleBlockTop, layout.BlockH, layout.LineH);
+            DrawStackedLines(canvas, layout.UnitLines, subFont, v1p, layout.LeftGroupX + layout.UnitLabelW + layout.Spacing, subtitleBlockTop, layout.BlockH, layout.LineH);
 
-            var v2Left = Math.Max(layout.LeftGroupX + layout.UnitLabelW + layout.Spacing + layout.Width1 + layout.CenterGap, layout.InnerRight - layout.SourceLabelW - layout.Spacing - layout.Width2);
-            var label2Y = subtitleBlockTop + (layout.BlockH - layout.Lines2.Count * layout.LineH) / 2f
+            var v2Left = Math.Max(layout.LeftGroupX + layout.UnitLabelW + layout.Spacing + layout.UnitWidth + layout.CenterGap, layout.InnerRight - layout.SourceLabelW - layout.Spacing - layout.SourceWidth);
+            var label2Y = subtitleBlockTop + (layout.BlockH - layout.SourceLines.Count * layout.LineH) / 2f
                           + layout.LineH / 2f + labelFont.Size * 0.36f;
             canvas.DrawText(SourceLabel, new SKPoint(v2Left, label2Y), labelFont, labelP);
-            DrawStackedLines(canvas, layout.Lines2, subFont, v2p, v2Left + layout.SourceLabelW + layout.Spacing, subtitleBlockTop, layout.BlockH, layout.LineH);
+            DrawStackedLines(canvas, layout.SourceLines, subFont, v2p, v2Left + layout.SourceLabelW + layout.Spacing, subtitleBlockTop, layout.BlockH, layout.LineH);
         }
 
         // Spans the full frame width over the capsule's vertical extent and is replaced on every
@@ -913,11 +913,11 @@ public sealed class SkiaVideoFrameComposer : IDisposable
             return candidate;
         }
 
-        var elipWidth = font.MeasureText("…");
+        var ellipsisWidth = font.MeasureText("…");
         // Example: if "…" measures 10 px and maxWidth is 100, the text is cut to at most 90 px
         // before the ellipsis is added. When maxWidth is below the ellipsis width, the result is
         // the ellipsis alone.
-        var truncated = TruncateToWidth(text, font, Math.Max(0f, maxWidth - elipWidth));
+        var truncated = TruncateToWidth(text, font, Math.Max(0f, maxWidth - ellipsisWidth));
         return truncated + "…";
     }
 
@@ -981,13 +981,13 @@ public sealed class SkiaVideoFrameComposer : IDisposable
     }
 
     /// <summary>
-    /// Holds MeasureSubtitle's results for DrawTitle. Lines1 holds the unit lines and Lines2 the
-    /// source lines, each with at least one entry.
+    /// Holds MeasureSubtitle's results for DrawTitle: the unit and source lines, each with at least
+    /// one entry.
     /// </summary>
     private sealed class SubtitleLayout
     {
-        public float Width1;
-        public float Width2;
+        public float UnitWidth;
+        public float SourceWidth;
         public bool Stacked;
         public float BlockH;
         public float InnerLeft;
@@ -999,7 +999,7 @@ public sealed class SkiaVideoFrameComposer : IDisposable
         public float LineH;
         public float CenterGap;
         public float StackedGap;
-        public List<string> Lines1 = new();
-        public List<string> Lines2 = new();
+        public List<string> UnitLines = new();
+        public List<string> SourceLines = new();
     }
 }
