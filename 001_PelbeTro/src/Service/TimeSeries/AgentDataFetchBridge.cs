@@ -62,7 +62,7 @@ public static class AgentDataFetchBridge
             EndYear = task.EndYear,
             TopN = task.TopN,
             IsStrict = !task.IsCasual,
-            TargetCredibility = 70,
+            TargetCredibility = TimeSeriesGapFiller.TargetCredibility,
             MaxRounds = 3,
             MaxToolCallsPerRound = 20,
         };

@@ -233,7 +233,7 @@ public sealed class YearLineSchedule
 				WindowStart = 0,
 				WindowSpan = Math.Max(0.0001, Math.Min(MaxVisibleYears - 1, _years.Count - 1)),
 				YMin = YMin,
-				YMax = _maxAtYear[0] <= 0 ? 100 : _maxAtYear[0] * 1.15,
+				YMax = _maxAtYear[0] <= 0 ? 100 : _maxAtYear[0] * AxisHeadroom,
 			};
 		}
 
@@ -260,7 +260,7 @@ public sealed class YearLineSchedule
 		var nextMax = yearIndex + 1 < _maxAtYear.Count ? _maxAtYear[yearIndex + 1] : prevMax;
 		if (prevMax <= 0) prevMax = 100;
 		if (nextMax <= 0) nextMax = prevMax;
-		var fullMax = Math.Max(0.000001, (prevMax + (nextMax - prevMax) * t) * 1.15);
+		var fullMax = Math.Max(0.000001, (prevMax + (nextMax - prevMax) * t) * AxisHeadroom);
 
 		var seriesStates = new List<YearLineSeriesState>();
 		foreach (var name in _seriesNames)
@@ -280,8 +280,8 @@ public sealed class YearLineSchedule
 
 			var tangents = _tangentsBySeries[name];
 			var end = Math.Min(progress, lastYear);
-			const double step = 0.25;
-			var points = new List<YearLinePoint>((int)((end - firstYear) * 4) + 2);
+			const double step = 1.0 / SamplesPerYear;
+			var points = new List<YearLinePoint>((int)((end - firstYear) * SamplesPerYear) + 2);
 			// Samples are taken every quarter year from the first knot up to, but not including,
 			// end. The exact end point is added after the loop, so when progress equals firstYear
 			// the series is a single point.

@@ -198,7 +198,7 @@ namespace PelbeTro.Service.VideoRender
                     particle.SwayPhase = _random.NextDouble() * Math.PI * 2.0;
                     // Unlike Create, which uses uiScale, respawned drift scales with _canvasWidth
                     // / 411.0, so on an 822 px wide canvas it spans ±40 px/s.
-                    particle.HorizontalDriftSpeed = ((_random.NextDouble() - 0.5) * 40.0 * (_canvasWidth / 411.0));
+                    particle.HorizontalDriftSpeed = ((_random.NextDouble() - 0.5) * 40.0 * (_canvasWidth / VideoRenderOptions.ReferenceDpWidth));
                 }
 
                 // The wrap lands 20 px inside the margin (-20 or width + 20), so a wrapped

@@ -360,14 +360,14 @@ public sealed class SkiaVideoFrameComposer : IDisposable
         {
             UnitLabelW = subLabelFont.MeasureText(UnitLabel),
             SourceLabelW = subLabelFont.MeasureText(SourceLabel),
-            Spacing = (float)(8.0 * scale),
+            Spacing = (float)(SubSpacing * scale),
             LineH = (float)(18.2 * scale),
             CenterGap = (float)(20.0 * scale),
             StackedGap = (float)(6.0 * scale)
         };
         // 胶囊内侧左右各留 20dp。
-        layout.InnerLeft = centerX - capsuleWidth / 2f + (float)(20 * scale);
-        layout.InnerRight = centerX + capsuleWidth / 2f - (float)(20 * scale);
+        layout.InnerLeft = centerX - capsuleWidth / 2f + (float)(TitlePaddingH * scale);
+        layout.InnerRight = centerX + capsuleWidth / 2f - (float)(TitlePaddingH * scale);
         layout.LeftGroupX = Math.Max(layout.InnerLeft, centerX - mainWidth / 2f);
 
         var totalAvailableWidth = layout.InnerRight - layout.InnerLeft;
@@ -422,7 +422,7 @@ public sealed class SkiaVideoFrameComposer : IDisposable
         var dividerH = (float)(DividerHeight * scale);
         var dividerGap = (float)(26.0 * scale);
         var baseY = (float)(_scene.TitleTopInsetDp + 15.0) * scale;
-        var line1Gap = (float)(7.0 * scale);
+        var line1Gap = (float)(TitleInnerSpacing * scale);
         // Returns the capsule's bottom in pixels from the frame top: start offset, title lines,
         // subtitle block, divider, the two 7 dp gaps and the 26 dp bottom allowance.
         return baseY + mainHeight + layout.BlockH + dividerH + line1Gap * 2f + dividerGap;
@@ -487,7 +487,7 @@ public sealed class SkiaVideoFrameComposer : IDisposable
             }
         }
 
-        titleY += (float)(7.0 * uiScale);
+        titleY += (float)(TitleInnerSpacing * uiScale);
 
         // 小分隔线
         using (var dividerPaint = new SKPaint { IsAntialias = true, Color = new SKColor(255,255,255,140) })
@@ -499,7 +499,7 @@ public sealed class SkiaVideoFrameComposer : IDisposable
         }
         // The order is fixed: title lines, a 7 dp gap, the divider, another 7 dp gap, then the
         // subtitle block.
-        titleY += dividerH + (float)(7.0 * uiScale);
+        titleY += dividerH + (float)(TitleInnerSpacing * uiScale);
 
         var subtitleBlockTop = titleY;
 
