@@ -7,7 +7,7 @@ namespace PelbeTro.Models
     public class NavigationModel
     {
         public static string PageName { get; set; }
-        public static string Pram1 { get; set; }
-        public static string Pram2 { get; set; }
+        public static string Param1 { get; set; }
+        public static string Param2 { get; set; }
     }
 }

@@ -614,7 +614,7 @@ namespace PelbeTro.ViewModels
         /// 导入滚动卡片：按「卡片标题/核心文案/描述/播报/图片」逐行解析，写入 CreationCardStore，
         /// 并切换到「文字卡滚动」。本地上传数据的卡片（图片写「无」）按标题另行检索配图。
         /// </summary>
-        private async Task ImportCardsFromPageAsync(ChatMessage message)
+        private async Task ImportCardsFromMessageAsync(ChatMessage message)
         {
             if (message == null || string.IsNullOrWhiteSpace(message.Content))
             {

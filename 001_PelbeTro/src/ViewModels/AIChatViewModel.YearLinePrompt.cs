@@ -58,7 +58,7 @@ public partial class AIChatViewModel : INotifyPropertyChanged
         {
             // Only this branch passes the topic through EncodeTextIn, and only when
             // _isEncryptEnabled is set; the web-search template embeds the raw topic.
-            var encodeTopicOut = _isEncryptEnabled ? _uploadedFile.Transform.EncodeTextIn(topic) : topic;
+            var topicForAi = _isEncryptEnabled ? _uploadedFile.Transform.EncodeTextIn(topic) : topic;
             // With $$$, only {{{...}}} is an interpolation hole, so the single and double braces
             // of the sample JSON stay literal.
             return
@@ -76,7 +76,7 @@ $$$"""
 
 {{{(yearRange != null ? $"【年份范围（用户指定）】只使用本地数据中 {yearRange.Value.Start} 至 {yearRange.Value.End} 年的数据，范围外一律不要。" : string.Empty)}}}
 【第二步：按用户要求选类目】
-- 用户输入：{{{encodeTopicOut}}}
+- 用户输入：{{{topicForAi}}}
 - 用户点名要对比的类目（如「类目A、类目B」）必须全部纳入；用户没点名时选数值最大的 1~10 个类目，最多 10 个。
 
 【第三步：逐年取值】

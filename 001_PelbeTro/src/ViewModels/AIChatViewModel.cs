@@ -197,7 +197,7 @@ namespace PelbeTro.ViewModels
             {
                 if (!(o is ChatMessage m)) return;
                 if (m.IsYearLineContent) await ImportYearLineDataAsync(m);
-                else if (m.IsCardContent) await ImportCardsFromPageAsync(m);
+                else if (m.IsCardContent) await ImportCardsFromMessageAsync(m);
                 else await ImportChartDataAsync(m);
             });
             // Offers the opposite action of SmartImportCommand: year-line or card content goes to
@@ -206,7 +206,7 @@ namespace PelbeTro.ViewModels
             {
                 if (!(o is ChatMessage m)) return;
                 if (m.IsYearLineContent || m.IsCardContent) await ImportChartDataAsync(m);
-                else await ImportCardsFromPageAsync(m);
+                else await ImportCardsFromMessageAsync(m);
             });
 
             // The quota check runs before anything is built. The topic falls back from the
@@ -394,8 +394,8 @@ namespace PelbeTro.ViewModels
         static (string prefix, string rest)? ExtractCommandFromText(string input)
         {
             if (string.IsNullOrEmpty(input)) return null;
-            string[] prottes = { YearPieCommandPrefix, YearLineCommandPrefix, CardCommandPrefix, ChartCommandPrefix };
-            foreach (var p in prottes)
+            string[] prefixes = { YearPieCommandPrefix, YearLineCommandPrefix, CardCommandPrefix, ChartCommandPrefix };
+            foreach (var p in prefixes)
             {
                 int i = input.IndexOf(p, StringComparison.Ordinal);
                 if (i >= 0)
@@ -897,7 +897,7 @@ namespace PelbeTro.ViewModels
 
         private string _cardImportStatusText = string.Empty;
 
-        public event PropertyChangedEventHandler PropertyChanged; // 补充 PropertyChanged 事件
+        public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
         /// The text is stored while IsLoading is true too, so typing is never lost. Each change
