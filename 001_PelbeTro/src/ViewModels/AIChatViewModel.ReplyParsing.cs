@@ -210,12 +210,12 @@ namespace PelbeTro.ViewModels
             // default, is sanitized with the topic.
             dataset.SubTitle2 = !string.IsNullOrWhiteSpace(source)
                 ? source : PelbeTro.Helpers.DataSourceSanitizer.Apply(topic, videoInfo?.Value<string>("SubTitle2") ?? "AI 联网检索");
-            var ilongClassifyId = videoInfo?.Value<long?>("ClassifyId");
+            var classifyId = videoInfo?.Value<long?>("ClassifyId");
             // A category is applied only for a positive id; a missing title then becomes an empty
             // string.
-            if (ilongClassifyId.HasValue && ilongClassifyId.Value > 0)
+            if (classifyId.HasValue && classifyId.Value > 0)
             {
-                dataset.ClassifyId = ilongClassifyId.Value;
+                dataset.ClassifyId = classifyId.Value;
                 dataset.ClassifyTitle = videoInfo?.Value<string>("ClassifyTitle") ?? string.Empty;
             }
             return dataset;
@@ -682,7 +682,7 @@ namespace PelbeTro.ViewModels
                 // 2) 同步记住内容
                 var preMain = Preferences.Get("AIMainTitle", null, null);
                 var preSub1 = Preferences.Get("AISubTitle1", null, null);
-                var preSub2c = GetSanitizedAiSubTitle2();
+                var preSub2 = GetSanitizedAiSubTitle2();
                 var preClassifyId = Preferences.Get("AIClassifyId", null, null);
                 var preClassifyTitle = Preferences.Get("AIClassifyTitle", null, null);
 
@@ -697,8 +697,8 @@ namespace PelbeTro.ViewModels
                     sub1Prop.SetValue(vm, preSub1);
 
                 var sub2Prop = vmType.GetProperty("SubTitle2", BindingFlags.Public | BindingFlags.Instance);
-                if (sub2Prop != null && sub2Prop.CanWrite && !string.IsNullOrWhiteSpace(preSub2c))
-                    sub2Prop.SetValue(vm, preSub2c);
+                if (sub2Prop != null && sub2Prop.CanWrite && !string.IsNullOrWhiteSpace(preSub2))
+                    sub2Prop.SetValue(vm, preSub2);
 
                 // 3) 恢复 ConfirmVideoSet + 分类
                 var savedVideoSetJson = Preferences.Get("ConfirmVideoSet", null, null);
@@ -710,7 +710,7 @@ namespace PelbeTro.ViewModels
 
                 if (!string.IsNullOrWhiteSpace(preMain)) targetVideoSet.MainTitle = preMain;
                 if (!string.IsNullOrWhiteSpace(preSub1)) targetVideoSet.SubTitle1 = preSub1;
-                if (!string.IsNullOrWhiteSpace(preSub2c)) targetVideoSet.SubTitle2 = preSub2c;
+                if (!string.IsNullOrWhiteSpace(preSub2)) targetVideoSet.SubTitle2 = preSub2;
                 // The category is applied only when the saved id parses as a long. It is then
                 // written to both the SelectVideoClassify preference and the SelectedClassify
                 // property.
@@ -845,7 +845,7 @@ namespace PelbeTro.ViewModels
         // 文字存储与 匹配格式
         /// <summary>
         /// 格式化柱状图/图例文字
-        /// 规则：每行最多 maxCharsPerLine 个字符；若超过两行直接截断/忽略（用户反馈：10个汉字即可，超范围应有截取）
+        /// 规则：每行最多 maxCharsPerLine 个字符；若超过两行直接截断/忽略
         /// </summary>
         private string FormatChartNameForStorage(string text, int maxCharsPerLine = 10)
         {

@@ -294,10 +294,9 @@ namespace PelbeTro.ViewModels
             }
             else
             {
-                string src = visibleUserMessage;
                 // When no capsule is active, a command written in the text is used. Item2 is the
                 // remaining topic text.
-                var detected = ExtractCommandFromText(src);
+                var detected = ExtractCommandFromText(visibleUserMessage);
                 if (detected.HasValue)
                 {
                     command = detected.Value.Item1;
@@ -326,8 +325,7 @@ namespace PelbeTro.ViewModels
             }
             else if (command == ChartCommandPrefix)
             {
-                string t = textForCommandDetection;
-                string topicText = string.IsNullOrWhiteSpace(t) ? SelectedCategory : t;
+                string topicText = string.IsNullOrWhiteSpace(textForCommandDetection) ? SelectedCategory : textForCommandDetection;
                 if (string.IsNullOrWhiteSpace(topicText)) topicText = "热门话题";
                 inputMessage = await BuildTrendingTopicPrompt(topicText);
             }
@@ -336,8 +334,7 @@ namespace PelbeTro.ViewModels
                 // The flag tags the AI reply with ImportKind "year_pie", and the local agent
                 // receives it as a parameter; every path below clears it.
                 _pendingPieImport = command == YearPieCommandPrefix;
-                string t = textForCommandDetection;
-                string topicText = string.IsNullOrWhiteSpace(t) ? SelectedCategory : t;
+                string topicText = string.IsNullOrWhiteSpace(textForCommandDetection) ? SelectedCategory : textForCommandDetection;
                 if (string.IsNullOrWhiteSpace(topicText)) topicText = "科技";
 
                 // Saved before the span check, so the topic is stored even when the range is then
@@ -691,7 +688,7 @@ namespace PelbeTro.ViewModels
         {
             // 未指定话题时依次取跨年话题、卡片话题、当前分类
             string effectiveTopic = string.IsNullOrWhiteSpace(topic)
-                ? Preferences.Get("AIYearLineTopic", (string)null) ?? Preferences.Get("AICardTopic", (string)null) ?? SelectedCategory
+                ? Preferences.Get("AIYearLineTopic", null) ?? Preferences.Get("AICardTopic", null) ?? SelectedCategory
                 : topic;
             try
             {

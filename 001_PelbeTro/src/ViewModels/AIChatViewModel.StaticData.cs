@@ -526,10 +526,10 @@ namespace PelbeTro.ViewModels
         // 命令注册表：命令格式 / 中文按钮标题 / 确认横幅文案
         private static readonly (string Command, string Title, string Display)[] CommandCatalog =
         {
-            ("@生成卡片", "生成卡片", "生成滚动卡片"),
-            ("@生成榜单", "生成榜单", "生成数据榜单"),
-            ("@生成跨年线形图", "跨年线形图", "生成跨年线形图"),
-            ("@生成跨年饼图", "跨年饼图", "生成跨年饼图"),
+            (CardCommandPrefix, "生成卡片", "生成滚动卡片"),
+            (ChartCommandPrefix, "生成榜单", "生成数据榜单"),
+            (YearLineCommandPrefix, "跨年线形图", "生成跨年线形图"),
+            (YearPieCommandPrefix, "跨年饼图", "生成跨年饼图"),
         };
         // 短视频标题规范：约束 AI 按“抖音爆款”取标题手法生成标题，避免平铺直叙
         private static readonly string VideoTitleRule =

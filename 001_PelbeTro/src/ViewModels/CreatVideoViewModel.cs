@@ -390,8 +390,8 @@ public class CreatVideoViewModel : INotifyPropertyChanged
     public string PhotoPath;
 
     private string _VideoCoverValue;
-    private UserLoginInfo _UserLoginInfeo;
-    private string _GetUserLoginInfo;
+    private UserLoginInfo _userLoginInfo;
+    private string _userLoginInfoJson;
     private string _VideoUrl;
 
     /// <summary>
@@ -1841,7 +1841,7 @@ public class CreatVideoViewModel : INotifyPropertyChanged
         if (pilotInfo != null)
         {
             var item = pilotInfo;
-            var currentPage = (Microsoft.Maui.Controls.Page)Appsetting.CurrentPage;
+            var currentPage = Appsetting.CurrentPage;
 
             // The stored index is the position of the first entry with the same name, in
             // value-sorted order for bar mode and SeriesData order otherwise. When nothing
@@ -2200,7 +2200,7 @@ public class CreatVideoViewModel : INotifyPropertyChanged
         }
 
         return new ObservableCollection<PilotInfo>(
-            currentInsertedData.OrderBy(x => x.Value.GetValueOrDefault()).TakeLast(6));
+            currentInsertedData.OrderBy(x => x.Value.GetValueOrDefault()).TakeLast(MaxVisibleAnimatedItems));
     }
 
     /// <summary>
@@ -2538,7 +2538,7 @@ public class CreatVideoViewModel : INotifyPropertyChanged
 
                 XAxes = new ObservableCollection<Axis>
                 {
-                    BuildLineXAxisForDisplay(6)
+                    BuildLineXAxisForDisplay(MaxVisibleAnimatedItems)
                 };
 
                 YAxes = new ObservableCollection<Axis>
@@ -2581,7 +2581,7 @@ public class CreatVideoViewModel : INotifyPropertyChanged
 
                     // The oldest points are dropped, so the window slides and holds at most six
                     // points.
-                    while (visibleWindow.Count >= 6)
+                    while (visibleWindow.Count >= MaxVisibleAnimatedItems)
                     {
                         visibleWindow.RemoveAt(0);
                     }
@@ -2613,7 +2613,7 @@ public class CreatVideoViewModel : INotifyPropertyChanged
                 // The final state is always the last six source items, including after a cancelled
                 // loop.
                 var finalVisibleData = sourceData
-                    .Skip(Math.Max(0, sourceData.Count - 6))
+                    .Skip(Math.Max(0, sourceData.Count - MaxVisibleAnimatedItems))
                     .ToList();
 
                 _data = new ObservableCollection<PilotInfo>();
@@ -2639,7 +2639,7 @@ public class CreatVideoViewModel : INotifyPropertyChanged
 
                 XAxes = new ObservableCollection<Axis>
                 {
-                    BuildLineXAxisForDisplay(6)
+                    BuildLineXAxisForDisplay(MaxVisibleAnimatedItems)
                 };
 
                 YAxes = new ObservableCollection<Axis>
@@ -2843,19 +2843,19 @@ public class CreatVideoViewModel : INotifyPropertyChanged
             return;
         }
 
-        _GetUserLoginInfo = Preferences.Get("UserLoginInfo", null);
-        if (_GetUserLoginInfo == null)
+        _userLoginInfoJson = Preferences.Get("UserLoginInfo", null);
+        if (_userLoginInfoJson == null)
         {
             ShowDialog(GetCurrentPage(), "请先登录");
             return;
         }
-        _UserLoginInfeo = JsonConvert.DeserializeObject<UserLoginInfo>(_GetUserLoginInfo);
-        await GetCurrentPage().Navigation.PushModalAsync(new SetVideoPopupDialog(_UserLoginInfeo));
+        _userLoginInfo = JsonConvert.DeserializeObject<UserLoginInfo>(_userLoginInfoJson);
+        await GetCurrentPage().Navigation.PushModalAsync(new SetVideoPopupDialog(_userLoginInfo));
     });
 
 
     public ICommand CloseUpdateChartPopupDialog => new Microsoft.Maui.Controls.Command(async () =>
-        await ((Microsoft.Maui.Controls.Page)Appsetting.CurrentPage).Navigation.PopModalAsync());
+        await Appsetting.CurrentPage.Navigation.PopModalAsync());
 
     public ICommand OpenSetTitleCommand => new Microsoft.Maui.Controls.Command(async () =>
     {

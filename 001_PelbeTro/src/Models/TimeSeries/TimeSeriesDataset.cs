@@ -23,7 +23,7 @@ public sealed class TimeSeriesDataset
 
     /// <summary>
     /// 榜单/数据集标题，例如：美国 GNP、中国各省市 GDP。
-    /// 本次需求中，榜单标题和大类都使用用户在新增弹窗输入的话题。
+    /// 榜单标题和大类都使用用户在新增弹窗输入的话题。
     /// </summary>
     public string Topic { get; set; } = string.Empty;
 

@@ -10,7 +10,7 @@ public sealed class TimeSeriesPoint
 {
     /// <summary>
     /// 数据项名称，如“北京市”。
-    /// MVP 不支持多级数据项。
+    /// 不支持多级数据项。
     /// </summary>
     public string Name { get; set; } = string.Empty;
 
