@@ -1719,7 +1719,7 @@ public partial class StoryboardView : UserControl
         try
         {
             // Then the category stored from an earlier publish, used only if its id matches.
-            var json = Microsoft.Maui.Storage.Preferences.Get("SelectVideoClassify", (string?)null);
+            var json = Microsoft.Maui.Storage.Preferences.Get("SelectVideoClassify", null);
             if (!string.IsNullOrWhiteSpace(json))
             {
                 var classify = JsonConvert.DeserializeObject<ClassifyModel>(json);
@@ -1774,7 +1774,7 @@ public partial class StoryboardView : UserControl
     {
         try
         {
-            var videoSet = Microsoft.Maui.Storage.Preferences.Get("ConfirmVideoSet", (string?)null);
+            var videoSet = Microsoft.Maui.Storage.Preferences.Get("ConfirmVideoSet", null);
             if (!string.IsNullOrWhiteSpace(videoSet))
             {
                 // Only the `TypeId` field is read from the stored video settings, through
@@ -1786,7 +1786,7 @@ public partial class StoryboardView : UserControl
                 }
             }
 
-            var classifyJson = Microsoft.Maui.Storage.Preferences.Get("SelectVideoClassify", (string?)null);
+            var classifyJson = Microsoft.Maui.Storage.Preferences.Get("SelectVideoClassify", null);
             if (!string.IsNullOrWhiteSpace(classifyJson))
             {
                 var classify = JsonConvert.DeserializeObject<ClassifyModel>(classifyJson);
@@ -1809,7 +1809,7 @@ public partial class StoryboardView : UserControl
     {
         try
         {
-            var json = Microsoft.Maui.Storage.Preferences.Get("UserLoginInfo", (string?)null);
+            var json = Microsoft.Maui.Storage.Preferences.Get("UserLoginInfo", null);
             if (!string.IsNullOrWhiteSpace(json))
             {
                 var login = JsonConvert.DeserializeObject<UserLoginInfo>(json);
@@ -1853,8 +1853,8 @@ public partial class StoryboardView : UserControl
         {
             // The selected music path comes first, then the current one, and a path is used only
             // if the file exists.
-            var path = Microsoft.Maui.Storage.Preferences.Get("SelectedMusicPath", (string?)null)
-                ?? Microsoft.Maui.Storage.Preferences.Get("CurrentMusicPath", (string?)null);
+            var path = Microsoft.Maui.Storage.Preferences.Get("SelectedMusicPath", null)
+                ?? Microsoft.Maui.Storage.Preferences.Get("CurrentMusicPath", null);
             if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
             {
                 return path;
@@ -1882,8 +1882,8 @@ public partial class StoryboardView : UserControl
         var name = "未选择";
         try
         {
-            var path = Microsoft.Maui.Storage.Preferences.Get("SelectedMusicPath", (string?)null);
-            var musicName = Microsoft.Maui.Storage.Preferences.Get("SelectedMusicName", (string?)null);
+            var path = Microsoft.Maui.Storage.Preferences.Get("SelectedMusicPath", null);
+            var musicName = Microsoft.Maui.Storage.Preferences.Get("SelectedMusicName", null);
             // The music box is ticked only when a valid selection is found; it is never unticked
             // here.
             if (!string.IsNullOrWhiteSpace(path) && File.Exists(path) && !string.IsNullOrWhiteSpace(musicName))

@@ -40,7 +40,7 @@ public class BackgroundEffectsWindow : Window
         // deserializes to null also gives None through the ??.
         try
         {
-            saved = Preferences.Get("SelectedBackgroundEffect", (string?)null);
+            saved = Preferences.Get("SelectedBackgroundEffect", null);
             if (!string.IsNullOrWhiteSpace(saved))
                 _current = JsonConvert.DeserializeObject<BackgroundEffectModel>(saved)?.Type ?? EffectType.None;
         }

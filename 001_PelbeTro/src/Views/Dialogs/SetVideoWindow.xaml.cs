@@ -52,7 +52,7 @@ namespace PelbeTro.Views.Dialogs
             VideoSetModel? videoSetModel = null;
             // ConfirmVideoSet holds the JSON that Save_Click writes. A missing, blank or malformed
             // value skips restoring the fields and leaves videoSetModel null for the category lookup.
-            string json = Preferences.Get("ConfirmVideoSet", (string?)null, (string?)null);
+            string json = Preferences.Get("ConfirmVideoSet", null, null);
             if (!string.IsNullOrWhiteSpace(json))
             {
                 try
@@ -87,9 +87,9 @@ namespace PelbeTro.Views.Dialogs
             }
             // The description has its own key, so it is restored even when no settings record
             // exists.
-            DescribeBox.Text = Preferences.Get("VideoDescription", (string?)null, (string?)null) ?? "";
+            DescribeBox.Text = Preferences.Get("VideoDescription", null, null) ?? "";
 
-            string savedCover = Preferences.Get("VideoCoverPath", (string?)null, (string?)null);
+            string savedCover = Preferences.Get("VideoCoverPath", null, null);
             // Applies only when no local cover was set above. A remote cover leaves
             // _localCoverPath null, so an existing saved file then replaces the downloaded image.
             if (string.IsNullOrEmpty(_localCoverPath) && !string.IsNullOrEmpty(savedCover) && File.Exists(savedCover))
@@ -125,7 +125,7 @@ namespace PelbeTro.Views.Dialogs
                     // Selection order is the Id stored in SelectVideoClassify first, then
                     // SelectedClassify from the settings record parsed as a number. An Id of 0 or
                     // less means none, and corrupt saved JSON falls through silently.
-                    string savedClassifyJson = Preferences.Get("SelectVideoClassify", (string?)null, (string?)null);
+                    string savedClassifyJson = Preferences.Get("SelectVideoClassify", null, null);
                     if (!string.IsNullOrWhiteSpace(savedClassifyJson))
                     {
                         try
@@ -172,7 +172,7 @@ namespace PelbeTro.Views.Dialogs
             // preferences. An absent record gives an empty model, leaving only SelectVideoClassify
             // able to preselect.
             VideoSetModel existing = new VideoSetModel();
-            string saved = Preferences.Get("ConfirmVideoSet", (string?)null, (string?)null);
+            string saved = Preferences.Get("ConfirmVideoSet", null, null);
             if (!string.IsNullOrWhiteSpace(saved))
             {
                 try { existing = JsonConvert.DeserializeObject<VideoSetModel>(saved) ?? new VideoSetModel(); }
@@ -275,9 +275,9 @@ namespace PelbeTro.Views.Dialogs
                 // UploadedCoverUrl and VideoCoverServerUrl receive the same URL, and Save reads
                 // the first with the second as fallback. VideoCoverPath lets LoadAsync show the
                 // local file next time.
-                Preferences.Set("UploadedCoverUrl", url, (string?)null);
-                Preferences.Set("VideoCoverPath", path, (string?)null);
-                Preferences.Set("VideoCoverServerUrl", url, (string?)null);
+                Preferences.Set("UploadedCoverUrl", url, null);
+                Preferences.Set("VideoCoverPath", path, null);
+                Preferences.Set("VideoCoverServerUrl", url, null);
                 ShowLocalCover(path);
             }
             finally
@@ -314,8 +314,8 @@ namespace PelbeTro.Views.Dialogs
             }
             // The ?? falls back only when UploadedCoverUrl is absent, not when it is empty. An
             // empty result asks whether to save without a cover.
-            string coverUrl = Preferences.Get("UploadedCoverUrl", (string?)null, (string?)null)
-                              ?? Preferences.Get("VideoCoverServerUrl", (string?)null, (string?)null);
+            string coverUrl = Preferences.Get("UploadedCoverUrl", null, null)
+                              ?? Preferences.Get("VideoCoverServerUrl", null, null);
             if (string.IsNullOrEmpty(coverUrl) && !Ui.Confirm("提示", "未上传封面图片，是否继续？"))
             {
                 return;
@@ -334,16 +334,16 @@ namespace PelbeTro.Views.Dialogs
                 VideoCoverUrl = coverUrl ?? "",
                 IsQuotevOpen = QuoteCheck.IsChecked.GetValueOrDefault()
             };
-            Preferences.Set("ConfirmVideoSet", JsonConvert.SerializeObject(model), (string?)null);
+            Preferences.Set("ConfirmVideoSet", JsonConvert.SerializeObject(model), null);
             CreatVideoView.ApplySavedTitles(model);
-            Preferences.Set("VideoDescription", model.VideoDescription, (string?)null);
+            Preferences.Set("VideoDescription", model.VideoDescription, null);
             // The chosen category is also saved as its own JSON, so the next load reselects it by
             // Id before consulting the settings record.
-            Preferences.Set("SelectVideoClassify", JsonConvert.SerializeObject(classify), (string?)null);
+            Preferences.Set("SelectVideoClassify", JsonConvert.SerializeObject(classify), null);
             // Every save also turns off IsGuidePageEnabled and sets IsDatafromAI to the string
             // "false".
-            Preferences.Set("IsGuidePageEnabled", false, (string?)null);
-            Preferences.Set("IsDatafromAI", "false", (string?)null);
+            Preferences.Set("IsGuidePageEnabled", false, null);
+            Preferences.Set("IsDatafromAI", "false", null);
             // A true DialogResult tells the caller that the settings were saved.
             this.DialogResult = true;
             this.Close();
