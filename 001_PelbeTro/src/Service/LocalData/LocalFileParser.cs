@@ -20,6 +20,8 @@ public static class LocalFileParser
 {
     private const int MaxRows = 500;
     private const int MaxColumns = 40;
+    // PDF 解压上限：单个内容流最多解出这么多字节，抽出的文本累计到这么长就停，压缩炸弹撑不爆内存
+    private const int MaxPdfContentLength = 16 * 1024 * 1024;
 
     public static ParsedWorkbook Parse(string fileName, byte[] bytes)
     {
@@ -389,6 +391,7 @@ public static class LocalFileParser
         var streamRegex = new Regex(@"stream\r?\n", RegexOptions.Compiled);
         foreach (Match m in streamRegex.Matches(latin1))
         {
+            if (sb.Length >= MaxPdfContentLength) break;
             var start = m.Index + m.Length;
             var end = latin1.IndexOf("endstream", start, StringComparison.Ordinal);
             if (end < 0) continue;
@@ -414,7 +417,10 @@ public static class LocalFileParser
             using var src = new MemoryStream(raw, 2, raw.Length - 2);
             using var ds = new DeflateStream(src, CompressionMode.Decompress);
             using var outMs = new MemoryStream();
-            ds.CopyTo(outMs);
+            var buffer = new byte[81920];
+            int read;
+            while (outMs.Length < MaxPdfContentLength && (read = ds.Read(buffer, 0, buffer.Length)) > 0)
+                outMs.Write(buffer, 0, read);
             return Encoding.GetEncoding("ISO-8859-1").GetString(outMs.ToArray());
         }
         catch
