@@ -193,4 +193,17 @@ public class StoryRenderTests
 
         Assert.Equal((192, 108), (still.Width, still.Height));
     }
+
+    [Fact]
+    public void RenderStill_BarListRowsAreNotDrawnBeforeTheirEntry()
+    {
+        var spec = SceneStyleSample.For(SceneStyleCatalog.Get("r-bars"));
+        (spec.Width, spec.Height) = (192, 108);
+        var renderer = new StoryRenderer();
+        using var start = renderer.RenderStill(spec, 0, 0);
+        spec.Scenes[0].Points.Clear();
+        using var empty = renderer.RenderStill(spec, 0, 0);
+
+        Assert.Equal(empty.Pixels, start.Pixels);
+    }
 }

@@ -744,9 +744,10 @@ public sealed class RankSceneBody
             var a = StoryCanvas.EaseOutCubic(StoryCanvas.Seg(ctx.LocalT, 0.05 + i * 0.06, 0.45));
             var y = top + i * rowH;
             var barH = rowH * 0.46f;
-            // The longest bar covers 86% of the width between `left` and `right`. This leaves room
-            // for the right-aligned value, which is drawn outside the bar.
-            var w = (right - left) * 0.86f * (float)(pts[i].Value / max);
+            // Each bar grows in with its row's entry progress `a`; fully grown, the longest bar covers
+            // 86% of the width between `left` and `right`. This leaves room for the right-aligned
+            // value, which is drawn outside the bar.
+            var w = (right - left) * 0.86f * (float)(pts[i].Value / max) * (float)a;
             // Rank 1 uses the accent colour. Lower ranks use `Accent2` with alpha falling 12 per
             // rank, so index 5 gets 140.
             var c = i == 0 ? st.Accent : st.Accent2.WithAlpha((byte)(200 - i * 12));
