@@ -156,4 +156,21 @@ public class RenderPreviewTests
 
         Assert.True(CreatVideoKit.PixelsOf(bmp, SKColors.Red) > 20);
     }
+
+    [Fact]
+    public async Task Scene_CoverImageThatTimesOut_IsLeftOut()
+    {
+        CreatVideoKit.SmallVideo(12);
+        CreatVideoKit.Series("bar");
+        // A host that takes the connection and never answers, so the download runs into its timeout.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        Preferences.Set("ConfirmVideoSet", $$"""{"IsQuotevOpen":true,"VideoCoverUrl":"http://localhost:{{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}}/cover.png"}""");
+
+        var scene = await VideoSceneFactory.CreateAsync(new CreatVideoViewModel(), VideoRenderOptions.FromAppsetting(), DesktopVideoImageResolver.Resolve, CancellationToken.None);
+
+        Assert.Null(scene.QuoteImage);
+        silent.Stop();
+        Preferences.Set("ConfirmVideoSet", "{}");
+    }
 }
