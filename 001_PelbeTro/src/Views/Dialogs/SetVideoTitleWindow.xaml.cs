@@ -39,8 +39,9 @@ namespace PelbeTro.Views.Dialogs {
         public SetVideoTitleWindow() {
             // InitializeComponent must run before LoadState, which writes to the named controls.
             InitializeComponent();
-            DataContext = this;
             LoadState();
+            // IsQuoteOpen raises no change event, so the binding reads it only once LoadState set it.
+            DataContext = this;
         }
 
         private void LoadState() {
