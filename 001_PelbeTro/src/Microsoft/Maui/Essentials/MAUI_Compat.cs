@@ -55,10 +55,11 @@ namespace Microsoft.Maui.Essentials {
                          "PelbeTro", "secure.dat");
 
         /// <summary>
-        /// Returns an empty dictionary when the file is missing, cannot be decrypted, is not valid
-        /// JSON or holds JSON null, so callers never receive null.
+        /// Returns an empty dictionary when the file is missing or holds JSON null, and null when it
+        /// cannot be read, decrypted or parsed, so a set or remove never overwrites a store it could
+        /// not read.
         /// </summary>
-        private static Dictionary<string, string> Load() {
+        private static Dictionary<string, string>? Load() {
             try {
                 if (File.Exists(FilePath)) {
                     byte[] encrypted = File.ReadAllBytes(FilePath);
@@ -68,7 +69,7 @@ namespace Microsoft.Maui.Essentials {
                     byte[] plain = ProtectedData.Unprotect(encrypted, null, DataProtectionScope.CurrentUser);
                     return JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(plain)) ?? new();
                 }
-            } catch { }
+            } catch { return null; }
             return new();
         }
 
@@ -91,7 +92,7 @@ namespace Microsoft.Maui.Essentials {
         public static Task<string?> GetAsync(string key) {
             lock (FilePath) {
                 var d = Load();
-                return Task.FromResult(d.TryGetValue(key, out var v) ? v : null as string);
+                return Task.FromResult(d != null && d.TryGetValue(key, out var v) ? v : null as string);
             }
         }
 
@@ -102,6 +103,7 @@ namespace Microsoft.Maui.Essentials {
         public static Task SetAsync(string key, string value) {
             lock (FilePath) {
                 var d = Load();
+                if (d == null) return Task.CompletedTask;
                 d[key] = value;
                 Save(d);
                 return Task.CompletedTask;
@@ -114,6 +116,7 @@ namespace Microsoft.Maui.Essentials {
         public static Task RemoveAsync(string key) {
             lock (FilePath) {
                 var d = Load();
+                if (d == null) return Task.CompletedTask;
                 d.Remove(key);
                 Save(d);
                 return Task.CompletedTask;
@@ -171,21 +174,23 @@ namespace Microsoft.Maui.ApplicationModel {
         }
 
         /// <summary>
-        /// The returned task is already complete and does not track a queued action.
+        /// The returned task completes once the action has run, inline or queued, and carries its
+        /// exception.
         /// </summary>
         public static Task InvokeOnMainThreadAsync(Action action) {
-            BeginInvokeOnMainThread(action);
-            return Task.CompletedTask;
+            var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            BeginInvokeOnMainThread(() => { try { action(); done.SetResult(); } catch (Exception ex) { done.SetException(ex); } });
+            return done.Task;
         }
 
         /// <summary>
-        /// task is assigned inside the delegate, so it is set before the check only when the
-        /// delegate ran inline; exceptions thrown synchronously by func are swallowed and leave
-        /// task null.
+        /// Waits until the delegate has run, inline or queued, then for the task func returned;
+        /// exceptions thrown synchronously by func are swallowed and leave no task to wait for.
         /// </summary>
         public static async Task InvokeOnMainThreadAsync(Func<Task> func) {
-            Task? task = null;
-            BeginInvokeOnMainThread(() => { try { task = func(); } catch { } });
+            var started = new TaskCompletionSource<Task?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            BeginInvokeOnMainThread(() => { Task? task = null; try { task = func(); } catch { } started.SetResult(task); });
+            var task = await started.Task;
             if (task != null) await task;
         }
     }
